@@ -6,17 +6,14 @@ using System.IO;
 using System.Net;
 using System.ServiceProcess;
 using System.Text;
-using WISHEncryption;
 using System.Linq;
 using System.Xml.Linq;
-using WDataSet;
 using System.Data.SqlClient;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.Configuration;
 using System.Threading;
 using PelneLin;
-using WebPrlFTPWeb;
 namespace PelneLin
 {
     public partial class PelneLin : ServiceBase

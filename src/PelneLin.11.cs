@@ -12,8 +12,6 @@ using System.Net.Mail;
 using System.Data.SqlClient;
 using System.Configuration;
 
-using PelneLin.AppWpPkgTransferGitServices;
-using WISHCommonFunction;
 using GemBox.Spreadsheet;
 using CrystalDecisions.CrystalReports.Engine;
 

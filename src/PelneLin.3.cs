@@ -26,7 +26,6 @@ using Point = System.Drawing.Point;
 using System.Security.AccessControl;
 using Image = System.Drawing.Image;
 using Microsoft.SqlServer.Server;
-using WISHCommonFunction;
 using System.Security.Policy;
 
 #endregion

@@ -636,7 +636,7 @@ namespace PelneLin
                 fWriteToLog("ReportRender Email-Sending : " + LsEmailID, EventLogEntryType.Information, "B", 0);
                 DataSet LdsEmail = new DataSet();
                 object[] objCurrentModule = new object[1];
-                PFIPL.WISHCommonFunction.clsWishMailSender iFoIpl = null;
+                BELVANO.WISHCommonFunction.clsWishMailSender iFoIpl = null;
                 string LsMailBody = "";
                 string LsMailNameSpace = System.Configuration.ConfigurationManager.AppSettings["SMTPServer"].ToString();
                 string LsMailFrom = System.Configuration.ConfigurationManager.AppSettings["MAILFROM"].ToString();
@@ -844,7 +844,7 @@ namespace PelneLin
                     }
                     string LsErrorMessage = "";
                     string LsReturn = "";
-                    iFoIpl = new PFIPL.WISHCommonFunction.clsWishMailSender(FoFunction.LogParameters(LsUser_ID, LsPropertyID, LsModuleId, LsProductId, LsChainID));
+                    iFoIpl = new BELVANO.WISHCommonFunction.clsWishMailSender(FoFunction.LogParameters(LsUser_ID, LsPropertyID, LsModuleId, LsProductId, LsChainID));
                     string LsAttachmentType = "PDF";
                     bool LsSuccessFlag = false;
                     // Nothing is sent for export-only ("P") or when there is no recipient. The

@@ -10,7 +10,6 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Configuration;
 using System.Data.SqlClient;
-using WISHCommonFunction;
 using System.Threading;
 using System.Dynamic;
 using System.Configuration.Install;

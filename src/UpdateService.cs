@@ -243,7 +243,7 @@ namespace PelneLin
             }
         }
 
-        public DataSet InsertSchedulerLog(string Lsproperty_id, int Lisequence_no, string Lsprocess_status, string Lsprocess_message, string LsLink)
+        public DataSet InsertSchedulerLog(string Lsproperty_id, int Lisequence_no, string Lsprocess_status, string Lsprocess_message, string LsLink = null)
         {
             Common cls = new Common();
             SqlConnection objConnection = cls.GetConnection("", "");
