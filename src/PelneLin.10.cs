@@ -127,6 +127,8 @@ namespace PelneLin
                 msgBody = msgBody.Replace("[USERNAME]", LsUserName);
                 msgBody = msgBody.Replace("[PROPERTYNAME]", LsPropertyName);
                 mailsubject = mailsubject.Replace("[DATEBUSINESS]", LdtDateBusiness);
+                string LsMailError = "";
+                new BELVANO.WISHCommonFunction.clsWishMailSender(Lobj_Common.LogParameters("", "", "", "", "")).SendMail_SMTP(LsEmailId, "", strMailFrom, mailsubject, msgBody, strSmtp, "PDF", DateTime.Now.ToString(), "", "", "", "", ref LsMailError);
             }
         }
         public bool ValidateLicense(string PropertyId, string FTPPath, string FTPUsername, string FTPpassword, string FileTransferFolder, string LsFileName, string WebUrl, string WebUrlUsername, string WebUrlPassword)
