@@ -65,5 +65,35 @@ namespace PelneLin.Tests
             for (int LiFile = 1; LiFile <= 4; LiFile++)
                 Assert.Equal("row " + LiFile + "\r\n", File.ReadAllText(Path.Combine(LsFolder, "DEX" + LiFile + ".csv")));
         }
+
+        // S with the suite's log_archive_purge; F with the message a failing one returns as Column1.
+        [Theory]
+        [InlineData("", "S", "Purging successfull", 2)]
+        [InlineData("Archive table is locked", "F", "Archive table is locked", 3)]
+        public void PurgeLogPurgesThePropertysOldRowsAndLogsTheOutcome(string LsFailure, string LsStatus, string LsMessage, int LiRowsLeft)
+        {
+            TestSchedule.Clear();
+            TestDb.Exec("insert into sprocdb.scheduler_log (property_id, sequence_no, run_date) values ('P1', 90, now() - interval 40 day), " +
+                "('P1', 91, now() - interval 2 day), ('P2', 90, now() - interval 40 day)");
+            TestSchedule.Add(1, new Dictionary<string, object> { { "schedule_id", "#PurgeLog" }, { "schedule_type", "P" } });
+            string LsSuite = File.ReadAllText(Path.Combine(TestSchedule.FsBinDir, "../../../../../stubs/SqlServer/suite.sql"));
+            int LiStart = LsSuite.IndexOf("CREATE PROCEDURE backprocdb.log_archive_purge");
+            try
+            {
+                if (LsFailure != "")
+                    TestDb.Exec("drop procedure backprocdb.log_archive_purge; create procedure backprocdb.log_archive_purge(property_id VARCHAR(50), errorcode TEXT) select @p0 as Column1", LsFailure);
+                TestSchedule.Tick();
+            }
+            finally
+            {
+                TestDb.Exec("drop procedure backprocdb.log_archive_purge; " + LsSuite.Substring(LiStart, LsSuite.IndexOf("END//", LiStart) + 3 - LiStart));
+            }
+
+            DataTable LdtLog = Log(1);
+            Assert.Single(LdtLog.Rows);
+            Assert.Equal(LsStatus, LdtLog.Rows[0]["process_status"]);
+            Assert.Equal(LsMessage, LdtLog.Rows[0]["process_message"]);
+            Assert.Equal(LiRowsLeft, TestDb.Table("select * from sprocdb.scheduler_log where sequence_no <> 1").Rows.Count);
+        }
     }
 }
