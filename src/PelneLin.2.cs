@@ -345,11 +345,11 @@ namespace PelneLin
                                    
                                     try
                                     {
-                                        // ReadXml merges into the DataSet that generate_details
-                                        // already filled. Rows[0] below is therefore still the
-                                        // first "General" row, from generate_details, whenever
-                                        // both XMLs are present.
-                                        LdsReportParameterXML.ReadXml(XmlReader.Create(new System.IO.StringReader(CombObjStr)));
+                                        // Read into its own DataSet so that Rows[0] below is the
+                                        // search parameter's "General" row, not generate_details'.
+                                        DataSet LdsSearchParameterXML = new DataSet();
+                                        LdsSearchParameterXML.ReadXml(XmlReader.Create(new System.IO.StringReader(CombObjStr)));
+                                        LdsReportParameterXML = LdsSearchParameterXML;
                                     }
                                     catch (Exception ex)
                                     {
@@ -882,7 +882,7 @@ namespace PelneLin
                 {
                     lsexportpath = objCommon.PFString(LdsData.Tables[8].Rows[0]["exportpath"]);
                 }
-                // With no export path, the default is WPMiscPath\BRILETIA\EXPORT\<property>\. A
+                // With no export path, the default is WPMiscPath\DUSIT\EXPORT\<property>\. A
                 // second backslash is then appended, giving "\\" at the end.
                 if (lsexportpath == "")
                 {

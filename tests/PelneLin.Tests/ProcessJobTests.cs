@@ -95,5 +95,82 @@ namespace PelneLin.Tests
             Assert.Equal(LsMessage, LdtLog.Rows[0]["process_message"]);
             Assert.Equal(LiRowsLeft, TestDb.Table("select * from sprocdb.scheduler_log where sequence_no <> 1").Rows.Count);
         }
+
+        const string FsTokens = "select '[FYS] [FYE] [PMS] [PME] [CMS] [CME] [CD] [PD] [PYS] [PYE] [CYN] [CPN] [PYN] [PPN]' as tokens";
+
+        // The tokens are filled from fetch_reportData into the Scripts, or into the saved search parameter when the row has one.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DateTokensAreFilledFromThePropertysPeriod(bool LbInReportParameter)
+        {
+            TestSchedule.Clear();
+            TestDb.Exec("insert into sprocdb.property_period values ('P1', '2026-04-01', '2027-03-31', '2026-11-01', '2026-11-30', '2026-12-01', " +
+                "'2026-12-31', '2026-12-13', '2026-12-12', '2025-04-01', '2026-03-31', '2026-27', 'Dec-2026', '2025-26', 'Nov-2026')");
+            try
+            {
+                AddRow(1, "#Tokens", FsTokens, "P", LbInReportParameter ? TestSchedule.GeneralXml(new Dictionary<string, string> { { "Scripts", FsTokens } }) : "");
+                TestSchedule.Tick();
+            }
+            finally
+            {
+                TestDb.Exec("delete from sprocdb.property_period");
+            }
+            Assert.Equal("select '1Apr2026 31Mar2027 1Nov2026 30Nov2026 1Dec2026 31Dec2026 13Dec2026 12Dec2026 1Apr2025 31Mar2026 2026-27 Dec-2026 2025-26 Nov-2026' as tokens",
+                Log(1).Rows[0]["sql_scripts"]);
+        }
+
+        // An RS or MR row with no data is logged F and skipped; the next row still runs.
+        [Theory]
+        [InlineData("RS")]
+        [InlineData("MR")]
+        public void AReportWithNoDataIsLoggedFailedAndTheNextRowRuns(string LsType)
+        {
+            TestSchedule.Clear();
+            AddRow(1, "RPT01", "select 1 as a from dual where 1 = 0", LsType);
+            AddRow(2, "#Next", "select 1 as a");
+            TestSchedule.Tick();
+
+            DataTable LdtLog = Log(1);
+            Assert.Equal(2, LdtLog.Rows.Count);
+            Assert.Equal("F", LdtLog.Rows[1]["process_status"]);
+            Assert.Equal("No data return for generate report", LdtLog.Rows[1]["process_message"]);
+            Assert.Single(Log(2).Rows);
+        }
+
+        // generate_details that is not XML: the read error is logged, the row fails and ends the tick; the next tick runs the rest.
+        [Fact]
+        public void ARowWhoseGenerateDetailsIsNotXmlFailsAndEndsTheTick()
+        {
+            TestSchedule.Clear();
+            TestSchedule.Add(1, new Dictionary<string, object> { { "schedule_id", "#Next" }, { "schedule_type", "P" }, { "generate_details", "not xml" } });
+            AddRow(2, "#Next", "select 1 as a");
+            TestSchedule.Tick();
+
+            Assert.Single(TestDb.Table("select * from sprocdb.schedule_task_log where schedule_seq_no = 1 and task_remarks like 'ReportRender Unable to read generate_details%'").Rows);
+            DataTable LdtLog = Log(1);
+            Assert.Single(LdtLog.Rows);
+            Assert.StartsWith("fInitControl error", (string)LdtLog.Rows[0]["process_message"]);
+            Assert.Empty(Log(2).Rows);
+            TestSchedule.Tick();
+            Assert.Single(Log(2).Rows);
+        }
+
+        // PFDateFormat on a row's DateFormat (mail [DATE]) and the export names' MMYY / YYYY.MMM; PFDBDateFormat on the token text and a date.
+        [Theory]
+        [InlineData("dd/MM/yyyy", true, "05/03/2026")]
+        [InlineData("MM/dd/yyyy", true, "03/05/2026")]
+        [InlineData("dd-MMM-yyyy", true, "05-March-2026")]
+        [InlineData("MMYY", true, "0326")]
+        [InlineData("YYYY.MMM", false, "2026.Mar")]
+        [InlineData("DB text", false, "5Mar2026")]
+        [InlineData("DB date", false, "5Mar2026")]
+        public void DatesAreFormattedAsTheCodeAsks(string LsFormat, bool LbFullMonthName, string LsExpected)
+        {
+            Common LoCommon = new Common();
+            DateTime LdtDate = new DateTime(2026, 3, 5, 14, 5, 0);
+            Assert.Equal(LsExpected, LsFormat == "DB text" ? LoCommon.PFDBDateFormat(LdtDate.ToString()) : LsFormat == "DB date" ? LoCommon.PFDBDateFormat(LdtDate)
+                : LoCommon.PFDateFormat(LdtDate, LsFormat, null, LbFullMonthName));
+        }
     }
 }
