@@ -355,7 +355,7 @@ namespace PelneLin
                 }
                 foreach (DirectoryInfo dir in di.GetDirectories())
                 {
-                    if ((dir.FullName ?? "") != LsTransferFolder.Replace("/", "\\") + exceptionalFile)
+                    if ((dir.FullName ?? "") != new DirectoryInfo(LsTransferFolder + exceptionalFile).FullName)
                     {
                         dir.Delete(true);
                         licount++;
@@ -521,8 +521,7 @@ namespace PelneLin
                 fWriteToLog("Extracting Installer files Started - " + FilenameWithPath.ToString() + " to " + OutputFolder.ToString() + " folder", EventLogEntryType.Information, "B", 0);
                 OutputFolder = OutputFolder.Replace("/", "\\");
                 FilenameWithPath = FilenameWithPath.Replace("/", "\\");
-                System.Type shellAppType = System.Type.GetTypeFromProgID("Shell.Application");
-                Activator.CreateInstance(shellAppType);
+                System.IO.Compression.ZipFile.ExtractToDirectory(FilenameWithPath, OutputFolder);
                 fWriteToLog("Extracting Installer files Completed :  " + OutputFolder, EventLogEntryType.SuccessAudit, "B", 0);
                 return true;
             }
@@ -632,7 +631,7 @@ namespace PelneLin
                     Directory.CreateDirectory(FileTransferFolder + @"\LOGS");
                 }
                 fWriteToLog("Making application offline", EventLogEntryType.Information, "B", 0);
-                FileInfo file = new FileInfo(System.Environment.CurrentDirectory.Substring(0, System.Environment.CurrentDirectory.LastIndexOf("\\")) + @"\installer\app_offline.htm");
+                FileInfo file = new FileInfo(Path.GetDirectoryName(System.Environment.CurrentDirectory) + @"\installer\app_offline.htm");
                 if (file.Exists)
                 {
                     file.CopyTo(System.IO.Path.Combine(FileTransferFolder + Lsrelease_file_name.Replace(".zip", "") + @"/WISHSource/WISHPublished/WISH", file.Name), true);

@@ -66,7 +66,7 @@ namespace PelneLin
                         myCommand.CommandText = sqlsvr;
                         myCommand.CommandType = CommandType.Text;
                         myCommand.Parameters.Clear();
-                        myCommand.Parameters.AddWithValue("@DatabaseName", (object)DatabaseName ?? DBNull.Value);
+                        myCommand.Parameters.AddWithValue("@DatabaseName", (object)DBName ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue("@BackupFile", sqlsc + "\\" + DBBackupFileName);
                         myCommand.Connection = sql;
                         if (sql.State == ConnectionState.Closed)
