@@ -27,13 +27,14 @@ namespace PelneLin.Tests
 
             public Servers()
             {
+                Directory.CreateDirectory(FsWebDir);
+                Directory.CreateDirectory(FsFtpDir);
                 Start("http.server 8089 --bind 127.0.0.1 --directory " + FsWebDir, 8089);
                 Start("pyftpdlib -i 127.0.0.1 -p 2121 -d " + FsFtpDir, 2121);
             }
 
             void Start(string LsModule, int LiPort)
             {
-                Directory.CreateDirectory(LsModule.Contains("http") ? FsWebDir : FsFtpDir);
                 FoServers.Add(Process.Start(new ProcessStartInfo("sh", "-c \"exec /usr/bin/python3 -m " + LsModule + " 2>/dev/null\"") { UseShellExecute = false }));
                 for (int LiTry = 0; LiTry < 50; LiTry++)
                 {
