@@ -76,8 +76,7 @@ namespace PelneLin.Tests
             TestDb.Exec("insert into sprocdb.scheduler_log (property_id, sequence_no, run_date) values ('P1', 90, now() - interval 40 day), " +
                 "('P1', 91, now() - interval 2 day), ('P2', 90, now() - interval 40 day)");
             TestSchedule.Add(1, new Dictionary<string, object> { { "schedule_id", "#PurgeLog" }, { "schedule_type", "P" } });
-            string LsSuite = File.ReadAllText(Path.Combine(TestSchedule.FsBinDir, "../../../../../stubs/SqlServer/suite.sql"));
-            int LiStart = LsSuite.IndexOf("CREATE PROCEDURE backprocdb.log_archive_purge");
+            string LsSuitePurge = (string)TestDb.Table("show create procedure backprocdb.log_archive_purge").Rows[0]["Create Procedure"];
             try
             {
                 if (LsFailure != "")
@@ -86,7 +85,7 @@ namespace PelneLin.Tests
             }
             finally
             {
-                TestDb.Exec("drop procedure backprocdb.log_archive_purge; " + LsSuite.Substring(LiStart, LsSuite.IndexOf("END//", LiStart) + 3 - LiStart));
+                TestDb.Exec("drop procedure backprocdb.log_archive_purge; use backprocdb; " + LsSuitePurge);
             }
 
             DataTable LdtLog = Log(1);
