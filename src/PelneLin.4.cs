@@ -168,6 +168,7 @@ namespace PelneLin
                             {
                                 System.IO.Directory.CreateDirectory(ExcelPath + "Report\\DefaultExcelReports");
                             }
+                            System.IO.Directory.CreateDirectory(updatepath);
                             if (System.IO.File.Exists(fileName))
                             {
                                 System.IO.File.Delete(fileName);
@@ -214,7 +215,7 @@ namespace PelneLin
                                     if (objdt.Rows.Count > 0 && i > 1 && objdt.Rows[0][0].ToString().Trim() == "")
                                         break;
                                     
-                                    sheetin = excel.Worksheets.Add("detail_s1");
+                                    sheetin = excel.Worksheets.Add(TableName);
                                     sheetin.InsertDataTable(objdt, "A1", true);
                                     GemBox.Spreadsheet.CellStyle headerStyle = new GemBox.Spreadsheet.CellStyle();
                                     headerStyle.FillPattern.SetSolid(System.Drawing.Color.Silver);
@@ -306,6 +307,7 @@ namespace PelneLin
                                 // 3.
                                 clsXMLExcelHelper.FiDecml = 2;
                                 clsXMLExcelHelper.FiDecml_Qty = 3;
+                                clsXMLExcelHelper.ToExcel(objDataSet, mydownloadfilepath);
                             }
                             // From here on fileName is the bare generated name, without a folder.
                             fileName = myfilename;   
@@ -343,7 +345,7 @@ namespace PelneLin
                                     }
                                     TemplatePath = TemplatePath + "\\Report\\DefaultExcelReports\\";
                                     
-                                    ExcelPath = fileName;
+                                    ExcelPath = updatepath + "\\";
                                     // The template is written to disk from the Attachment column
                                     // only when it is not already there. Later runs reuse the
                                     // file, so replacing a stored template requires deleting the

@@ -371,7 +371,7 @@ namespace PelneLin
                                 if (LdsStyle != null && LdsStyle.Tables.Count > 0 && LdsStyle.Tables[0].Rows.Count > 0)
                                 {
                                     string LsAppPathTemplateReport = FoFunction.GetReportPath(LsApplicationPath, LsModuleId, 7);
-                                    LsFilePath = FoFunction.GetReportPath(LsApplicationPath, LsModuleId, 2);
+                                    LsFilePath = LsFilePath + "\\";
 
                                     // The template bytes are written to disk only when the file is
                                     // missing. Later runs reuse the cached copy.
