@@ -64,22 +64,36 @@ namespace PelneLin.Tests
             TestDb.Exec("delete from menudb.report_template where ReportID = @p0; insert into menudb.report_template (ReportID, RptFileName, Attachment) values (@p0, @p1, @p2)", LsReportId, LsFile, LbData);
         }
 
-        static IXLWorksheet Sheet(string LsFile, string LsName) { return new XLWorkbook(LsFile).Worksheet(LsName); }
+        // Column LiCol of rows 1..LiRows of the sheet, joined by " ".
+        static string Cells(string LsFile, string LsSheet, int LiRows, int LiCol = 1)
+        {
+            using (XLWorkbook LoBook = new XLWorkbook(LsFile))
+                return string.Join(" ", Enumerable.Range(1, LiRows).Select(LiRow => LoBook.Worksheet(LsSheet).Cell(LiRow, LiCol).GetString()));
+        }
 
-        static XmlDocument Xml(string LsFile)
+        // For each SpreadsheetML node LsXPath selects (prefix ss), its Data texts joined by " ".
+        static string[] XmlTexts(string LsFile, string LsXPath)
         {
             XmlDocument LoDoc = new XmlDocument();
             LoDoc.Load(LsFile);
-            return LoDoc;
+            XmlNamespaceManager LoNs = new XmlNamespaceManager(LoDoc.NameTable);
+            LoNs.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
+            return LoDoc.SelectNodes(LsXPath, LoNs).Cast<XmlNode>()
+                .Select(LoNode => string.Join(" ", LoNode.SelectNodes("descendant-or-self::ss:Data", LoNs).Cast<XmlNode>().Select(LoData => LoData.InnerText))).ToArray();
+        }
+
+        // The stored template (Templates/detail_s1.xml) kept its own style and took the generated detail_s1 rows.
+        static void AssertMergedIntoTemplate(string LsFile)
+        {
+            Assert.Single(XmlTexts(LsFile, "//ss:Styles/ss:Style[@ss:ID='tpl']"));
+            Assert.Equal(new[] { "A1 10.5", "B2 3.0" }, XmlTexts(LsFile, "//ss:Worksheet[@ss:Name='detail_s1']//ss:Row").Skip(1));
         }
 
         [Fact]
         public void RsExcelXlsxThroughClosedXmlIsZippedIntoFtpExport()
         {
             string LsFile = Delivered(Run("RS", "XLS1", null, "", "ReportType", "EXCEL", "IsExcelXML", "Y", "FileType", "ZIP"), FsOutDir);
-            IXLWorksheet LoSheet = Sheet(LsFile, "detail_s1");
-            Assert.Equal(new object[] { "code", "amount", "A1", 10.5, "B2", 3.0 },
-                new object[] { LoSheet.Cell(1, 1).Value, LoSheet.Cell(1, 2).Value, LoSheet.Cell(2, 1).Value, LoSheet.Cell(2, 2).Value, LoSheet.Cell(3, 1).Value, LoSheet.Cell(3, 2).Value });
+            Assert.Equal("code A1 B2|amount 10.5 3", Cells(LsFile, "detail_s1", 3) + "|" + Cells(LsFile, "detail_s1", 3, 2));
             Assert.Equal(Path.GetFileName(LsFile) + ".ZIP", Path.GetFileName(Assert.Single(Directory.GetFiles(FsMisc + "FTPExport/P1"))));
         }
 
@@ -87,11 +101,7 @@ namespace PelneLin.Tests
         public void RsExcelXmlThroughTheXmlHelperMergedIntoTheStoredTemplate()
         {
             StoreTemplate("XML1", "XML1.xml", File.ReadAllBytes(FsApp + "Templates/detail_s1.xml"));
-            XmlDocument LoDoc = Xml(Delivered(Run("RS", "XML1", null, "", "ReportType", "EXCEL", "DefaultExcelExtension", ".xml"), FsOutDir));
-            XmlNamespaceManager LoNs = new XmlNamespaceManager(LoDoc.NameTable);
-            LoNs.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
-            Assert.NotNull(LoDoc.SelectSingleNode("//ss:Styles/ss:Style[@ss:ID='tpl']", LoNs));
-            Assert.Matches("^code amount .*A1 10.5 B2 3.0$", string.Join(" ", LoDoc.SelectNodes("//ss:Worksheet[@ss:Name='detail_s1']//ss:Data", LoNs).Cast<XmlNode>().Select(LoNode => LoNode.InnerText)));
+            AssertMergedIntoTemplate(Delivered(Run("RS", "XML1", null, "", "ReportType", "EXCEL", "DefaultExcelExtension", ".xml"), FsOutDir));
         }
 
         [Fact]
@@ -104,9 +114,10 @@ namespace PelneLin.Tests
                 LoTemplate.SaveAs(LoStream);
                 StoreTemplate("TPL1", "TPL1.xlsx", LoStream.ToArray());
             }
-            IXLWorksheet LoSheet = Sheet(Delivered(Run("RS", "TPL1", null, "", "ReportType", "EXCEL"), FsOutDir), "detail_s1");
-            Assert.Equal("code A1 B2  ", string.Join(" ", Enumerable.Range(1, 5).Select(LiRow => LoSheet.Cell(LiRow, 1).GetString())));
-            Assert.True(LoSheet.Cell(5, 1).Style.Font.Bold);
+            string LsFile = Delivered(Run("RS", "TPL1", null, "", "ReportType", "EXCEL"), FsOutDir);
+            Assert.Equal("code A1 B2  ", Cells(LsFile, "detail_s1", 5));
+            using (XLWorkbook LoBook = new XLWorkbook(LsFile))
+                Assert.True(LoBook.Worksheet("detail_s1").Cell(5, 1).Style.Font.Bold);
         }
 
         [Fact]
@@ -116,13 +127,11 @@ namespace PelneLin.Tests
                 + "insert into sprocdb.export_template values ('CUS1', '', 'N', '', '', '.xml', 'CUS1_', '', '');"
                 + "insert into sprocdb.export_template_field values ('CUS1', 1, 1, 'code', 'text', '', 'Code', 'N', '', 'N'), ('CUS1', 1, 2, 'amount', 'number', '0.00', 'Amount', 'Y', '', 'N');"
                 + "insert into sprocdb.export_template_sheet values ('CUS1', 1, 'Sales')");
-            XmlDocument LoDoc = Xml(Delivered(Run("RS", "CUS1", null, "", "ReportType", "EXCEL", "TemplateTag", "Y", "FileType", "EXCEL",
-                "Scripts", FsScripts + "; select 'Daily sales' as REPORT_NAME, 'Test Hotel' as HOTEL_NAME, 'Main St' as HOTEL_ADDRESS, 'Dec 2026' as DATE_RANGE"), FsOutDir));
-            XmlNamespaceManager LoNs = new XmlNamespaceManager(LoDoc.NameTable);
-            LoNs.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
-            Assert.Equal("Daily sales|Test Hotel|Main St|Dec 2026|Code Amount|A1 10.5|B2 3.0|Grand Total 13.5", string.Join("|", LoDoc.SelectNodes("//ss:Worksheet[@ss:Name='Sales']//ss:Row", LoNs).Cast<XmlNode>()
-                .Select(LoRow => string.Join(" ", LoRow.SelectNodes(".//ss:Data", LoNs).Cast<XmlNode>().Select(LoNode => LoNode.InnerText)))));
-            Assert.NotNull(LoDoc.SelectSingleNode("//ss:Cell[@ss:StyleID='N2']/ss:Data[@ss:Type='Number'][.='10.5']", LoNs));
+            string LsFile = Delivered(Run("RS", "CUS1", null, "", "ReportType", "EXCEL", "TemplateTag", "Y", "FileType", "EXCEL",
+                "Scripts", FsScripts + "; select 'Daily sales' as REPORT_NAME, 'Test Hotel' as HOTEL_NAME, 'Main St' as HOTEL_ADDRESS, 'Dec 2026' as DATE_RANGE"), FsOutDir);
+            Assert.Equal("CUS1_.xml", Path.GetFileName(LsFile));
+            Assert.Equal(new[] { "Daily sales", "Test Hotel", "Main St", "Dec 2026", "Code Amount", "A1 10.5", "B2 3.0", "Grand Total 13.5" }, XmlTexts(LsFile, "//ss:Worksheet[@ss:Name='Sales']//ss:Row"));
+            Assert.Equal(new[] { "10.5", "3.0", "13.5" }, XmlTexts(LsFile, "//ss:Cell[@ss:StyleID='N2'][ss:Data/@ss:Type='Number']"));
         }
 
         [Fact]
@@ -135,9 +144,10 @@ namespace PelneLin.Tests
             Assert.Empty(TestSchedule.Mails());
 
             GemBox.Spreadsheet.SpreadsheetInfo.SetLicense("test-key");
-            IXLWorksheet LoSheet = Sheet(Delivered(Run("RS", "GBX1", null, "", "ReportType", "EXCELDATA"), FsOutDir), "detail_s1");
-            Assert.Equal("code A1 B2", string.Join(" ", Enumerable.Range(1, 3).Select(LiRow => LoSheet.Cell(LiRow, 1).GetString())));
-            Assert.True(LoSheet.Cell(1, 1).Style.Font.Bold);
+            string LsFile = Delivered(Run("RS", "GBX1", null, "", "ReportType", "EXCELDATA"), FsOutDir);
+            Assert.Equal("code A1 B2", Cells(LsFile, "detail_s1", 3));
+            using (XLWorkbook LoBook = new XLWorkbook(LsFile))
+                Assert.True(LoBook.Worksheet("detail_s1").Cell(1, 1).Style.Font.Bold);
         }
 
         [Fact]
@@ -145,25 +155,21 @@ namespace PelneLin.Tests
         {
             GemBox.Spreadsheet.SpreadsheetInfo.SetLicense("test-key");
             string LsFile = Delivered(Run("MR", "MRG1", null, "", "ReportType", "EXCELDATA", "Scripts", FsTwoSheets), FsOutDir);
-            Assert.Equal("A1 C3", Sheet(LsFile, "detail_s1").Cell(2, 1).GetString() + " " + Sheet(LsFile, "detail_s2").Cell(2, 1).GetString());
+            Assert.Equal("code A1 B2|code C3", Cells(LsFile, "detail_s1", 3) + "|" + Cells(LsFile, "detail_s2", 2));
         }
 
         [Fact]
         public void MrExcelXlsxThroughClosedXml()
         {
-            IXLWorksheet LoSheet = Sheet(Delivered(Run("MR", "MRX1", null, "", "ReportType", "EXCEL", "IsExcelXML", "Y"), FsOutDir), "detail_s1");
-            Assert.Equal("code A1 B2", string.Join(" ", Enumerable.Range(1, 3).Select(LiRow => LoSheet.Cell(LiRow, 1).GetString())));
+            Assert.Equal("code A1 B2", Cells(Delivered(Run("MR", "MRX1", null, "", "ReportType", "EXCEL", "IsExcelXML", "Y"), FsOutDir), "detail_s1", 3));
         }
 
         [Fact]
         public void MrExcelXmlThroughTheXmlHelperMergedIntoTheStoredTemplate()
         {
+            // MyReport takes the extension from the config: the run goes to an AppDomain whose config says .xml.
             StoreTemplate("MRT1", "MRT1.xml", File.ReadAllBytes(FsApp + "Templates/detail_s1.xml"));
-            XmlDocument LoDoc = Xml(Delivered(Run("MR", "MRT1", ".xml", "", "ReportType", "EXCEL"), FsOutDir));
-            XmlNamespaceManager LoNs = new XmlNamespaceManager(LoDoc.NameTable);
-            LoNs.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
-            Assert.NotNull(LoDoc.SelectSingleNode("//ss:Styles/ss:Style[@ss:ID='tpl']", LoNs));
-            Assert.Matches("^code amount .*A1 10.5 B2 3.0$", string.Join(" ", LoDoc.SelectNodes("//ss:Worksheet[@ss:Name='detail_s1']//ss:Data", LoNs).Cast<XmlNode>().Select(LoNode => LoNode.InnerText)));
+            AssertMergedIntoTemplate(Delivered(Run("MR", "MRT1", ".xml", "", "ReportType", "EXCEL"), FsOutDir));
         }
 
         [Theory]
@@ -212,10 +218,9 @@ namespace PelneLin.Tests
             LdtSheet.Rows.Add("Sheet", "P1", "CUS1", "1");
             string[] LsXmlData = ("<reports><report_id><![CDATA[R1]]></report_id><report_name><![CDATA[First]]></report_name>"
                 + "<report_id><![CDATA[R2]]></report_id><report_name><![CDATA[Second]]></report_name>").Split(new[] { "<report_id>" }, StringSplitOptions.None);
-            DataSet LdsOutput = new DataSet();
-            object[] LoArgs = { LsSplitColumn, LsXmlData, LdtData, LdsOutput, LdtSheet };
+            object[] LoArgs = { LsSplitColumn, LsXmlData, LdtData, new DataSet(), LdtSheet };
             bool LbSplit = (bool)typeof(PelneLin).GetMethod("SplitReportTable", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new PelneLin(new[] { "R" }), LoArgs);
-            LdsOutput = (DataSet)LoArgs[3];
+            DataSet LdsOutput = (DataSet)LoArgs[3];
 
             Assert.Equal(LsTables != "", LbSplit);
             Assert.Equal(LbSplit ? LsTables : "detail", string.Join("|", LdsOutput.Tables.Cast<DataTable>().Select(LdtTable => LdtTable.TableName)));
