@@ -26,7 +26,8 @@ namespace PelneLin.Tests
         static void Clear()
         {
             TestSchedule.Clear();
-            if (Directory.Exists(Folder())) Directory.Delete(Folder(), true);
+            foreach (string LsFolder in new[] { Folder("Scheduler"), Folder("BULKMAIL") })
+                if (Directory.Exists(LsFolder)) Directory.Delete(LsFolder, true);
         }
 
         static string Today { get { return DateTime.Now.ToString("yyyyMMdd"); } }
@@ -126,6 +127,161 @@ namespace PelneLin.Tests
             DataTable LdtLog = Log(3);
             Assert.Equal(3, LdtLog.Rows.Count);
             Assert.Contains("Account Id: C2, Email Id: c2@pelnelin.local", (string)LdtLog.Rows[2]["process_message"]);
+        }
+
+        // The procedure a P row's data names (sp_name, one parameter @property_id): test data.
+        static void CreateReportData()
+        {
+            TestDb.Exec("create or replace procedure sprocdb.test_report_data(property_id varchar(50)) select 'Rice' as item, property_id as property, 99.5 as amount");
+        }
+
+        [Fact]
+        public void PaymentPolicyMailsEachReportThenTheSuccessMail()
+        {
+            Clear();
+            CreateReportData();
+            AddProcess(4, "#PaymentPolicy", Select("chain_id", "CH1", "sp_name", "sprocdb..test_report_data", "sp_parameter", "@property_id", "sp_para_value", "P1",
+                "formula_name", "", "formula_value", "", "report_id", "RPT01", "property_id", "P1", "property_name", "Test Hotel", "date_format", "dd/MM/yyyy",
+                "lang", "en-US", "culture", "en-US", "rpt_culture_name", "en-US", "credit_flag", "N", "report_desc", "Payment Policy", "module_id", "AAR",
+                "product_id", "PROL", "vo_form", "F1", "vo_function", "VO1", "email_body", "", "email_subject", "Payments due", "email_id_to", "vendor@pelnelin.local",
+                "date_business", "2026-12-01", "rpt_culture_print", "0", "DECML", "2", "FXDCML", "2"), "accounts@pelnelin.local");
+
+            TestSchedule.Tick();
+
+            string LsFile = Assert.Single(Directory.GetFiles(Folder("Scheduler", "P1", Today), "SUP_P1_RPT01_*.pdf"));
+            Assert.Contains("Rice\tP1\t99.5", File.ReadAllText(LsFile));
+            string[] LsMails = TestSchedule.Mails();
+            Assert.Equal(2, LsMails.Length);
+            Assert.Contains(LsMails, LsMail => LsMail.Contains("To: vendor@pelnelin.local") && LsMail.Contains("Subject: Payments due") && LsMail.Contains("frmdownload.aspx"));
+            Assert.Contains(LsMails, LsMail => LsMail.Contains("To: accounts@pelnelin.local") && LsMail.Contains("Subject: Payment policy reports sent"));
+            Assert.DoesNotContain("F", Log(4).Rows.Cast<DataRow>().Select(LdrRow => Convert.ToString(LdrRow["process_status"])));
+        }
+
+        [Fact]
+        public void PurchaseOrderBulkMailSendsEachOrderWithItsPdf()
+        {
+            Clear();
+            TestDb.Exec("create or replace procedure backprocdb.i005r_10(po_number varchar(50), po_date varchar(50), amd_number varchar(10), property_id varchar(50), " +
+                "reportcaption varchar(255), download_po varchar(1), user_id varchar(50), attachment varchar(1)) begin " +
+                "select po_number as po_no, 'Rice' as item, 5 as qty, 'U2' as first_approval_by, '' as first_sig_image_file_name, '' as second_approval_by, " +
+                "'' as second_sig_image_file_name, '' as third_approval_by, '' as third_sig_image_file_name, '' as fourth_approval_by, '' as fourth_sig_image_file_name, " +
+                "'' as fifth_approval_by, '' as fifth_sig_image_file_name, '' as scan_doc_path; select 'Test Hotel' as hotel_name, 'Main Road' as hotel_address1; end");
+            AddProcess(5, "#BulkMail", Select("chain_id", "CH1", "property_id", "P1", "module_id", "AINV", "trans_type", "INV02", "trans_no", "PO100",
+                "trans_date", "2026-12-01", "email_body", "Our order is attached.", "email_subject", "Purchase Order PO100", "email_id_to", "supplier@pelnelin.local",
+                "email_id_cc", "", "email_id_from", "buyer@pelnelin.local", "User_id", "U1", "email_seq_no", "7"));
+
+            TestSchedule.Tick();
+
+            string LsText = File.ReadAllText(Folder("Scheduler", "Report", "P1", "U1", "PO_PO100_1Dec2026.pdf"));
+            Assert.Contains("PO100\tRice\t5", LsText);
+            Assert.Contains("Main Road", LsText);
+            string LsMail = Assert.Single(TestSchedule.Mails());
+            Assert.Contains("To: supplier@pelnelin.local", LsMail);
+            Assert.Contains("filename=PO_PO100_1Dec2026.pdf", LsMail);
+            Assert.Contains("<trans_no><![CDATA[PO100]]></trans_no>", (string)TestDb.Table("select xml_data from sprocdb.sent_mail").Rows[0][0]);
+            DataRow LdrLog = Log(5).Rows[1];
+            Assert.Equal("S", LdrLog["process_status"]);
+            Assert.Equal("1Mail sent successfully0Mail sending failed", LdrLog["process_message"]);
+        }
+
+        // The last run row: EXPITEM marks it S, FSSAIDT logs only a failure.
+        [Theory]
+        [InlineData("#EXPITEM", "INV312", "Items of Test Hotel expiring within 30 days", "S")]
+        [InlineData("#FSSAIDT", "INV313", "FSSAI licences of Test Hotel expiring within 30 days", "P")]
+        public void ExpiryAlertMailsTheReportOfEachRow(string LsScheduleId, string LsReportId, string LsBody, string LsStatus)
+        {
+            Clear();
+            CreateReportData();
+            AddProcess(6, LsScheduleId, Select("sp_name", "sprocdb..test_report_data", "sp_parameter", "@property_id", "sp_para_value", "P1", "sp_data_type", "",
+                "property_name", "Test Hotel", "email_body", "", "email_subject", "Expiry alert", "email_id_to", "store@pelnelin.local", "no_of_days", "30",
+                "chain_id", "CH1", "report_id", LsReportId, "report_desc", "Expiring"));
+
+            TestSchedule.Tick();
+
+            string LsFile = Assert.Single(Directory.GetFiles(Folder("Scheduler", "P1", Today), "SUP_P1_" + LsReportId + "_*.pdf"));
+            Assert.Contains("Rice\tP1\t99.5", File.ReadAllText(LsFile));
+            string LsMail = Assert.Single(TestSchedule.Mails());
+            Assert.Contains("To: store@pelnelin.local", LsMail);
+            Assert.Contains("Subject: Expiry alert", LsMail);
+            Assert.Contains(LsBody, LsMail);
+            Assert.Equal(LsStatus, Log(6).Rows.Cast<DataRow>().Last()["process_status"]);
+        }
+
+        // The mail failure rule: an SMTP refusal naming an unavailable mailbox or recipient lets the report succeed;
+        // any other failure makes ReportRender return false ([R004]). The tick runs where the config names a test SMTP server.
+        [Theory]
+        [InlineData("550 5.1.1 Mailbox unavailable", "S")]
+        [InlineData("550 5.1.1 Unable to send to a recipient", "S")]
+        [InlineData("554 5.7.1 Relaying denied", "F")]
+        public void MailRefusedForItsRecipientStillSucceedsAnyOtherFailureFails(string LsReply, string LsStatus)
+        {
+            Clear();
+            AddReport(7, new Dictionary<string, object> { { "email_to", "boss@pelnelin.local" } }, "ReportType", "EMAIL");
+            TcpListener LoListener = new TcpListener(IPAddress.Loopback, 0);
+            LoListener.Start();
+            new Thread(() => Serve(LoListener, LsReply)) { IsBackground = true }.Start();
+            string LsConfig = Path.Combine(FsBinDir, "smtp-rule.config");
+            File.WriteAllText(LsConfig, Regex.Replace(File.ReadAllText(Path.Combine(FsBinDir, "PelneLin.Tests.dll.config")), "<smtp [\\s\\S]*</smtp>",
+                "<smtp deliveryMethod=\"Network\"><network host=\"127.0.0.1\" port=\"" + ((IPEndPoint)LoListener.LocalEndpoint).Port + "\" /></smtp>"));
+            AppDomain LoDomain = AppDomain.CreateDomain("smtp", null, new AppDomainSetup { ApplicationBase = FsBinDir, ConfigurationFile = LsConfig });
+            try
+            {
+                LoDomain.DoCallBack(() => TestSchedule.Tick());
+            }
+            finally
+            {
+                AppDomain.Unload(LoDomain);
+                LoListener.Stop();
+            }
+
+            DataRow LdrLog = Log(7).Rows[0];
+            Assert.Equal(LsStatus, LdrLog["process_status"]);
+            Assert.Equal(LsStatus == "F", Convert.ToString(LdrLog["process_message"]).StartsWith("[R004] - Email sending failed. "));
+            Assert.Contains(LsReply.Substring(10), Convert.ToString(TestDb.Table("select xml_data from sprocdb.sent_mail").Rows[0][0]));
+        }
+
+        // A one-mail SMTP server that answers MAIL FROM with LsReply.
+        static void Serve(TcpListener LoListener, string LsReply)
+        {
+            try
+            {
+                using (TcpClient LoClient = LoListener.AcceptTcpClient())
+                {
+                    StreamReader LoIn = new StreamReader(LoClient.GetStream());
+                    StreamWriter LoOut = new StreamWriter(LoClient.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    LoOut.WriteLine("220 test");
+                    for (string LsLine; (LsLine = LoIn.ReadLine()) != null && !LsLine.StartsWith("QUIT");)
+                        LoOut.WriteLine(LsLine.StartsWith("MAIL") ? LsReply : "250 ok");
+                    LoOut.WriteLine("221 bye");
+                }
+            }
+            catch (Exception) { }
+        }
+
+        // GetReportFile's candidates, best first: property, chain, then common; language folder before the root; .lpt before .rpt.
+        static readonly string[] FsReportFiles = { "fr-FR/P1_R1.lpt", "fr-FR/P1_R1.rpt", "P1_R1.lpt", "P1_R1.rpt", "fr-FR/CH1_R1.lpt", "fr-FR/CH1_R1.rpt",
+            "CH1_R1.lpt", "CH1_R1.rpt", "fr-FR/R1.lpt", "fr-FR/R1.rpt", "R1.lpt", "R1.rpt" };
+
+        // With the candidates from LiFirst on present, the one at LiFirst is found (none present: error306). The language is
+        // the report's, else the user's.
+        [Theory]
+        [InlineData(0)] [InlineData(1)] [InlineData(2)] [InlineData(3)] [InlineData(4)] [InlineData(5)] [InlineData(6)]
+        [InlineData(7)] [InlineData(8)] [InlineData(9)] [InlineData(10)] [InlineData(11)] [InlineData(12)]
+        [InlineData(0, "", "fr-FR")]
+        public void ReportFileIsLookedUpByPropertyChainThenCommonLanguageFirst(int LiFirst, string LsReportLang = "fr-FR", string LsLang = "en-US")
+        {
+            string LsDir = FsBinDir + "ReportLookup/";
+            if (Directory.Exists(LsDir)) Directory.Delete(LsDir, true);
+            Directory.CreateDirectory(LsDir + "fr-FR");
+            foreach (string LsFile in FsReportFiles.Skip(LiFirst))
+                File.WriteAllText(LsDir + LsFile, "");
+            string LsError = null;
+
+            string LsFound = new Common().GetReportFile(LsDir, "CH1", "P1", "R1", LsReportLang, LsLang, ref LsError);
+
+            Assert.Equal(LiFirst < FsReportFiles.Length ? null : "error306", LsError);
+            if (LiFirst < FsReportFiles.Length)
+                Assert.Equal(LsDir + FsReportFiles[LiFirst].Replace("/", "\\"), LsFound);
         }
     }
 }
