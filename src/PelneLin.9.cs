@@ -1180,10 +1180,9 @@ namespace PelneLin
                                             objservice.InsertSchedulerLog(LsPropertyID,Lisequence_no, FsScheduleLogStatus, FsScheduleLogMessage, LsDownLInkBulForMail);
                                         }
 
-                                        // Only failed sends reach this point. That includes the
-                                        // case where no send was tried at all (no recipient, or
-                                        // Lsexport_to "P"), and then strmailErrorMsg is empty.
-                                        if (Ls_sent == "N")
+                                        // Only failed sends reach this point; a mail not tried (no
+                                        // recipient, or Lsexport_to "P") is no failure.
+                                        if (Ls_sent == "N" && LsEmailID != "" && Lsexport_to != "P")
                                         {
                                             fWriteToLog("ReportRender SendMail Failed : " + strmailErrorMsg, EventLogEntryType.Error, "B", 0);
                                             LsErrorCode = null;

@@ -96,10 +96,11 @@ namespace PelneLin.Tests
         [InlineData("EXL", ".xls", "Excel")]
         [InlineData("EXLData", ".xls", "ExcelRecord")]
         [InlineData("CSV", ".csv", "CharacterSeparatedValues")]
+        // No recipient: the export is the whole job, with no mail to fail.
         public void ExportIsWrittenInTheRequestedFormat(string LsExportType, string LsExtension, string LsFormat)
         {
             Clear();
-            AddReport(2, new Dictionary<string, object> { { "email_to", "boss@pelnelin.local" } }, "ReportType", "EXPORT", "ExportType", LsExportType, "Filename", "Export_" + LsExportType);
+            AddReport(2, new Dictionary<string, object>(), "ReportType", "EXPORT", "ExportType", LsExportType, "Filename", "Export_" + LsExportType);
 
             TestSchedule.Tick();
 
