@@ -253,9 +253,8 @@ namespace PelneLin
 
         #region
         /// <summary>
-        /// Renders one report per row of the first table in LdsData and mails it. Unlike the other
-        /// two methods, it has no success step. A scheduler log entry is written only when the last
-        /// row's render fails.
+        /// Renders one report per row of the first table in LdsData and mails it, then logs the run
+        /// S or F by the last row's render, as ExpiryItemNotification does.
         /// </summary>
         private void FSSAIGenerateMail(DataSet LdsData, string Lsschedule_id, System.DateTime Ldtcreation_on, string Lsemail_to, string LsEmailID_CC, string Lsproperty_id, int Lisequence_no)
         {
@@ -382,7 +381,11 @@ namespace PelneLin
             }
 
             // Only the last row's result is checked, because earlier results are overwritten. Zero
-            // rows leave it true, and nothing is logged.
+            // rows leave it true.
+            if (Lbtmail_result)
+            {
+                objservice.UpdateSchedulerLog(Lsproperty_id, Lisequence_no, "S", LsResult, LsError_Message, null);
+            }
             if (!Lbtmail_result)
             {
                 string Lsmessage = LsError_Message;

@@ -85,18 +85,18 @@ namespace PelneLin.Tests
             Assert.Contains("Dear Test User", LsMail);
             DataRow LdrLog = Log(1).Rows[0];
             Assert.Equal("S", LdrLog["process_status"]);
-            Assert.Contains("/Common/Report/frmdownload.aspx?ID=", LsMail.Replace("=\r\n", ""));
-            Assert.Contains((string)LdrLog["download_link"], LsMail.Replace("=\r\n", "").Replace("=3D", "="));
+            Assert.StartsWith("http://127.0.0.1:8088/Common/Report/frmdownload.aspx?ID=", (string)LdrLog["download_link"]);
+            Assert.Contains((string)LdrLog["download_link"], LsMail);
             Assert.Equal("Scheduler\\P1\\" + Today + "\\" + Path.GetFileName(LsFile), LdrLog["logfilepath"]);
             Assert.Contains("<mail_to>boss@pelnelin.local</mail_to>", (string)TestDb.Table("select xml_data from sprocdb.sent_mail").Rows[0][0]);
         }
 
+        // No recipient: the export is the whole job, with no mail to fail.
         [Theory]
         [InlineData("PDF", ".pdf", "PortableDocFormat")]
         [InlineData("EXL", ".xls", "Excel")]
         [InlineData("EXLData", ".xls", "ExcelRecord")]
         [InlineData("CSV", ".csv", "CharacterSeparatedValues")]
-        // No recipient: the export is the whole job, with no mail to fail.
         public void ExportIsWrittenInTheRequestedFormat(string LsExportType, string LsExtension, string LsFormat)
         {
             Clear();
@@ -185,11 +185,10 @@ namespace PelneLin.Tests
             Assert.Equal("1Mail sent successfully0Mail sending failed", LdrLog["process_message"]);
         }
 
-        // The last run row: EXPITEM marks it S, FSSAIDT logs only a failure.
         [Theory]
-        [InlineData("#EXPITEM", "INV312", "Items of Test Hotel expiring within 30 days", "S")]
-        [InlineData("#FSSAIDT", "INV313", "FSSAI licences of Test Hotel expiring within 30 days", "P")]
-        public void ExpiryAlertMailsTheReportOfEachRow(string LsScheduleId, string LsReportId, string LsBody, string LsStatus)
+        [InlineData("#EXPITEM", "INV312", "Items of Test Hotel expiring within 30 days")]
+        [InlineData("#FSSAIDT", "INV313", "FSSAI licences of Test Hotel expiring within 30 days")]
+        public void ExpiryAlertMailsTheReportOfEachRowAndLogsTheRun(string LsScheduleId, string LsReportId, string LsBody)
         {
             Clear();
             CreateReportData();
@@ -205,7 +204,9 @@ namespace PelneLin.Tests
             Assert.Contains("To: store@pelnelin.local", LsMail);
             Assert.Contains("Subject: Expiry alert", LsMail);
             Assert.Contains(LsBody, LsMail);
-            Assert.Equal(LsStatus, Log(6).Rows.Cast<DataRow>().Last()["process_status"]);
+            DataRow LdrLog = Assert.Single(Log(6).Rows.Cast<DataRow>());
+            Assert.Equal("S", LdrLog["process_status"]);
+            Assert.StartsWith("http://127.0.0.1:8088/Common/Report/frmdownload.aspx?ID=", (string)LdrLog["download_link"]);
         }
 
         // The mail failure rule: an SMTP refusal naming an unavailable mailbox or recipient lets the report succeed;
