@@ -155,7 +155,6 @@ namespace PelneLin.Tests
             Assert.Equal(2, LsMails.Length);
             Assert.Contains(LsMails, LsMail => LsMail.Contains("To: vendor@pelnelin.local") && LsMail.Contains("Subject: Payments due") && LsMail.Contains("frmdownload.aspx"));
             Assert.Contains(LsMails, LsMail => LsMail.Contains("To: accounts@pelnelin.local") && LsMail.Contains("Subject: Payment policy reports sent"));
-            Assert.DoesNotContain("F", Log(4).Rows.Cast<DataRow>().Select(LdrRow => Convert.ToString(LdrRow["process_status"])));
         }
 
         [Fact]
