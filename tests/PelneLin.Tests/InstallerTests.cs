@@ -89,14 +89,6 @@ namespace PelneLin.Tests
                 + "'2025-12-01', '2026-01-01')", LsInstallerXml, FsRelease, LsBackup, LiDownload, LiUpgrade);
         }
 
-        static string LogText()
-        {
-            string LsText = "";
-            foreach (string LsFile in Directory.GetFiles(Path.Combine(FsBinDir, "Logs")))
-                LsText += File.ReadAllText(LsFile);
-            return LsText;
-        }
-
         static DataTable UpgradeLog()
         {
             return TestDb.Table("select schedule_seq_no, upgrade_status, upgrade_remarks from sprocdb.upgrade_log order by log_id");
@@ -118,7 +110,7 @@ namespace PelneLin.Tests
             Assert.Equal("10.2.0", LdtSaved.Rows[0]["upgrade_version"]);
             Assert.Equal("WISH", LdtSaved.Rows[0]["parent_product_id"]);
             Assert.Equal(!LbOnWeb, UpgradeLog().Select("upgrade_remarks = 'AutoUpgradeXML Web download failed. Trying FTP download'").Length == 1);
-            Assert.Contains("License does not exists. Property Id: P1, Chain Property Id: CH1", LogText());
+            Assert.Contains("License does not exists. Property Id: P1, Chain Property Id: CH1", TestSchedule.LogText());
         }
 
         [Fact]
@@ -136,7 +128,7 @@ namespace PelneLin.Tests
             TestSchedule.Tick("I");
 
             string LsRelease = Path.Combine(FsAutoUpgrade, "WebProlificInstaller-10.2");
-            Assert.True(File.Exists(Path.Combine(LsRelease, "Release", "WebProlificInstaller.exe")), LogText());
+            Assert.True(File.Exists(Path.Combine(LsRelease, "Release", "WebProlificInstaller.exe")), TestSchedule.LogText());
             Assert.True(File.Exists(Path.Combine(FsAutoUpgrade, "Backups", "sprocdb_earlier.bak")));
             string LsBackups = Path.Combine(FsAutoUpgrade, "Backups");
             Assert.Single(Directory.GetFiles(LsBackups, "app_offline.htm", SearchOption.AllDirectories));

@@ -16,11 +16,6 @@ namespace PelneLin.Tests
                 { "generate_details", TestSchedule.GeneralXml(new Dictionary<string, string> { { "Scripts", LsScripts } }) }, { "report_parameter", LsReportParameter } });
         }
 
-        static DataTable Log(int LiSequenceNo)
-        {
-            return TestDb.Table("select process_status, process_message, sql_scripts from sprocdb.scheduler_log where property_id = 'P1' and sequence_no = @p0 order by log_id", LiSequenceNo);
-        }
-
         [Fact]
         public void DiagnosisMailGoesToTheFirstRowsAddress()
         {
@@ -34,7 +29,7 @@ namespace PelneLin.Tests
             Assert.Contains("Subject: GL diagnosis for 1Dec2026", LsMail);
             Assert.Contains("Dear Test User", LsMail);
             Assert.Contains("<td>Trial balance</td><td>Out by 10.00</td>", LsMail);
-            Assert.Equal("P", Log(1).Rows[0]["process_status"]);
+            Assert.Equal("P", TestSchedule.Log(1).Rows[0]["process_status"]);
         }
 
         [Fact]
@@ -88,7 +83,7 @@ namespace PelneLin.Tests
                 TestDb.Exec("drop procedure backprocdb.log_archive_purge; use backprocdb; " + LsSuitePurge);
             }
 
-            DataTable LdtLog = Log(1);
+            DataTable LdtLog = TestSchedule.Log(1);
             Assert.Single(LdtLog.Rows);
             Assert.Equal(LsStatus, LdtLog.Rows[0]["process_status"]);
             Assert.Equal(LsMessage, LdtLog.Rows[0]["process_message"]);
@@ -116,7 +111,7 @@ namespace PelneLin.Tests
                 TestDb.Exec("delete from sprocdb.property_period");
             }
             Assert.Equal("select '1Apr2026 31Mar2027 1Nov2026 30Nov2026 1Dec2026 31Dec2026 13Dec2026 12Dec2026 1Apr2025 31Mar2026 2026-27 Dec-2026 2025-26 Nov-2026' as tokens",
-                Log(1).Rows[0]["sql_scripts"]);
+                TestSchedule.Log(1).Rows[0]["sql_scripts"]);
         }
 
         // An RS or MR row with no data is logged F and skipped; the next row still runs.
@@ -130,11 +125,11 @@ namespace PelneLin.Tests
             AddRow(2, "#Next", "select 1 as a");
             TestSchedule.Tick();
 
-            DataTable LdtLog = Log(1);
+            DataTable LdtLog = TestSchedule.Log(1);
             Assert.Equal(2, LdtLog.Rows.Count);
             Assert.Equal("F", LdtLog.Rows[1]["process_status"]);
             Assert.Equal("No data return for generate report", LdtLog.Rows[1]["process_message"]);
-            Assert.Single(Log(2).Rows);
+            Assert.Single(TestSchedule.Log(2).Rows);
         }
 
         // generate_details that is not XML: the read error is logged, the row fails and ends the tick; the next tick runs the rest.
@@ -147,12 +142,12 @@ namespace PelneLin.Tests
             TestSchedule.Tick();
 
             Assert.Single(TestDb.Table("select * from sprocdb.schedule_task_log where schedule_seq_no = 1 and task_remarks like 'ReportRender Unable to read generate_details%'").Rows);
-            DataTable LdtLog = Log(1);
+            DataTable LdtLog = TestSchedule.Log(1);
             Assert.Single(LdtLog.Rows);
             Assert.StartsWith("fInitControl error", (string)LdtLog.Rows[0]["process_message"]);
-            Assert.Empty(Log(2).Rows);
+            Assert.Empty(TestSchedule.Log(2).Rows);
             TestSchedule.Tick();
-            Assert.Single(Log(2).Rows);
+            Assert.Single(TestSchedule.Log(2).Rows);
         }
 
         // PFDateFormat on a row's DateFormat (mail [DATE]) and the export names' MMYY / YYYY.MMM; PFDBDateFormat on the token text and a date.

@@ -32,11 +32,6 @@ namespace PelneLin.Tests
 
         static string Today { get { return DateTime.Now.ToString("yyyyMMdd"); } }
 
-        static DataTable Log(int LiSequenceNo)
-        {
-            return TestDb.Table("select process_status, process_message, download_link, logfilepath from sprocdb.scheduler_log where sequence_no = @p0 order by log_id", LiSequenceNo);
-        }
-
         // "select 'v1' as n1, 'v2' as n2 ..." from name/value pairs: a row of a P schedule's data.
         static string Select(params string[] LsPairs)
         {
@@ -83,7 +78,7 @@ namespace PelneLin.Tests
             string LsMail = Assert.Single(TestSchedule.Mails());
             Assert.Contains("To: boss@pelnelin.local", LsMail);
             Assert.Contains("Dear Test User", LsMail);
-            DataRow LdrLog = Log(1).Rows[0];
+            DataRow LdrLog = TestSchedule.Log(1).Rows[0];
             Assert.Equal("S", LdrLog["process_status"]);
             Assert.StartsWith("http://127.0.0.1:8088/Common/Report/frmdownload.aspx?ID=", (string)LdrLog["download_link"]);
             Assert.Contains((string)LdrLog["download_link"], LsMail);
@@ -105,7 +100,7 @@ namespace PelneLin.Tests
             TestSchedule.Tick();
 
             Assert.StartsWith("Report export (" + LsFormat + ")", File.ReadAllText(Path.Combine(Folder("Scheduler", "P1", Today), "Export_" + LsExportType + LsExtension)));
-            Assert.Equal("S", Log(2).Rows[0]["process_status"]);
+            Assert.Equal("S", TestSchedule.Log(2).Rows[0]["process_status"]);
         }
 
         [Fact]
@@ -125,7 +120,7 @@ namespace PelneLin.Tests
             string[] LsMails = TestSchedule.Mails();
             Assert.Equal(2, LsMails.Length);
             Assert.Contains(LsMails, LsMail => LsMail.Contains("To: c2@pelnelin.local") && LsMail.Contains("name=RPT01_C2.pdf"));
-            DataTable LdtLog = Log(3);
+            DataTable LdtLog = TestSchedule.Log(3);
             Assert.Equal(3, LdtLog.Rows.Count);
             Assert.Contains("Account Id: C2, Email Id: c2@pelnelin.local", (string)LdtLog.Rows[2]["process_message"]);
         }
@@ -179,7 +174,7 @@ namespace PelneLin.Tests
             Assert.Contains("To: supplier@pelnelin.local", LsMail);
             Assert.Contains("filename=PO_PO100_1Dec2026.pdf", LsMail);
             Assert.Contains("<trans_no><![CDATA[PO100]]></trans_no>", (string)TestDb.Table("select xml_data from sprocdb.sent_mail").Rows[0][0]);
-            DataRow LdrLog = Log(5).Rows[1];
+            DataRow LdrLog = TestSchedule.Log(5).Rows[1];
             Assert.Equal("S", LdrLog["process_status"]);
             Assert.Equal("1Mail sent successfully0Mail sending failed", LdrLog["process_message"]);
         }
@@ -203,7 +198,7 @@ namespace PelneLin.Tests
             Assert.Contains("To: store@pelnelin.local", LsMail);
             Assert.Contains("Subject: Expiry alert", LsMail);
             Assert.Contains(LsBody, LsMail);
-            DataRow LdrLog = Assert.Single(Log(6).Rows.Cast<DataRow>());
+            DataRow LdrLog = Assert.Single(TestSchedule.Log(6).Rows.Cast<DataRow>());
             Assert.Equal("S", LdrLog["process_status"]);
             Assert.StartsWith("http://127.0.0.1:8088/Common/Report/frmdownload.aspx?ID=", (string)LdrLog["download_link"]);
         }
@@ -235,7 +230,7 @@ namespace PelneLin.Tests
                 LoListener.Stop();
             }
 
-            DataRow LdrLog = Log(7).Rows[0];
+            DataRow LdrLog = TestSchedule.Log(7).Rows[0];
             Assert.Equal(LsStatus, LdrLog["process_status"]);
             Assert.Equal(LsStatus == "F", Convert.ToString(LdrLog["process_message"]).StartsWith("[R004] - Email sending failed. "));
             Assert.Contains(LsReply.Substring(10), Convert.ToString(TestDb.Table("select xml_data from sprocdb.sent_mail").Rows[0][0]));

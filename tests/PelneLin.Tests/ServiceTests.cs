@@ -12,16 +12,6 @@ namespace PelneLin.Tests
     {
         static readonly string FsBinDir = AppDomain.CurrentDomain.BaseDirectory;
 
-        static string LogText()
-        {
-            string LsLogs = Path.Combine(FsBinDir, "Logs");
-            string LsText = "";
-            if (Directory.Exists(LsLogs))
-                foreach (string LsFile in Directory.GetFiles(LsLogs))
-                    LsText += File.ReadAllText(LsFile);
-            return LsText;
-        }
-
         static bool WaitFor(Func<bool> LoCheck, int LiSeconds)
         {
             for (int LiTry = 0; LiTry < LiSeconds * 5; LiTry++)
@@ -48,14 +38,14 @@ namespace PelneLin.Tests
             Process.Start(LoStart).WaitForExit();
             try
             {
-                Assert.True(WaitFor(() => LogText().Contains("Step 2 : Service Interval Started"), 30), LogText());
+                Assert.True(WaitFor(() => TestSchedule.LogText().Contains("Step 2 : Service Interval Started"), 30), TestSchedule.LogText());
             }
             finally
             {
                 WaitFor(() => File.Exists(LsLock), 10);
                 Process.Start("kill", File.ReadAllText(LsLock).Trim()).WaitForExit();
             }
-            Assert.True(WaitFor(() => LogText().Contains("Service Stopped"), 30), LogText());
+            Assert.True(WaitFor(() => TestSchedule.LogText().Contains("Service Stopped"), 30), TestSchedule.LogText());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Test helper: a schedule row in the database stand-in, its generate_details XML, and one tick of the service.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Security;
 using System.Text;
@@ -71,6 +72,23 @@ namespace PelneLin.Tests
             for (int LiIndex = 0; LiIndex < LsFiles.Length; LiIndex++)
                 LsMails[LiIndex] = File.ReadAllText(LsFiles[LiIndex]);
             return LsMails;
+        }
+
+        // The run rows of a schedule, oldest first.
+        public static DataTable Log(int LiSequenceNo)
+        {
+            return TestDb.Table("select * from sprocdb.scheduler_log where sequence_no = @p0 order by log_id", LiSequenceNo);
+        }
+
+        // The service's text log (Logs/ beside the exe).
+        public static string LogText()
+        {
+            string LsLogs = Path.Combine(FsBinDir, "Logs");
+            string LsText = "";
+            if (Directory.Exists(LsLogs))
+                foreach (string LsFile in Directory.GetFiles(LsLogs))
+                    LsText += File.ReadAllText(LsFile);
+            return LsText;
         }
 
         // One tick, as the service runs it: OnStart, then fInitControl at once.
