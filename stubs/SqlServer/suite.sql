@@ -76,6 +76,22 @@ CREATE TABLE sprocdb.license_info (
 CREATE TABLE menudb.report_template (
   ReportID VARCHAR(50), PropertyID VARCHAR(50) DEFAULT '', RptFileName VARCHAR(255), Attachment LONGBLOB);
 
+-- Purchase orders for the PO print (i005r_10): the order with its approvers and scanned document, its lines, and
+-- the hotel's name and address.
+CREATE TABLE backprocdb.po_header (
+  property_id VARCHAR(50), po_number VARCHAR(50), first_approval_by VARCHAR(100) DEFAULT '',
+  first_sig_image_file_name VARCHAR(255) DEFAULT '', second_approval_by VARCHAR(100) DEFAULT '',
+  second_sig_image_file_name VARCHAR(255) DEFAULT '', third_approval_by VARCHAR(100) DEFAULT '',
+  third_sig_image_file_name VARCHAR(255) DEFAULT '', fourth_approval_by VARCHAR(100) DEFAULT '',
+  fourth_sig_image_file_name VARCHAR(255) DEFAULT '', fifth_approval_by VARCHAR(100) DEFAULT '',
+  fifth_sig_image_file_name VARCHAR(255) DEFAULT '', scan_doc_path VARCHAR(255) DEFAULT '',
+  PRIMARY KEY (property_id, po_number));
+CREATE TABLE backprocdb.po_detail (
+  property_id VARCHAR(50), po_number VARCHAR(50), line_no INT, item_name VARCHAR(255), qty DECIMAL(18,3),
+  rate DECIMAL(18,2));
+CREATE TABLE backprocdb.property_info (
+  property_id VARCHAR(50) PRIMARY KEY, hotel_name VARCHAR(255), hotel_address1 VARCHAR(255));
+
 -- master.dbo.sysdatabases: the databases that exist.
 CREATE VIEW master.sysdatabases AS
   SELECT SCHEMA_NAME AS name, ROW_NUMBER() OVER (ORDER BY SCHEMA_NAME) AS dbid FROM information_schema.SCHEMATA;
@@ -229,6 +245,21 @@ CREATE PROCEDURE backprocdb.log_archive_purge(property_id VARCHAR(50), errorcode
 BEGIN
   DELETE l FROM sprocdb.scheduler_log l WHERE l.property_id = property_id AND l.run_date < NOW() - INTERVAL 30 DAY;
   SELECT '' AS Column1;
+END//
+
+-- The PO print of INV005: the order's lines with its approvers and scanned document (T0), the hotel (T1).
+CREATE PROCEDURE backprocdb.i005r_10(po_number VARCHAR(50), po_date VARCHAR(50), amd_number VARCHAR(10),
+  property_id VARCHAR(50), reportcaption VARCHAR(255), download_po VARCHAR(1), user_id VARCHAR(100),
+  attachment VARCHAR(1))
+BEGIN
+  SELECT h.po_number, d.item_name, d.qty, d.rate, h.first_approval_by,
+    h.first_sig_image_file_name, h.second_approval_by, h.second_sig_image_file_name, h.third_approval_by,
+    h.third_sig_image_file_name, h.fourth_approval_by, h.fourth_sig_image_file_name, h.fifth_approval_by,
+    h.fifth_sig_image_file_name, h.scan_doc_path
+  FROM backprocdb.po_header h
+  LEFT JOIN backprocdb.po_detail d ON d.property_id = h.property_id AND d.po_number = h.po_number
+  WHERE h.property_id = property_id AND h.po_number = po_number ORDER BY d.line_no;
+  SELECT p.hotel_name, p.hotel_address1 FROM backprocdb.property_info p WHERE p.property_id = property_id;
 END//
 
 DELIMITER ;

@@ -156,11 +156,10 @@ namespace PelneLin.Tests
         public void PurchaseOrderBulkMailSendsEachOrderWithItsPdf()
         {
             Clear();
-            TestDb.Exec("create or replace procedure backprocdb.i005r_10(po_number varchar(50), po_date varchar(50), amd_number varchar(10), property_id varchar(50), " +
-                "reportcaption varchar(255), download_po varchar(1), user_id varchar(50), attachment varchar(1)) begin " +
-                "select po_number as po_no, 'Rice' as item, 5 as qty, 'U2' as first_approval_by, '' as first_sig_image_file_name, '' as second_approval_by, " +
-                "'' as second_sig_image_file_name, '' as third_approval_by, '' as third_sig_image_file_name, '' as fourth_approval_by, '' as fourth_sig_image_file_name, " +
-                "'' as fifth_approval_by, '' as fifth_sig_image_file_name, '' as scan_doc_path; select 'Test Hotel' as hotel_name, 'Main Road' as hotel_address1; end");
+            TestDb.Exec("delete from backprocdb.po_header; delete from backprocdb.po_detail; delete from backprocdb.property_info; " +
+                "insert into backprocdb.po_header (property_id, po_number, first_approval_by) values ('P1', 'PO100', 'U2'); " +
+                "insert into backprocdb.po_detail values ('P1', 'PO100', 1, 'Rice', 5, 40.5), ('P1', 'PO999', 1, 'Salt', 1, 2); " +
+                "insert into backprocdb.property_info values ('P1', 'Test Hotel', 'Main Road')");
             AddProcess(5, "#BulkMail", Select("chain_id", "CH1", "property_id", "P1", "module_id", "AINV", "trans_type", "INV02", "trans_no", "PO100",
                 "trans_date", "2026-12-01", "email_body", "Our order is attached.", "email_subject", "Purchase Order PO100", "email_id_to", "supplier@pelnelin.local",
                 "email_id_cc", "", "email_id_from", "buyer@pelnelin.local", "User_id", "U1", "email_seq_no", "7"));
@@ -168,7 +167,8 @@ namespace PelneLin.Tests
             TestSchedule.Tick();
 
             string LsText = File.ReadAllText(Folder("Scheduler", "Report", "P1", "U1", "PO_PO100_1Dec2026.pdf"));
-            Assert.Contains("PO100\tRice\t5", LsText);
+            Assert.Contains("PO100\tRice\t5.000\t40.50\tU2", LsText);
+            Assert.DoesNotContain("Salt", LsText);
             Assert.Contains("Main Road", LsText);
             string LsMail = Assert.Single(TestSchedule.Mails());
             Assert.Contains("To: supplier@pelnelin.local", LsMail);
