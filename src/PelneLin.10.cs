@@ -483,7 +483,7 @@ namespace PelneLin
         {
             try
             {
-                if (FTPPath.Substring(FTPPath.Length - 1) != "/")
+                if (FTPPath != "" && FTPPath.Substring(FTPPath.Length - 1) != "/")
                 {
                     FTPPath += "/";
                 }
@@ -561,6 +561,13 @@ namespace PelneLin
                         File.Copy(s, DestPath + System.IO.Path.GetFileName(s), true);
                     }
                 }
+                foreach (String s in directories)
+                {
+                    if (!CopyDirectory(s, DestPath + System.IO.Path.GetFileName(s)))
+                    {
+                        return false;
+                    }
+                }
                 return true;
             }
             catch (Exception)
@@ -605,6 +612,7 @@ namespace PelneLin
             }
             catch (Exception)
             {
+                throw;
             }
         }
         public bool fStartUpgrade(string UpgradePropertyID, string LicenseGenerationID, int UpgradeScheduleStatus, string FileTransferFolder, string Lsrelease_file_name, string Lsbackup_ind)
@@ -699,6 +707,12 @@ namespace PelneLin
                     fMakeapplicationOnlineandEndUpgradeProcess();
                     return true;
                 }
+                else
+                {
+                    objservice.fUpdateUpgradeDetails(UpgradePropertyID, schedule_seq_no, "E", "Error : Installer exited with code " + LiExitCode.ToString());
+                    fWriteToLog("Installer exited with an unknown code", EventLogEntryType.Error, "B", 0);
+                    fMakeapplicationOnlineandEndUpgradeProcess();
+                }
             }
             catch (Exception ex)
             {
@@ -747,6 +761,7 @@ namespace PelneLin
                 }
 
                 string Ldatetime = DateTime.Now.ToString("ddMMyyyy_HHmmss");
+                DBBackUpRetry = 0;
                 if (!fBackupDB(DBName, FileTransferFolder, Ldatetime))
                 {
                     return false;

@@ -87,10 +87,11 @@ namespace PelneLin
             }
             catch (Exception ex)
             {
+                sql.Close();
                 fUpgradeFailed("Retry - " + DBBackUpRetry + ". Error " + ex.ToString() + ". DB server may be different from app server and backup folder not exists.");
                 if (DBBackUpRetry <= 4)
                 {
-                    fBackupDB(DBName, BackupPath, LsTime);
+                    return fBackupDB(DBName, BackupPath, LsTime);
                 }
                 fUpgradeFailed("Upgrade failed. Unable to take DB Backup. Error : " + ex.ToString());
                 return false;

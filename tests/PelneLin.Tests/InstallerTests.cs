@@ -143,6 +143,23 @@ namespace PelneLin.Tests
             Assert.False(File.Exists(Path.Combine(FsPublish, "WISH", "app_offline.htm")));
         }
 
+        // A first dump that fails on Backups\Device is retried into Backups itself; the next backup run starts on the device again.
+        [Fact]
+        public void AFailedDatabaseBackupRetriedWithSuccessReportsSuccessAndTheNextRunUsesTheDevice()
+        {
+            Reset();
+            string LsBackups = Path.Combine(FsAutoUpgrade, "Backups"), LsDevice = Path.Combine(LsBackups, "Device");
+            Directory.CreateDirectory(Path.Combine(LsDevice, "sprocdb_T.bak"));
+            Directory.CreateDirectory(FsPublish);
+            PelneLin LoService = new PelneLin(new[] { "I" }) { UpgradePropertyID = "P1", schedule_seq_no = 6, FsPublishFolder = FsPublish };
+
+            Assert.True(LoService.fBackupDB("", LsBackups, "T"));
+            Assert.Equal(3, Directory.GetFiles(LsBackups, "*_T.bak").Length);
+
+            Assert.True(LoService.fBackUpFiles(FsAutoUpgrade + "/", "master"));
+            Assert.Single(Directory.GetFiles(LsDevice, "sprocdb_*.bak"));
+        }
+
         // GetAutoUpgradeXML against a running 10.1.0 whose last patch was applied on 1 January 2026.
         [Theory]
         [InlineData("10.2.0", "2026-03-05", "10.0", true)]     // a newer version
@@ -161,12 +178,24 @@ namespace PelneLin.Tests
             Assert.Equal(LbSaved ? 1 : 0, TestDb.Table("select * from sprocdb.prm_upgrade_info").Rows.Count);
         }
 
+        [Fact]
+        public void WithNoFtpPathTheUpgradeXmlIsFetchedFromTheWeb()
+        {
+            Reset();
+            File.WriteAllText(Path.Combine(FsWebDir, "AutoUpgrade.xml"), UpgradeXml("10.2.0", "2026-03-05", "10.0"));
+
+            Assert.True(new PelneLin(new[] { "I" }).GetAutoUpgradeXML("P1", 101000, new DateTime(2026, 1, 1), "", "", "", FsInstaller, "AutoUpgrade.xml",
+                ConfigurationManager.AppSettings["autoupgrade_url_patch"], "", ""));
+            Assert.Single(TestDb.Table("select * from sprocdb.prm_upgrade_info").Rows);
+        }
+
         [Theory]
         [InlineData(0, "C", "Upgrade process Success")]
         [InlineData(1, "E", "Error : Installer could not proceed")]
         [InlineData(2, "C", "Upgraded with errors. Check log at client site")]
         [InlineData(3, "C", "Upgraded with error in Publish Copy. Check log at client site")]
         [InlineData(99, "E", "Upgrade failed and Rollback done")]
+        [InlineData(7, "E", "Error : Installer exited with code 7")]
         public void TheInstallersExitCodeSetsTheUpgradeStatus(int LiExitCode, string LsStatus, string LsRemarks)
         {
             Reset();
