@@ -248,10 +248,9 @@ namespace PelneLin
 						if ((LsTimeFormat != null) && (LsTimeFormat == "HH:MM"))
 						{
 							string[] lsHrMnArr = null;
-							// Time is taken from the culture's default DateTime text, split on the
-							// first space and then on ':'; it is appended only in that shape, e.g.
-							// "14:05:00" adds " 14:05".
-							lsHrMnArr = Convert.ToString(LobjDateValue).Trim().Split(' ');
+							// Time is taken from the invariant culture's 24-hour DateTime text, split
+							// on the first space and then on ':'; e.g. "14:05:00" adds " 14:05".
+							lsHrMnArr = Convert.ToString(LobjDateValue, CultureInfo.InvariantCulture).Trim().Split(' ');
 							if (lsHrMnArr.Length > 1)
 							{
 								lsHrMnArr = lsHrMnArr[1].Split(':');

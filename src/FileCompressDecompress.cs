@@ -25,11 +25,11 @@ namespace PelneLin
 
             try
             {
-                if (SourceFile.Contains(@"\") | SourceFile.Contains("/")) { LsFileName = SourceFile.Substring(SourceFile.LastIndexOf(@"\") + 1, SourceFile.Length - (SourceFile.LastIndexOf(@"\") + 1)); }
+                LsFileName = SourceFile.Substring(SourceFile.LastIndexOfAny(@"\/".ToCharArray()) + 1);
 
                 if (LsAppendExtension == "")
                 {
-                    LsFileName = LsFileName.Substring(0, LsFileName.LastIndexOf(@".")) + ".GZip";
+                    LsFileName = Path.GetFileNameWithoutExtension(LsFileName) + ".GZip";
                 }
                 else
                 {
@@ -98,8 +98,8 @@ namespace PelneLin
 
             try
             {
-                LsInFileName = SourceFile.Substring(SourceFile.LastIndexOf(@"\") + 1, SourceFile.Length - (SourceFile.LastIndexOf(@"\") + 1));
-                LsInFileName = LsInFileName.Substring(0, LsInFileName.LastIndexOf(@".")) + "." + DecompressedFileExtension;
+                LsInFileName = SourceFile.Substring(SourceFile.LastIndexOfAny(@"\/".ToCharArray()) + 1);
+                LsInFileName = Path.GetFileNameWithoutExtension(LsInFileName) + "." + DecompressedFileExtension;
 
                 LosInFile = new FileStream(SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 LosOutFile = new FileStream(DestinationPath + LsInFileName, FileMode.Create, FileAccess.Write, FileShare.None);

@@ -22,9 +22,9 @@ namespace PelneLin
     {
         /// <summary>
         /// Builds one scheduled report into a workbook, optionally zips it, then mails an encrypted
-        /// download link and logs the delivery. It returns false only when sending the mail fails
-        /// in the ways listed near the end. Every other path returns true, including a failed zip
-        /// and any exception caught below, so callers must also check LsErrorCode.
+        /// download link and logs the delivery. It returns false when sending the mail fails in
+        /// the ways listed near the end, or on any exception caught below. Every other path
+        /// returns true, including a failed zip, so callers must also check LsErrorCode.
         /// </summary>
         public bool MyReport(string LsReportId, string LsReportDesc, string LsQueueID, string LsIsExcelXML, string LsModuleId, 
             string Lsproperty_id, string LsUserID, string LsChainID, string Lsreport_parameter, int Lisequence_no, 
@@ -227,9 +227,8 @@ namespace PelneLin
                                     headerStyle.Borders.SetBorders(GemBox.Spreadsheet.MultipleBorders.Outside,
                                     System.Drawing.Color.Black, GemBox.Spreadsheet.LineStyle.Thin);
 
-                                    // The column count comes from Tables[0], not from the table
-                                    // being written.
-                                    for (int j = 0; j < objDataSet.Tables[0].Columns.Count; j++)
+                                    // The column count comes from the table being written.
+                                    for (int j = 0; j < objdt.Columns.Count; j++)
                                     {
                                         sheetin.Cells[0, j].Style = headerStyle;
                                         // RowColumnToPosition(0, j) gives a name like "C1".
@@ -269,9 +268,8 @@ namespace PelneLin
                             }
                             else if (ExcelExtansion == ".xlsx")
                             {
-                                // Direct .xlsx export without a template. Each detail table
-                                // becomes a sheet named after the table.
-                                if (LsIsExcelXML == "Y" || XMLFlag == true)
+                                // Direct .xlsx export. Each detail table becomes a sheet named
+                                // after the table; a stored template found below is filled over it.
                                 {
                                     //Export to Excel Xslx file.
                                     ClosedXML.Excel.XLWorkbook workbook = new ClosedXML.Excel.XLWorkbook();
@@ -729,8 +727,8 @@ namespace PelneLin
                         bool isSMTPMailSent = false;
 
 
-                        // An empty recipient skips sending entirely. It is then logged and handled
-                        // exactly like a failed send.
+                        // An empty recipient skips sending entirely. It is then logged as not
+                        // sent, but it is no failed send.
                         if (LsEmailID != "")
                         {
                             isSMTPMailSent = clsMail.SendMail_SMTP(LsEmailID, LsEmailID_CC, mailFrom, mailText, mailBody, smtpserver, stmpType, DateTime.Now.ToString(), LsUserEmail, LsProductId, ModuleID, "", ref responseText);
@@ -782,7 +780,7 @@ namespace PelneLin
                         {
                             totalrows = 1;
                         }
-                        else
+                        else if (LsEmailID != "")
                         {
                             totalrows = 0;
                             fWriteToLog("ReportRender SendMail Failed : " + responseText, System.Diagnostics.EventLogEntryType.Error, "B", 0L);
@@ -823,10 +821,11 @@ namespace PelneLin
             }
             catch (Exception e)
             {
-                // Exceptions are only written to the console and not rethrown. Execution then
-                // falls through to "return true", so a crash here looks like success to the
-                // caller.
+                // Exceptions are written to the console and returned as the error, so the run
+                // is logged as failed.
                 Console.WriteLine("Error in MyReport: " + e.Message);
+                LsErrorCode = "Error in MyReport: " + e.Message;
+                return false;
             }
             finally
             {

@@ -79,7 +79,7 @@ namespace PelneLin
                     LsTemplateExtension = LsTemplateExtension.ToLower();
                 }
                 // A template with an .xml or .xlsx extension forces the XML flag on. That flag
-                // later selects the ClosedXML writer and skips the style-template pass.
+                // later skips the style-template pass.
                 if (LsTemplateExtension.ToLower() == ".xml" || LsTemplateExtension.ToLower() == ".xlsx")
                 {
                     LsIsExcelXML = "Y";
@@ -115,7 +115,7 @@ namespace PelneLin
                 // LiRecords is above 0.
                 if (LiRecords > 0 && (LiRecords < LiCnt || LiCnt == 0))
                 {
-                    // Report-template mode "1" routes output through ClosedXML, the same as the
+                    // Report-template mode "1" skips the style-template pass, the same as the
                     // XML flag.
                     if ((LsIsReportTemplate == "1"))
                     {
@@ -255,9 +255,9 @@ namespace PelneLin
                                     HeaderStyle.Font.Weight = 700;
                                     HeaderStyle.Font.Name = "Arial";
                                     HeaderStyle.Borders.SetBorders(MultipleBorders.Right | MultipleBorders.Top | MultipleBorders.Left | MultipleBorders.Bottom, System.Drawing.Color.Black, LineStyle.Thin);
-                                    // The header loop uses the column count of Tables[0], not of
-                                    // the sheet's own table.
-                                    for (int LiColumn = 0; LiColumn < LdsOutput.Tables[0].Columns.Count; LiColumn++)
+                                    // The header loop uses the column count of the sheet's own
+                                    // table.
+                                    for (int LiColumn = 0; LiColumn < LdtTempData.Columns.Count; LiColumn++)
                                     {
                                         LoGemBoxExcelWorksheet.Cells[0, LiColumn].Style = HeaderStyle;
                                         LoGemBoxExcelWorksheet.Columns[CellRange.RowColumnToPosition(0, LiColumn).ToString().Replace('1', ' ').Trim()].AutoFit();
@@ -300,8 +300,8 @@ namespace PelneLin
                         else if (LsDefaultExcelExtension == ".xlsx")
                         {
                             // ClosedXML adds one worksheet per DataTable and takes the sheet name
-                            // from the table name.
-                            if (LsIsExcelXML == "Y" || blnExcelXML == true)
+                            // from the table name. With the XML flag off, a stored style template
+                            // found below is filled over this file.
                             {
                                 XLWorkbook LoClosedXLLibUsedExcelFile = new XLWorkbook();
                                 int LiTempCnt = 1;
@@ -888,13 +888,13 @@ namespace PelneLin
                         objservice.InsertSchedulerLog
                                 (LsPropertyID, Lisequence_no, Lsstatus_flag, Lslog_text, LsURL);
                     }
-                    // After mailing, LiCnt means sent (1) or not sent (0), replacing the earlier
-                    // record count.
+                    // After a mail is tried, LiCnt means sent (1) or not sent (0), replacing the
+                    // earlier record count. A mail not tried is no failed send.
                     if (LsSuccessFlag == true)
                     {
                         LiCnt = 1;
                     }
-                    else
+                    else if (LsEmailID != "" && Lsexport_to != "P")
                     {
                         LiCnt = 0;
                         fWriteToLog("ReportRender SendMail Failed : " + LsErrorMessage, System.Diagnostics.EventLogEntryType.Error, "B", 0);

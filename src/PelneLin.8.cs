@@ -20,11 +20,11 @@ namespace PelneLin
                 LsSplitDataColumn = "REPOPRT_ID";
             }
 
-            // Splitting needs the split column in dt and a non-blank first entry. Otherwise the
-            // rows are left whole and LdsOutput falls back to dt's own DataSet.
+            // Splitting needs the split column in dt, a non-blank first entry and an entry with a
+            // report id. Otherwise the rows are left whole and LdsOutput falls back to dt's own
+            // DataSet.
             if (dt.Columns.Contains(LsSplitDataColumn) && LsReportXMLData.Length > 0 && LsReportXMLData[0].Trim() != "")
             {
-                LbIsMultiTemplateSheet = true;
                 int LiSheeNo = 0;
                 LdtTemplateSheet.Columns.Add("report_id");
                 LdtTemplateSheet.Columns.Add("report_name");
@@ -64,6 +64,7 @@ namespace PelneLin
                             LdtTemplateSheet.Rows[0]["report_id"] = LsTempData;
                             LdtTemplateSheet.Rows[0]["report_name"] = LsTemSheetName;
                             LiSheeNo = 1;
+                            LbIsMultiTemplateSheet = true;
                         }
                         else
                         {

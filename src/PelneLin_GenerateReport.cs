@@ -49,10 +49,10 @@ namespace PelneLin
             }
 
             // Table 0 holds the file header settings, table 1 holds the field definitions by
-            // sheet_no, and table 2 holds the sheet definitions. With one table or none, all three
-            // stay null and no file is produced.
+            // sheet_no, and table 2 holds the sheet definitions. With fewer than three tables, all
+            // three stay null and no file is produced.
             LdsCustomise = objservice.GetCustomisedTemplate(LsPropertyID, LsTemplate_Code);
-            if (LdsCustomise.Tables.Count > 1)
+            if (LdsCustomise.Tables.Count > 2)
             {
                 LdtHeader = LdsCustomise.Tables[0];               
                 LdtRows = LdsCustomise.Tables[1];
@@ -976,7 +976,8 @@ namespace PelneLin
                                             LsbCsvRow.Append(LsOutDataSepa);
                                         }
                                         LbColNotEmpty = true;
-                                        LsDataVal = LsDataVal.Replace(LsOutDataSepa, "");
+                                        if (LsOutDataSepa != "")
+                                            LsDataVal = LsDataVal.Replace(LsOutDataSepa, "");
                                         LsbCsvRow.Append(LsDataVal);
                                     }
                                 }

@@ -258,7 +258,7 @@ namespace PelneLin
                    + @"  </Style>" + Environment.NewLine
 
                    + @" </Styles>" + Environment.NewLine
-                   + @"{0}\r\n</Workbook>");
+                   + "{0}\r\n</Workbook>");
                 return sbWorkBookMaster.ToString();
 
             }
@@ -359,14 +359,13 @@ namespace PelneLin
                     // through a null ID that was set above.
                     if (LsStyleID == null)
                     {
-                        // The number's ToString runs under the current culture. A culture that
-                        // uses a comma as the decimal separator writes text Excel will not read as
-                        // a Number.
-                        return string.Format(@"<Cell><Data ss:Type=""Number"">{0}</Data></Cell>", objData);
+                        // The number is written in the invariant culture, with a point as the
+                        // decimal separator, whatever culture the export runs under.
+                        return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"<Cell><Data ss:Type=""Number"">{0}</Data></Cell>", objData);
                     }
                     else
                     {
-                        return string.Format(@"<Cell ss:StyleID=""" + LsStyleID + @"""><Data ss:Type=""Number"">{0}</Data></Cell>"
+                        return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"<Cell ss:StyleID=""" + LsStyleID + @"""><Data ss:Type=""Number"">{0}</Data></Cell>"
                         , objData);
                     }
                 }
@@ -376,12 +375,12 @@ namespace PelneLin
                     if (LbRowAlternateColor)
                     {
                         return string.Format(@"<Cell ss:StyleID=""s82""><Data ss:Type=""DateTime"">{0}</Data></Cell>",
-                        Convert.ToDateTime(objData).ToString("yyyy-MM-dd"));
+                        Convert.ToDateTime(objData).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else
                     {
                         return string.Format(@"<Cell ss:StyleID=""s81""><Data ss:Type=""DateTime"">{0}</Data></Cell>",
-                        Convert.ToDateTime(objData).ToString("yyyy-MM-dd"));
+                        Convert.ToDateTime(objData).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
                 else
@@ -570,8 +569,10 @@ namespace PelneLin
                                 sw.Write("\r\n<Row>");
                                 foreach (DataColumn LcolDT in LdtTemp.Columns)
                                 {
-                                    sw.Write(getCell(Type.GetType("System.String"),
-                                    LcolDT.ColumnName, "s62", false));
+                                    // The row type column is left out, as in the data rows.
+                                    if (LcolDT.ColumnName != "xls_line_type")
+                                        sw.Write(getCell(Type.GetType("System.String"),
+                                        LcolDT.ColumnName, "s62", false));
                                 }
                                 sw.Write("</Row>");
                             }
@@ -670,9 +671,10 @@ namespace PelneLin
 
                         sw.Write("</Row>");
                     }
-                    // This closes the last part. A table with no rows writes this without any
-                    // opening tag, so the resulting XML is malformed.
-                    sw.Write("\r\n</Table>\r\n</Worksheet>");
+                    // This closes the last part. A table with no rows opened none, so it
+                    // writes no Worksheet.
+                    if (LdtTemp.Rows.Count > 0)
+                        sw.Write("\r\n</Table>\r\n</Worksheet>");
                     iSheetCount = iSheetCount + 1;
                 }
                 // These nulls only drop local references. The return value is unchanged.

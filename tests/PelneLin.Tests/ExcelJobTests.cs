@@ -2,9 +2,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml;
 using ClosedXML.Excel;
 using Xunit;
@@ -19,7 +21,7 @@ namespace PelneLin.Tests
         // Seven result sets: detail_s1, header_1..4_s1, style_s1, detail_s2.
         const string FsTwoSheets = FsScripts + "; select 'h1' as h; select 'h2' as h; select 'h3' as h; select 'h4' as h; select 0 as alternate_color; select 'C3' as code, 7 as amount";
 
-        // One schedule row (generate_details: report LsReportId, then name/value pairs) and one tick, in this AppDomain
+        // One schedule row (generate_details: report LsReportId, then name/value pairs; lower-case names are the row's columns) and one tick, in this AppDomain
         // (LsDomainExt null) or in a fresh one whose config has DefaultExcelExtension LsDomainExt. Returns the log row.
         static DataRow Run(string LsType, string LsReportId, string LsDomainExt, string LsFileFormat, params string[] LsPairs)
         {
@@ -28,10 +30,13 @@ namespace PelneLin.Tests
                 if (Directory.Exists(LsDir)) Directory.Delete(LsDir, true);
             Dictionary<string, string> LoValues = new Dictionary<string, string> { { "ApplicationPath", FsApp }, { "Scripts", FsScripts },
                 { "ReportId", LsReportId }, { "ReportId_Org", LsReportId } };
+            Dictionary<string, object> LoColumns = new Dictionary<string, object> { { "schedule_type", LsType }, { "schedule_id", LsReportId },
+                { "email_to", "to@pelnelin.local" }, { "file_name_format", LsFileFormat } };
             for (int LiIndex = 0; LiIndex < LsPairs.Length; LiIndex += 2)
-                LoValues[LsPairs[LiIndex]] = LsPairs[LiIndex + 1];
-            TestSchedule.Add(701, new Dictionary<string, object> { { "schedule_type", LsType }, { "schedule_id", LsReportId },
-                { "email_to", "to@pelnelin.local" }, { "file_name_format", LsFileFormat }, { "generate_details", TestSchedule.GeneralXml(LoValues) } });
+                if (LsPairs[LiIndex] == LsPairs[LiIndex].ToLower()) LoColumns[LsPairs[LiIndex]] = LsPairs[LiIndex + 1];
+                else LoValues[LsPairs[LiIndex]] = LsPairs[LiIndex + 1];
+            LoColumns["generate_details"] = TestSchedule.GeneralXml(LoValues);
+            TestSchedule.Add(701, LoColumns);
             if (LsDomainExt == null)
                 TestSchedule.Tick();
             else
@@ -97,6 +102,37 @@ namespace PelneLin.Tests
             Assert.Equal(Path.GetFileName(LsFile) + ".ZIP", Path.GetFileName(Assert.Single(Directory.GetFiles(FsMisc + "FTPExport/P1"))));
         }
 
+        // With no stored template and the XML flag off the plain workbook is still written; with no recipient no mail is
+        // tried, and none fails.
+        [Theory]
+        [InlineData("RS", "to@pelnelin.local")]
+        [InlineData("MR", "to@pelnelin.local")]
+        [InlineData("RS", "")]
+        [InlineData("MR", "")]
+        public void ExcelXlsxWithoutAStoredTemplateIsWrittenAndMailedIfARecipientIsSet(string LsType, string LsEmailTo)
+        {
+            DataRow LdrLog = Run(LsType, "PLX1", null, "", "ReportType", "EXCEL", "email_to", LsEmailTo);
+            string LsFile = LsEmailTo == "" ? Assert.Single(Directory.GetFiles(FsOutDir)) : Delivered(LdrLog, FsOutDir);
+            Assert.Equal("S", LdrLog["process_status"]);
+            Assert.Equal(LsEmailTo == "" ? 0 : 1, TestSchedule.Mails().Length);
+            Assert.Equal("code A1 B2", Cells(LsFile, "detail_s1", 3));
+        }
+
+        // The XML helper's workbook under a culture with a decimal comma: the header row leaves out xls_line_type wherever
+        // it stands, numbers and dates take the SpreadsheetML forms, and an empty detail_s2 writes no sheet.
+        [Theory]
+        [InlineData("select 'A1' as code, '' as xls_line_type, 10.5 as amount, cast('2026-12-01 14:05' as datetime) as day", "code amount day|A1 10.5 2026-12-01T14:05:00.000")]
+        [InlineData(FsScripts + "; select 'h1' as h; select 'h2' as h; select 'h3' as h; select 'h4' as h; select 0 as alternate_color; select 'C3' as code from dual where 1 = 0", "h1|h2||h3||h4|A1 10.5|B2 3.0")]
+        public void RsExcelXmlThroughTheXmlHelper(string LsScripts, string LsRows)
+        {
+            CultureInfo LoCulture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            string LsFile;
+            try { LsFile = Delivered(Run("RS", "XMH1", null, "", "ReportType", "EXCEL", "DefaultExcelExtension", ".xml", "Scripts", LsScripts), FsOutDir); }
+            finally { Thread.CurrentThread.CurrentCulture = LoCulture; }
+            Assert.Equal(LsRows, string.Join("|", XmlTexts(LsFile, "//ss:Row")));
+        }
+
         [Fact]
         public void RsExcelXmlThroughTheXmlHelperMergedIntoTheStoredTemplate()
         {
@@ -135,6 +171,16 @@ namespace PelneLin.Tests
         }
 
         [Fact]
+        public void RsExcelCustomisedTemplateWritesATextExportWithNoDataSeparator()
+        {
+            TestDb.Exec("delete from sprocdb.export_template where template_code = 'CUS2'; delete from sprocdb.export_template_field where template_code = 'CUS2';"
+                + "insert into sprocdb.export_template values ('CUS2', '', 'N', '', '', '.txt', 'CUS2_', '', '');"
+                + "insert into sprocdb.export_template_field values ('CUS2', 1, 1, 'code', 'text', '', 'Code', 'N', '', 'N'), ('CUS2', 1, 2, 'amount', 'number', '', 'Amount', 'N', '', 'N')");
+            string LsFile = Delivered(Run("RS", "CUS2", null, "", "ReportType", "EXCEL", "TemplateTag", "Y", "FileType", "EXCEL"), FsMisc + "FTPExport/P1");
+            Assert.Equal("A110.5\r\nB23.0", File.ReadAllText(LsFile));
+        }
+
+        [Fact]
         public void RsExcelDataThroughGemBoxWithTheLicenceAndFailingWithoutIt()
         {
             // The licence is static per AppDomain: the run without it goes to a fresh one, where no test set it.
@@ -162,6 +208,15 @@ namespace PelneLin.Tests
         public void MrExcelXlsxThroughClosedXml()
         {
             Assert.Equal("code A1 B2", Cells(Delivered(Run("MR", "MRX1", null, "", "ReportType", "EXCEL", "IsExcelXML", "Y"), FsOutDir), "detail_s1", 3));
+        }
+
+        // An exception in MyReport (here no mail format in the suite's folder) fails the run with its message.
+        [Fact]
+        public void MrErrorFailsTheRun()
+        {
+            DataRow LdrLog = Run("MR", "MRE1", null, "", "ReportType", "EXCEL", "IsExcelXML", "Y", "ApplicationPath", FsApp + "NoSuite/");
+            Assert.Equal("F", LdrLog["process_status"]);
+            Assert.StartsWith("Error in MyReport: ", (string)LdrLog["process_message"]);
         }
 
         [Fact]
@@ -205,7 +260,8 @@ namespace PelneLin.Tests
         [InlineData("", "REPOPRT_ID", "R1|R2", "First|Second")]
         [InlineData("RID", "RID", "R1|R2", "First|Second")]
         [InlineData("", "RID", "", "Sheet")]
-        public void SplitReportTableSplitsTheRowsByReportId(string LsSplitColumn, string LsDataColumn, string LsTables, string LsSheets)
+        [InlineData("", "REPOPRT_ID", "", "Sheet", "<reports></reports>")]
+        public void SplitReportTableSplitsTheRowsByReportId(string LsSplitColumn, string LsDataColumn, string LsTables, string LsSheets, string LsXml = null)
         {
             DataTable LdtData = new DataSet().Tables.Add("detail");
             LdtData.Columns.Add(LsDataColumn);
@@ -216,7 +272,7 @@ namespace PelneLin.Tests
             foreach (string LsColumn in new[] { "sheet_name", "property_id", "template_code", "sheet_no" })
                 LdtSheet.Columns.Add(LsColumn);
             LdtSheet.Rows.Add("Sheet", "P1", "CUS1", "1");
-            string[] LsXmlData = ("<reports><report_id><![CDATA[R1]]></report_id><report_name><![CDATA[First]]></report_name>"
+            string[] LsXmlData = (LsXml ?? "<reports><report_id><![CDATA[R1]]></report_id><report_name><![CDATA[First]]></report_name>"
                 + "<report_id><![CDATA[R2]]></report_id><report_name><![CDATA[Second]]></report_name>").Split(new[] { "<report_id>" }, StringSplitOptions.None);
             object[] LoArgs = { LsSplitColumn, LsXmlData, LdtData, new DataSet(), LdtSheet };
             bool LbSplit = (bool)typeof(PelneLin).GetMethod("SplitReportTable", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new PelneLin(new[] { "R" }), LoArgs);
@@ -227,6 +283,25 @@ namespace PelneLin.Tests
             Assert.Equal(LsSheets, string.Join("|", LdtSheet.Rows.Cast<DataRow>().Select(LdrRow => LdrRow["sheet_name"])));
             if (LbSplit)
                 Assert.Equal(new[] { 1, 3 }, LdsOutput.Tables["R1"].Rows.Cast<DataRow>().Select(LdrRow => (int)LdrRow["amount"]));
+        }
+    
+        // The zip step's CompressFile, and DecompressFile back, on a path with forward slashes, a bare name, a name with no extension.
+        [Theory]
+        [InlineData("Zip/In/report.txt", "report")]
+        [InlineData("report.txt", "report")]
+        [InlineData("Zip/In/report", "report")]
+        public void CompressFileAndDecompressFileKeepTheFileName(string LsSource, string LsName)
+        {
+            Directory.CreateDirectory(FsApp + "Zip/In");
+            Directory.CreateDirectory(FsApp + "Zip/Out");
+            Directory.SetCurrentDirectory(FsApp);
+            File.WriteAllText(LsSource, "data");
+            string LsZip = FsApp + "Zip/Out/";
+            FileCompressDecompress LoFile = new FileCompressDecompress();
+            Assert.True(LoFile.CompressFile(LsSource, ref LsZip, ""));
+            Assert.Equal(FsApp + "Zip/Out/" + LsName + ".GZip", LsZip);
+            Assert.True(LoFile.DecompressFile(LsZip, FsApp + "Zip/In/", "out"));
+            Assert.Equal("data", File.ReadAllText(FsApp + "Zip/In/" + LsName + ".out"));
         }
     }
 }
