@@ -34,10 +34,13 @@ namespace PelneLin
             int IICountDownload = 0, IICountUpgrade = 0;
             string IUpgradeStatus = "N";
             Common objCommon = new Common();
-            // Holds the property's date-token values. It is fetched at most once per tick, on the
-            // first schedule that needs substitution, and then reused for every later row, even
-            // rows of a different property.
+            // Holds the property's date-token values. It is fetched on the first schedule that
+            // needs substitution and fetched again whenever a later row is of another property
+            // (LsDataPropertyID).
             DataSet LdsData = null;
+            string LsDataPropertyID = "";
+            // The schedule or licence rows of this tick; closed (with its connection) in finally.
+            SqlDataReader dr = null;
             object[] larrControlIdValue, larrControlIdName;
             // Status written to the scheduler log: "F" for failed, "S" for succeeded.
             string Lssch_sts = "F";
@@ -77,7 +80,6 @@ namespace PelneLin
                         }
                     }
                     
-                    SqlDataReader dr;
                     // Each row is one due schedule. Per-row values below are reset or reassigned
                     // on every pass, so nothing from the previous schedule leaks into these
                     // fields.
@@ -251,9 +253,9 @@ namespace PelneLin
                                 combparibool = false;
                             }
 
-                            // The token values are fetched from the database only once per tick.
+                            // The token values are fetched from the database once per property.
                             // See LdsData.
-                            if (CombObjStr != "" && LdsData == null)
+                            if (CombObjStr != "" && (LdsData == null || LsDataPropertyID != lspropid))
                             {
                                 larrControlIdValue = new object[1];
                                 larrControlIdName = new object[1];
@@ -263,6 +265,7 @@ namespace PelneLin
                                 larrControlIdValue[0] = "@property_id";
                                 larrControlIdName[0] = lspropid;
                                 LdsData = objservice.FetchReportParameter("sprocdb..fetch_reportData", larrControlIdValue, larrControlIdName);
+                                LsDataPropertyID = lspropid;
                             }
                             if (CombObjStr != "")
                             {
@@ -436,8 +439,7 @@ namespace PelneLin
                                 // Other types carry on with the empty result.
                                 if ((lssch_id != "#ARASFIFO") && LdsData_checkDataExist.Tables[0].Rows.Count == 0)
                                 {
-                                    // This compares lssch_id, not lsscheduletype, with "R".
-                                    if (lsscheduletype == "RS" || lssch_id == "R" || lsscheduletype == "MR")
+                                    if (lsscheduletype == "RS" || lsscheduletype == "R" || lsscheduletype == "MR")
                                     {
                                         Lssch_sts = "F";
                                         Lssch_err = "No data return for generate report";
@@ -655,7 +657,6 @@ namespace PelneLin
                     UpgradePropertyID = "";
                     schedule_seq_no = 0;
                     RunningVersion = 0;
-                    SqlDataReader dr;
                     dr = objservice.fGetLicenseInfo();
                     if (dr.HasRows)
                     {
@@ -737,8 +738,10 @@ namespace PelneLin
                             Fsupgrade_url_user_id = objCommon.PFString(dr["upgrade_url_user_id"]);
                             Fsupgrade_url_password = objCommon.PFString(dr["upgrade_url_password"]);
                             Fsrelease_date_char = objCommon.PFString(dr["release_date_char"]);
-                            // The dates are only updated when the row holds a value. Otherwise the
-                            // instance keeps the previous property's date.
+                            // The dates are only updated when the row holds a value. Otherwise they
+                            // stay 1900-01-01 and never carry the previous property's date.
+                            Fdtrelease_date = new DateTime(1900, 01, 01);
+                            Fdtlast_patch_applied_date = new DateTime(1900, 01, 01);
                             if (objCommon.PFString(dr["release_date"]) != "") {
                                 Fdtrelease_date = objCommon.PFDatetime(dr["release_date"]);
                             }
@@ -839,6 +842,10 @@ namespace PelneLin
             }
             finally
             {
+                if (dr != null)
+                {
+                    dr.Close();
+                }
                 this._Timer.Start();
                 objCommon = null;
             }

@@ -148,6 +148,7 @@ namespace PelneLin
             }
             catch (Exception ex)
             {
+                fWriteToLog("Error on Interval : " + ex.Message.ToString(), System.Diagnostics.EventLogEntryType.Error, "B");
             }
             finally
             {
@@ -233,6 +234,7 @@ namespace PelneLin
             }
             catch (Exception ex)
             {
+                fWriteToLog("Error on Stop : " + ex.Message.ToString(), System.Diagnostics.EventLogEntryType.Error, "B");
             }
         }
         #region "Common Code"
@@ -291,9 +293,9 @@ namespace PelneLin
                     Directory.CreateDirectory(FilePath);
                 }
 
-                // Month and day are not zero-padded, so 5 March of a year gives Log_<year>35.txt.
+                // Month and day are zero-padded, so 5 March of a year gives Log_<year>0305.txt.
                 // Each calendar day appends to its own file.
-                using (StreamWriter str = new StreamWriter(FilePath + @"\Log_" + System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString() + System.DateTime.Now.Day.ToString() + ".txt", true))
+                using (StreamWriter str = new StreamWriter(FilePath + @"\Log_" + System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString("00") + System.DateTime.Now.Day.ToString("00") + ".txt", true))
                 {
                     str.WriteLine(System.DateTime.Now.ToString() + " - " + Msg);
                 }

@@ -65,6 +65,7 @@ namespace PelneLin
             }
             finally
             {
+                objConnection.Close();
                 objConnection = null;
             }
         }
@@ -96,6 +97,7 @@ namespace PelneLin
             }
             finally
             {
+                objConnection.Close();
                 objConnection = null;
             }
             return "";
@@ -129,6 +131,7 @@ namespace PelneLin
             }
             finally
             {
+                objConnection.Close();
                 objConnection = null;
             }
             return "";
@@ -150,7 +153,7 @@ namespace PelneLin
                     objConnection.Close();
                 }
                 objConnection.Open();
-                objdr = objcmd.ExecuteReader();
+                objdr = objcmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception Ex)
             {
@@ -174,10 +177,12 @@ namespace PelneLin
                     objConnection.Close();
                 }
                 objConnection.Open();
-                objdr = objcmd.ExecuteReader();
+                objdr = objcmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception Ex)
             {
+                objConnection.Close();
+                throw Ex;
             }
             return objdr;
         }
@@ -200,10 +205,12 @@ namespace PelneLin
                 }
                 objConnection.Open();
                 objcmd.CommandTimeout = 0;
-                objdr = objcmd.ExecuteReader();
+                objdr = objcmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception Ex)
             {
+                objConnection.Close();
+                throw Ex;
             }
             return objdr;
         }

@@ -2,6 +2,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Reflection;
 using Xunit;
 
 namespace PelneLin.Tests
@@ -47,6 +48,39 @@ namespace PelneLin.Tests
                 FoService.GenerateSchedulerProcess("DBT3", 43, "RPT1", "select * from sprocdb.no_such_table", "U1", "F1", "VO1", ""));
             Assert.Contains("no_such_table", LoError.Message);
             TestDb.Exec("delete from sprocdb.scheduler_log where property_id = 'DBT3'");
+        }
+
+        // A reader call that fails (the database list's view or the schedule procedure gone) throws, not a null reader.
+        [Theory]
+        [InlineData("DatabaseList", "sysdatabases")]
+        [InlineData("SchedulerDetails", "Scheduler table is locked")]
+        public void AFailingReaderCallSurfacesAsSqlExceptionWithTheDatabaseMessage(string LsCall, string LsMessage)
+        {
+            string LsSuiteProc = (string)TestDb.Table("show create procedure sprocdb.get_scheduler_details").Rows[0]["Create Procedure"];
+            try
+            {
+                TestDb.Exec(LsCall == "DatabaseList" ? "rename table master.sysdatabases to master.sysdatabases_off" : "drop procedure sprocdb.get_scheduler_details; " +
+                    "create procedure sprocdb.get_scheduler_details() signal sqlstate '45000' set message_text = 'Scheduler table is locked'");
+                SqlException LoError = Assert.Throws<SqlException>(() => LsCall == "DatabaseList" ? FoService.GetDatabaseList() : FoService.fGetSchedulerDetails());
+                Assert.Contains(LsMessage, LoError.Message);
+            }
+            finally
+            {
+                TestDb.Exec(LsCall == "DatabaseList" ? "rename table master.sysdatabases_off to master.sysdatabases" : "drop procedure sprocdb.get_scheduler_details; use sprocdb; " + LsSuiteProc);
+            }
+        }
+
+        // The database list or the due schedules, read and closed by the caller, close their connection with them.
+        [Theory]
+        [InlineData("DatabaseList")]
+        [InlineData("SchedulerDetails")]
+        public void AReaderClosedByItsCallerClosesItsConnection(string LsCall)
+        {
+            SqlDataReader LdrRows = LsCall == "DatabaseList" ? FoService.GetDatabaseList() : FoService.fGetSchedulerDetails();
+            SqlConnection LoConnection = (SqlConnection)typeof(SqlDataReader).GetProperty("Connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LdrRows);
+            while (LdrRows.Read()) { }
+            LdrRows.Close();
+            Assert.Equal(ConnectionState.Closed, LoConnection.State);
         }
     }
 }

@@ -10,9 +10,9 @@ namespace PelneLin.Tests
     public class ProcessJobTests
     {
         // A schedule row of type LsType whose report SQL (Scripts) is LsScripts.
-        static void AddRow(int LiSequenceNo, string LsScheduleId, string LsScripts, string LsType = "P", string LsReportParameter = "")
+        static void AddRow(int LiSequenceNo, string LsScheduleId, string LsScripts, string LsType = "P", string LsReportParameter = "", string LsPropertyId = "P1")
         {
-            TestSchedule.Add(LiSequenceNo, new Dictionary<string, object> { { "schedule_id", LsScheduleId }, { "schedule_type", LsType },
+            TestSchedule.Add(LiSequenceNo, new Dictionary<string, object> { { "property_id", LsPropertyId }, { "schedule_id", LsScheduleId }, { "schedule_type", LsType },
                 { "generate_details", TestSchedule.GeneralXml(new Dictionary<string, string> { { "Scripts", LsScripts } }) }, { "report_parameter", LsReportParameter } });
         }
 
@@ -92,7 +92,7 @@ namespace PelneLin.Tests
 
         const string FsTokens = "select '[FYS] [FYE] [PMS] [PME] [CMS] [CME] [CD] [PD] [PYS] [PYE] [CYN] [CPN] [PYN] [PPN]' as tokens";
 
-        // The tokens are filled from fetch_reportData into the Scripts, or into the saved search parameter when the row has one.
+        // The tokens are filled from the row's own property's fetch_reportData into the Scripts, or into the saved search parameter when the row has one.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -100,10 +100,13 @@ namespace PelneLin.Tests
         {
             TestSchedule.Clear();
             TestDb.Exec("insert into sprocdb.property_period values ('P1', '2026-04-01', '2027-03-31', '2026-11-01', '2026-11-30', '2026-12-01', " +
-                "'2026-12-31', '2026-12-13', '2026-12-12', '2025-04-01', '2026-03-31', '2026-27', 'Dec-2026', '2025-26', 'Nov-2026')");
+                "'2026-12-31', '2026-12-13', '2026-12-12', '2025-04-01', '2026-03-31', '2026-27', 'Dec-2026', '2025-26', 'Nov-2026'), ('P2', '2025-01-01', " +
+                "'2025-12-31', '2025-10-01', '2025-10-31', '2025-11-01', '2025-11-30', '2025-11-20', '2025-11-19', '2024-01-01', '2024-12-31', '2025', 'Nov-2025', '2024', 'Oct-2025')");
             try
             {
-                AddRow(1, "#Tokens", FsTokens, "P", LbInReportParameter ? TestSchedule.GeneralXml(new Dictionary<string, string> { { "Scripts", FsTokens } }) : "");
+                string LsReportParameter = LbInReportParameter ? TestSchedule.GeneralXml(new Dictionary<string, string> { { "Scripts", FsTokens } }) : "";
+                AddRow(1, "#Tokens", FsTokens, "P", LsReportParameter);
+                AddRow(2, "#Tokens", FsTokens, "P", LsReportParameter, "P2");
                 TestSchedule.Tick();
             }
             finally
@@ -112,6 +115,8 @@ namespace PelneLin.Tests
             }
             Assert.Equal("select '1Apr2026 31Mar2027 1Nov2026 30Nov2026 1Dec2026 31Dec2026 13Dec2026 12Dec2026 1Apr2025 31Mar2026 2026-27 Dec-2026 2025-26 Nov-2026' as tokens",
                 TestSchedule.Log(1).Rows[0]["sql_scripts"]);
+            Assert.Equal("select '1Jan2025 31Dec2025 1Oct2025 31Oct2025 1Nov2025 30Nov2025 20Nov2025 19Nov2025 1Jan2024 31Dec2024 2025 Nov-2025 2024 Oct-2025' as tokens",
+                TestSchedule.Log(2).Rows[0]["sql_scripts"]);
         }
 
         // An RS or MR row with no data is logged F and skipped; the next row still runs.
