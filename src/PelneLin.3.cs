@@ -204,7 +204,7 @@ namespace PelneLin
                 // The arguments are positional and many are literal flags. Their order must match
                 // ReportRender's parameter list exactly, because swapping two strings still
                 // compiles.
-                Lbtmail_result = ReportRender(LdsFormDs, LdsSessionDs, Lsreport_id, Lsprint_report_id, Lsreport_desc, Lsproperty_id,
+                if (!ReportRender(LdsFormDs, LdsSessionDs, Lsreport_id, Lsprint_report_id, Lsreport_desc, Lsproperty_id,
                     Lscompany_login, Lschain_id, Lsmodule_id, Lsproduct_id, Lsmail_type, Lssupplier_id, Lsemail_to_report,
                     LsEmailID_CC, Lslanguage_name, Lsculture_name, Lsrpt_culture_name, Lirpt_culture_print,
                     Lidecimal_overwrite, Lifloat_overwrite, Lsremote_ip_address, Lsmachine_name, Lsproperty_name, Lstransaction_log,
@@ -212,7 +212,12 @@ namespace PelneLin
                     Lsorganization_logo, Lsdesigner_id, Lsdesigner_sp_name, "N", Lsemail_subject, "N", Lscredit_flag, Lsview_type,
                     Lsview_type_options, Lspdf_type, Lscc, Lsbcc, Lsblank_email, Lsproperty_name, "", "N", "D", "", "0", "TOPDF", "N", ".xml", "",
                     Lsprompt_id, Ldtcreation_on, ref LsResult, ref LsError_Message, ref LsStatus, Ouproperty_name, Ouproperty_address, Ouproperty_city, Ouproperty_state,
-                    Lsdata_report_id, Lsemail_content_default, Lsemail_body, Lsemail_body_default, Lisequence_no);
+                    Lsdata_report_id, Lsemail_content_default, Lsemail_body, Lsemail_body_default, Lisequence_no))
+                {
+                    // A failed row fails the batch, and its result is kept for the log.
+                    Lbtmail_result = false;
+                    Lsresult = LsResult;
+                }
                 // The table must be removed before the next pass adds it again.
                 LdsSessionDs.Tables.Remove(LdtReportParameter);
 
@@ -220,9 +225,9 @@ namespace PelneLin
             #endregion
 
             #region MailSend
-            // Lbtmail_result is overwritten on every pass, so only the last row's render result
-            // decides between the success mail and the failure log. With zero rows it stays true,
-            // and the success mail is still sent.
+            // Lbtmail_result stays true only when every row rendered, and then the success mail
+            // is sent; one failed row gives the failure log. With zero rows it stays true, and the
+            // success mail is still sent.
             if (Lbtmail_result)
             {
                 // The identifiers passed here (chain, report, module, product) are whatever the
@@ -239,7 +244,6 @@ namespace PelneLin
             if (!Lbtmail_result)
             {
                 Lsstatus = "F";
-                Lsresult = LsResult;
                 objservice.InsertSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, null);
                 // The formula table is disposed only on the failure path.
                 LdtReportParameter.Dispose();
@@ -254,7 +258,7 @@ namespace PelneLin
         #region
         /// <summary>
         /// Renders one report per row of the first table in LdsData and mails it, then logs the run
-        /// S or F by the last row's render, as ExpiryItemNotification does.
+        /// S, or F when any row's render failed, as ExpiryItemNotification does.
         /// </summary>
         private void FSSAIGenerateMail(DataSet LdsData, string Lsschedule_id, System.DateTime Ldtcreation_on, string Lsemail_to, string LsEmailID_CC, string Lsproperty_id, int Lisequence_no)
         {
@@ -367,7 +371,7 @@ namespace PelneLin
                 LdsSessionDs.Tables.Add(LdtFormula);
                 // The culture-print, decimal and float overwrite arguments are fixed at 0 here
                 // instead of read from the row.
-                Lbtmail_result = ReportRender(LdsFormDs, LdsSessionDs, Lsreport_id, Lsprint_report_id, Lsreport_desc, Lsproperty_id,
+                if (!ReportRender(LdsFormDs, LdsSessionDs, Lsreport_id, Lsprint_report_id, Lsreport_desc, Lsproperty_id,
                     Lscompany_login, Lschain_id, Lsmodule_id, Lsproduct_id, Lsmail_type, Lssupplier_id, Lsemail_to_report,
                     LsEmailID_CC, Lslanguage_name, Lsculture_name, Lsrpt_culture_name, 0,
                     0, 0, Lsremote_ip_address, Lsmachine_name, Lsproperty_name, Lstransaction_log,
@@ -375,13 +379,17 @@ namespace PelneLin
                     Lsorganization_logo, Lsdesigner_id, Lsdesigner_sp_name, "N", Lsemail_subject, "N", Lscredit_flag, Lsview_type,
                     Lsview_type_options, Lspdf_type, Lscc, Lsbcc, Lsblank_email, Lsproperty_name, "", "N", "D", "", "0", "TOPDF", "N", ".xml", "",
                     Lsprompt_id, Ldtcreation_on, ref LsResult, ref LsError_Message, ref LsStatus, Ouproperty_name, Ouproperty_address, Ouproperty_city, Ouproperty_state,
-                    Lsdata_report_id, "", Lsemail_body, Lsemail_body_default, Lisequence_no, Lsschedule_id, Lsno_of_days);
+                    Lsdata_report_id, "", Lsemail_body, Lsemail_body_default, Lisequence_no, Lsschedule_id, Lsno_of_days))
+                {
+                    // A failed row fails the batch, and its result is kept for the log.
+                    Lbtmail_result = false;
+                    Lsresult = LsResult;
+                }
                 LdsSessionDs.Tables.Remove(LdtFormula);
 
             }
 
-            // Only the last row's result is checked, because earlier results are overwritten. Zero
-            // rows leave it true.
+            // One failed row fails the run, with that row's result. Zero rows leave it true.
             if (Lbtmail_result)
             {
                 objservice.UpdateSchedulerLog(Lsproperty_id, Lisequence_no, "S", LsResult, LsError_Message, null);
@@ -390,7 +398,6 @@ namespace PelneLin
             {
                 string Lsmessage = LsError_Message;
                 Lsstatus = "F";
-                Lsresult = LsResult;
                 // The error message is logged here as well as the result text, using the caller's
                 // sequence number.
                 objservice.InsertSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, Lsmessage);
@@ -512,7 +519,7 @@ namespace PelneLin
                 LdsSessionDs.Tables.Add(LdtFormula);
                 // The renderer is given the schedule id and no_of_days from the current row. The
                 // culture and decimal overrides are fixed at 0.
-                Lbtmail_result = ReportRender(LdsFormDs, LdsSessionDs, Lsreport_id, Lsprint_report_id, Lsreport_desc, Lsproperty_id,
+                if (!ReportRender(LdsFormDs, LdsSessionDs, Lsreport_id, Lsprint_report_id, Lsreport_desc, Lsproperty_id,
                     Lscompany_login, Lschain_id, Lsmodule_id, Lsproduct_id, Lsmail_type, Lssupplier_id, Lsemail_to_report,
                     LsEmailID_CC, Lslanguage_name, Lsculture_name, Lsrpt_culture_name, 0,
                     0, 0, Lsremote_ip_address, Lsmachine_name, Lsproperty_name, Lstransaction_log,
@@ -520,14 +527,19 @@ namespace PelneLin
                     Lsorganization_logo, Lsdesigner_id, Lsdesigner_sp_name, "N", Lsemail_subject, "N", Lscredit_flag, Lsview_type,
                     Lsview_type_options, Lspdf_type, Lscc, Lsbcc, Lsblank_email, Lsproperty_name, "", "N", "D", "", "0", "TOPDF", "N", ".xml", "",
                     Lsprompt_id, Ldtcreation_on, ref LsResult, ref LsError_Message, ref LsStatus, Ouproperty_name, Ouproperty_address, Ouproperty_city, Ouproperty_state,
-                    Lsdata_report_id, "", Lsemail_body, Lsemail_body_default, Lisequence_no, Lsschedule_id, Lsno_of_days);
+                    Lsdata_report_id, "", Lsemail_body, Lsemail_body_default, Lisequence_no, Lsschedule_id, Lsno_of_days))
+                {
+                    // A failed row fails the batch, and its result is kept for the log.
+                    Lbtmail_result = false;
+                    Lsresult = LsResult;
+                }
                 LdsSessionDs.Tables.Remove(LdtFormula);
 
             }
             #endregion
 
             #region Mailsent
-            // Success is judged by the last row alone. An empty LdsData also counts as success and
+            // Success needs every row to render. An empty LdsData also counts as success and
             // updates the log to "S".
             if (Lbtmail_result)
             {
@@ -547,7 +559,6 @@ namespace PelneLin
             if (!Lbtmail_result)
             {
                 Lsstatus = "F";
-                Lsresult = LsResult;
                 // On failure a new row is inserted with a null message, so LsError_Message is
                 // dropped here. By contrast, FSSAIGenerateMail logs the message.
                 objservice.InsertSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, null);

@@ -23,8 +23,8 @@ namespace PelneLin
         /// <summary>
         /// Sends one purchase-order PDF per row of LdsData.Tables[0]. Each row is rendered through
         /// the INV005 template, exported and mailed, and every successful send is collected into
-        /// one XML document that is saved once after the loop, followed by a single scheduler log
-        /// entry for the whole batch.
+        /// one XML document that is saved once after the loop (or, when a row fails, in the catch),
+        /// followed by a single scheduler log entry for the whole batch.
         /// </summary>
         private void BulkMailProcessing(DataSet LdsData, string Lsschedule_id, DateTime Ldtcreation_on, int Lisequence_no, string LsChainID, string LsPropertyID)
         {
@@ -659,7 +659,7 @@ namespace PelneLin
                         lsSbEmail.Append("<sent_status><![CDATA[Y]]></sent_status>");
                         lsSbEmail.Append("<error><![CDATA[]]></error>");
                         lsSbEmail.Append("<mail_to><![CDATA[" + lsMailTo + "]]></mail_to>");
-                        lsSbEmail.Append("<mail_cc><![CDATA[]]></mail_cc>");
+                        lsSbEmail.Append("<mail_cc><![CDATA[" + lsMailCC + "]]></mail_cc>");
                         lsSbEmail.Append("<mail_from><![CDATA[" + lsMailfrom + "]]></mail_from>");
                         lsSbEmail.Append("<mail_subject><![CDATA[Purchase Order]]></mail_subject>");
                         lsSbEmail.Append("<mail_body><![CDATA[" + lsEmailBody + "]]></mail_body>");
@@ -692,8 +692,8 @@ namespace PelneLin
                 }
                 lsSbEmail.Append("</Table>");
                 string lsSentMailStringXML = lsSbEmail.ToString();
-                // The XML is saved once, after the loop, under the property and user of the last
-                // processed row.
+                // The XML is saved once, after the loop (or in the catch below when a row fails),
+                // under the property and user of the last processed row.
                 objservice.save_userSentMailDetails(lsPropertyID, lsUserID, lsSentMailStringXML, null);
 
 
@@ -713,10 +713,21 @@ namespace PelneLin
                 // happens before the first row is read; the exception is then rethrown to the
                 // caller.
                 objservice.InsertSchedulerLog(lsPropertyID, Lisequence_no, "F", ex.Message.ToString());
+                // The mails already sent are still recorded, unless the XML was closed for the save
+                // after the loop.
+                if (liSuccessCount > 0 && !lsSbEmail.ToString().EndsWith("</Table>"))
+                {
+                    objservice.save_userSentMailDetails(lsPropertyID, lsUserID, lsSbEmail.Append("</Table>").ToString(), null);
+                }
                 throw ex;
             }
             finally
             {
+                if (rptDoc != null)
+                {
+                    rptDoc.Dispose();
+                    rptDoc = null;
+                }
                 LdsreportInVar = null;
                 lsSubReportPath = null;
                 Lobj_Common = null;
@@ -941,7 +952,7 @@ namespace PelneLin
                 default: break;
             }
 
-           
+            rDoc.Dispose();
             return true;
 
         }

@@ -126,7 +126,7 @@ namespace PelneLin
             string Ls_final_mail_subject = "";
             string Ls_final_mail_subject2 = "";
             string Ls_final_mail_body = "";
-            string Ls_today_date = "";
+            string Ls_today_date = System.DateTime.Now.ToString("yyyyMMdd");
             string Ls_filename_TL = "";
             string Ls_filename_LP = "";
             string Ls_report_repod_path_TL = "";
@@ -624,6 +624,9 @@ namespace PelneLin
                         }
 
                         LsAccountId = "";
+                        // The schedule's CC, given back to each account before its own addresses
+                        // are split.
+                        string LsScheduleEmailCC = LsEmailID_CC;
                         // Runs once per selected bulk-mail account; when not in bulk mode
                         // TotalFinalRecCount stays 1, so it runs once. Each pass rebinds the data,
                         // exports a file and may send a mail.
@@ -646,6 +649,7 @@ namespace PelneLin
                                     LdsOutput1.Tables[0].Merge(dv.ToTable());
 
                                     LsEmailID = oCom.PFString(LdtBulkMail.Rows[cntBulkMailRow][LsBulkMailEmailColumn]);
+                                    LsEmailID_CC = LsScheduleEmailCC;
                                     LsEmailID.Replace(" ,", ";");
                                     LsEmailID.Replace(" ,", ";");
                                     LsEmailID.Replace(" ,", ";");
@@ -826,7 +830,10 @@ namespace PelneLin
                                 }
                                 fWriteToLog("ReportRender Report Export File Path : " + LsReportRendFolderPath, EventLogEntryType.Information, "B", 0);
 
-                                if ((LsReportType == "EMAIL" || LsReportType == "BULKMAIL" || LsEmailID != "" || LsEmailID == ""))
+                                // Without a recipient, the purge reports and a zipped export go to
+                                // their own branches below; any other file is linked and logged here.
+                                if ((LsReportType == "EMAIL" || LsReportType == "BULKMAIL" || LsEmailID != "" ||
+                                    (LsReportName != "PR_LP01R" && LsReportName != "PR_TL01R_00" && !(LsReportType == "EXPORT" && LsExportZIPReq == "Y"))))
                                 {
                                     fWriteToLog("ReportRender Email-Sending : " + LsEmailID, EventLogEntryType.Information, "B", 0);
                                     DataSet ds = new DataSet();
@@ -915,7 +922,7 @@ namespace PelneLin
                                     {
                                         // These codes take the subject from Ls_final_mail_subject2
                                         // instead of the template's MAILSUBJECT.
-                                        if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP" || ls_upload_path == "FN" || ls_upload_path == "EA" || ls_upload_path == "AD")
+                                        if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP" || ls_upload_path == "AD")
                                         {
                                             Ls_final_mail_subject = oCom.PFString(Ls_final_mail_subject2);
                                         }
@@ -990,7 +997,8 @@ namespace PelneLin
                                         // With no expiry row the link expiry is the current time.
                                         RSparams.ExpiryDate = result_dataset.Tables[0].Rows.Count > 0 ? Convert.ToDateTime(result_dataset.Tables[0].Rows[0]["expiry_date"]) : DateTime.Now;
                                         RSparams.FileType = LsReportType;
-                                        RSparams.FilePath = "\\Scheduler\\" + LsPropertyID + "\\" + System.DateTime.Now.ToString("yyyyMMdd") + "\\" + Path.GetFileName(LsReportRendFolderPath);
+                                        // The file's own folder under WPMiscPath: Scheduler, BULKMAIL or the report location.
+                                        RSparams.FilePath = LsReportRendFolderPath2.Substring(ConfigurationManager.AppSettings["WPMiscPath"].ToString().Trim().Length) + "\\" + Path.GetFileName(LsReportRendFolderPath);
                                         // An empty value means no custom download file name;
                                         // otherwise the configured format gets the export
                                         // extension.
@@ -1005,24 +1013,24 @@ namespace PelneLin
 
                                         LsDownLink = LsDownLInkBulForMail;
 
-                                        // "P" and "B" also write a PDF copy to Lsexport_path,
-                                        // whatever export type was chosen, and return a relative
-                                        // log path. Other values clear the log path.
+                                        // "P" and "B" also copy the file to Lsexport_path, in the
+                                        // export type chosen, and return a relative log path.
+                                        // Other values clear the log path.
                                         if (Lsexport_to == "P" || Lsexport_to == "B")
                                         {
-                                            Lslogfilepath = "Scheduler\\" + LsPropertyID + "\\" + System.DateTime.Now.ToString("yyyyMMdd") + "\\" + Path.GetFileName(LsReportRendFolderPath);
+                                            Lslogfilepath = RSparams.FilePath.Substring(1);
                                             if (Lsexport_path != "")
                                             {
                                                 if (Directory.Exists(Lsexport_path) == false)
                                                 {
                                                     Directory.CreateDirectory(Lsexport_path);
                                                 }
-                                                Lsexport_path = Lsexport_path + "\\" + ls_targetfile_name;
-                                                if (File.Exists(Lsexport_path))
+                                                string LsExportFilePath = Lsexport_path + "\\" + ls_targetfile_name;
+                                                if (File.Exists(LsExportFilePath))
                                                 {
-                                                    File.Delete(Lsexport_path);
+                                                    File.Delete(LsExportFilePath);
                                                 }
-                                                LsReportDoc.ExportToDisk(ExportFormatType.PortableDocFormat, Lsexport_path);
+                                                File.Copy(LsReportRendFolderPath, LsExportFilePath);
                                             }
                                         }
                                         else

@@ -26,7 +26,7 @@ namespace PelneLin.Tests
         static void Clear()
         {
             TestSchedule.Clear();
-            foreach (string LsFolder in new[] { Folder("Scheduler"), Folder("BULKMAIL") })
+            foreach (string LsFolder in new[] { Folder("Scheduler"), Folder("BULKMAIL"), Folder("Purge"), Path.Combine(FsBinDir, "Export") })
                 if (Directory.Exists(LsFolder)) Directory.Delete(LsFolder, true);
         }
 
@@ -67,7 +67,6 @@ namespace PelneLin.Tests
         {
             Clear();
             string LsExportPath = Path.Combine(FsBinDir, "Export");
-            if (Directory.Exists(LsExportPath)) Directory.Delete(LsExportPath, true);
             AddReport(1, new Dictionary<string, object> { { "email_to", "boss@pelnelin.local" }, { "export_to", "B" }, { "export_path", LsExportPath } }, "ReportType", "EMAIL");
 
             TestSchedule.Tick();
@@ -103,13 +102,14 @@ namespace PelneLin.Tests
             Assert.Equal("S", TestSchedule.Log(2).Rows[0]["process_status"]);
         }
 
+        const string FsAccounts = "select 'C1' as ar_id, 10 as amount union all select 'C2', 20; " +
+            "select 'C1' as ar_id, 'c1@pelnelin.local' as email, 'Y' as sel_flag union all select 'C2', 'c2@pelnelin.local', 'Y' union all select 'C3', 'c3@pelnelin.local', 'N'";
+
         [Fact]
         public void BulkMailSendsEachSelectedAccountItsOwnStatement()
         {
             Clear();
-            AddReport(3, new Dictionary<string, object> { { "export_type", "BM" } }, "Scripts",
-                "select 'C1' as ar_id, 10 as amount union all select 'C2', 20; " +
-                "select 'C1' as ar_id, 'c1@pelnelin.local' as email, 'Y' as sel_flag union all select 'C2', 'c2@pelnelin.local', 'Y' union all select 'C3', 'c3@pelnelin.local', 'N'");
+            AddReport(3, new Dictionary<string, object> { { "export_type", "BM" } }, "Scripts", FsAccounts);
 
             TestSchedule.Tick();
 
@@ -125,10 +125,69 @@ namespace PelneLin.Tests
             Assert.Contains("Account Id: C2, Email Id: c2@pelnelin.local", (string)LdtLog.Rows[2]["process_message"]);
         }
 
+        // An account with two addresses (a;b) is mailed at the first with the second in CC; the next account's mail does not copy it.
+        [Fact]
+        public void BulkMailCopiesOnlyTheAccountsOwnAddresses()
+        {
+            Clear();
+            AddReport(3, new Dictionary<string, object> { { "export_type", "BM" } }, "Scripts", FsAccounts.Replace("'c1@pelnelin.local'", "concat('c1@pelnelin.local', char(59 using utf8), 'c1b@pelnelin.local')"));
+
+            TestSchedule.Tick();
+
+            string[] LsMails = TestSchedule.Mails();
+            Assert.Contains(LsMails, LsMail => LsMail.Contains("To: c1@pelnelin.local") && LsMail.Contains("c1b@pelnelin.local"));
+            Assert.Contains(LsMails, LsMail => LsMail.Contains("To: c2@pelnelin.local") && !LsMail.Contains("c1b@pelnelin.local"));
+        }
+
+        // Exported to a path too: every account's file is copied there, and the run's log points at the file in BULKMAIL.
+        [Fact]
+        public void BulkMailCopiesEachAccountsFileToTheExportPath()
+        {
+            Clear();
+            string LsExportPath = Path.Combine(FsBinDir, "Export");
+            AddReport(3, new Dictionary<string, object> { { "export_type", "BM" }, { "export_to", "B" }, { "export_path", LsExportPath } }, "Scripts", FsAccounts);
+
+            TestSchedule.Tick();
+
+            Assert.True(File.Exists(Path.Combine(LsExportPath, "RPT01_C1.pdf")));
+            Assert.Contains("C2\t20", File.ReadAllText(Path.Combine(LsExportPath, "RPT01_C2.pdf")));
+            Assert.Equal("BULKMAIL\\P1\\RPT01\\RPT01_C2.pdf", TestSchedule.Log(3).Rows[2]["logfilepath"]);
+        }
+
+        // With no recipient the activity-log purge report is moved to the Purge folder, named by the day of the run.
+        [Fact]
+        public void PurgeReportIsMovedToThePurgeFolder()
+        {
+            Clear();
+            AddReport(9, new Dictionary<string, object>(), "ReportId", "PR_LP01R");
+
+            TestSchedule.Tick();
+
+            Assert.StartsWith(Today + "-", Path.GetFileName(Assert.Single(Directory.GetFiles(Folder("Purge", "Activity Log", "P1")))));
+        }
+
         // The procedure a P row's data names (sp_name, one parameter @property_id): test data.
         static void CreateReportData()
         {
             TestDb.Exec("create or replace procedure sprocdb.test_report_data(property_id varchar(50)) select 'Rice' as item, property_id as property, 99.5 as amount");
+        }
+
+        // A row of #PaymentPolicy's data, for report LsReportId.
+        static string PolicyRow(string LsReportId)
+        {
+            return Select("chain_id", "CH1", "sp_name", "sprocdb..test_report_data", "sp_parameter", "@property_id", "sp_para_value", "P1",
+                "formula_name", "", "formula_value", "", "report_id", LsReportId, "property_id", "P1", "property_name", "Test Hotel", "date_format", "dd/MM/yyyy",
+                "lang", "en-US", "culture", "en-US", "rpt_culture_name", "en-US", "credit_flag", "N", "report_desc", "Payment Policy", "module_id", "AAR",
+                "product_id", "PROL", "vo_form", "F1", "vo_function", "VO1", "email_body", "", "email_subject", "Payments due", "email_id_to", "vendor@pelnelin.local",
+                "date_business", "2026-12-01", "rpt_culture_print", "0", "DECML", "2", "FXDCML", "2");
+        }
+
+        // A row of #EXPITEM's or #FSSAIDT's data, for report LsReportId.
+        static string AlertRow(string LsReportId)
+        {
+            return Select("sp_name", "sprocdb..test_report_data", "sp_parameter", "@property_id", "sp_para_value", "P1", "sp_data_type", "",
+                "property_name", "Test Hotel", "email_body", "", "email_subject", "Expiry alert", "email_id_to", "store@pelnelin.local", "no_of_days", "30",
+                "chain_id", "CH1", "report_id", LsReportId, "report_desc", "Expiring");
         }
 
         [Fact]
@@ -136,11 +195,7 @@ namespace PelneLin.Tests
         {
             Clear();
             CreateReportData();
-            AddProcess(4, "#PaymentPolicy", Select("chain_id", "CH1", "sp_name", "sprocdb..test_report_data", "sp_parameter", "@property_id", "sp_para_value", "P1",
-                "formula_name", "", "formula_value", "", "report_id", "RPT01", "property_id", "P1", "property_name", "Test Hotel", "date_format", "dd/MM/yyyy",
-                "lang", "en-US", "culture", "en-US", "rpt_culture_name", "en-US", "credit_flag", "N", "report_desc", "Payment Policy", "module_id", "AAR",
-                "product_id", "PROL", "vo_form", "F1", "vo_function", "VO1", "email_body", "", "email_subject", "Payments due", "email_id_to", "vendor@pelnelin.local",
-                "date_business", "2026-12-01", "rpt_culture_print", "0", "DECML", "2", "FXDCML", "2"), "accounts@pelnelin.local");
+            AddProcess(4, "#PaymentPolicy", PolicyRow("RPT01"), "accounts@pelnelin.local");
 
             TestSchedule.Tick();
 
@@ -152,17 +207,23 @@ namespace PelneLin.Tests
             Assert.Contains(LsMails, LsMail => LsMail.Contains("To: accounts@pelnelin.local") && LsMail.Contains("Subject: Payment policy reports sent"));
         }
 
-        [Fact]
-        public void PurchaseOrderBulkMailSendsEachOrderWithItsPdf()
+        // Order PO100 in backprocdb, and a #BulkMail row of the queued orders LsTransNos.
+        static void AddOrders(params string[] LsTransNos)
         {
-            Clear();
             TestDb.Exec("delete from backprocdb.po_header; delete from backprocdb.po_detail; delete from backprocdb.property_info; " +
                 "insert into backprocdb.po_header (property_id, po_number, first_approval_by) values ('P1', 'PO100', 'U2'); " +
                 "insert into backprocdb.po_detail values ('P1', 'PO100', 1, 'Rice', 5, 40.5), ('P1', 'PO999', 1, 'Salt', 1, 2); " +
                 "insert into backprocdb.property_info values ('P1', 'Test Hotel', 'Main Road')");
-            AddProcess(5, "#BulkMail", Select("chain_id", "CH1", "property_id", "P1", "module_id", "AINV", "trans_type", "INV02", "trans_no", "PO100",
-                "trans_date", "2026-12-01", "email_body", "Our order is attached.", "email_subject", "Purchase Order PO100", "email_id_to", "supplier@pelnelin.local",
-                "email_id_cc", "", "email_id_from", "buyer@pelnelin.local", "User_id", "U1", "email_seq_no", "7"));
+            AddProcess(5, "#BulkMail", string.Join(" union all ", LsTransNos.Select(LsTransNo => Select("chain_id", "CH1", "property_id", "P1", "module_id", "AINV",
+                "trans_type", "INV02", "trans_no", LsTransNo, "trans_date", "2026-12-01", "email_body", "Our order is attached.", "email_subject", "Purchase Order " + LsTransNo,
+                "email_id_to", "supplier@pelnelin.local", "email_id_cc", "", "email_id_from", "buyer@pelnelin.local", "User_id", "U1", "email_seq_no", "7"))));
+        }
+
+        [Fact]
+        public void PurchaseOrderBulkMailSendsEachOrderWithItsPdf()
+        {
+            Clear();
+            AddOrders("PO100");
 
             TestSchedule.Tick();
 
@@ -179,6 +240,20 @@ namespace PelneLin.Tests
             Assert.Equal("1Mail sent successfully0Mail sending failed", LdrLog["process_message"]);
         }
 
+        // An order that is not in backprocdb stops the run; the mail already sent for the order before it is still recorded.
+        [Fact]
+        public void PurchaseOrderBulkMailRecordsTheMailsSentBeforeAFailedOrder()
+        {
+            Clear();
+            AddOrders("PO100", "PO404");
+
+            TestSchedule.Tick();
+
+            Assert.Single(TestSchedule.Mails());
+            Assert.Contains("<trans_no><![CDATA[PO100]]></trans_no>", (string)Assert.Single(TestDb.Table("select xml_data from sprocdb.sent_mail").Rows.Cast<DataRow>())[0]);
+            Assert.Equal("F", TestSchedule.Log(5).Rows[1]["process_status"]);
+        }
+
         [Theory]
         [InlineData("#EXPITEM", "INV312", "Items of Test Hotel expiring within 30 days")]
         [InlineData("#FSSAIDT", "INV313", "FSSAI licences of Test Hotel expiring within 30 days")]
@@ -186,9 +261,7 @@ namespace PelneLin.Tests
         {
             Clear();
             CreateReportData();
-            AddProcess(6, LsScheduleId, Select("sp_name", "sprocdb..test_report_data", "sp_parameter", "@property_id", "sp_para_value", "P1", "sp_data_type", "",
-                "property_name", "Test Hotel", "email_body", "", "email_subject", "Expiry alert", "email_id_to", "store@pelnelin.local", "no_of_days", "30",
-                "chain_id", "CH1", "report_id", LsReportId, "report_desc", "Expiring"));
+            AddProcess(6, LsScheduleId, AlertRow(LsReportId));
 
             TestSchedule.Tick();
 
@@ -201,6 +274,24 @@ namespace PelneLin.Tests
             DataRow LdrLog = Assert.Single(TestSchedule.Log(6).Rows.Cast<DataRow>());
             Assert.Equal("S", LdrLog["process_status"]);
             Assert.StartsWith("http://127.0.0.1:8088/Common/Report/frmdownload.aspx?ID=", (string)LdrLog["download_link"]);
+        }
+
+        // A batch whose first row has no report file fails with that row's error, though its last row succeeds.
+        [Theory]
+        [InlineData("#PaymentPolicy", "RPT01")]
+        [InlineData("#EXPITEM", "INV312")]
+        [InlineData("#FSSAIDT", "INV313")]
+        public void ABatchWithAFailedRowIsLoggedFailed(string LsScheduleId, string LsReportId)
+        {
+            Clear();
+            CreateReportData();
+            Func<string, string> LoRow = LsScheduleId == "#PaymentPolicy" ? (Func<string, string>)PolicyRow : AlertRow;
+            AddProcess(8, LsScheduleId, LoRow("NOFILE") + " union all " + LoRow(LsReportId), "accounts@pelnelin.local");
+
+            TestSchedule.Tick();
+
+            Assert.DoesNotContain(TestSchedule.Mails(), LsMail => LsMail.Contains("Payment policy reports sent"));
+            Assert.Equal("error306", Assert.Single(TestDb.Table("select process_message from sprocdb.scheduler_log where process_status = 'F'").Rows.Cast<DataRow>())[0]);
         }
 
         // The mail failure rule: an SMTP refusal naming an unavailable mailbox or recipient lets the report succeed;
