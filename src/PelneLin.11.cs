@@ -81,6 +81,7 @@ namespace PelneLin
                         }
                     }
                 }
+                sqlread.Close();
 
                 fWriteToLog("DB Backup done to :  " + sqlsc, EventLogEntryType.SuccessAudit, "B");
                 return true;

@@ -83,7 +83,7 @@ namespace PelneLin
 
                 //***  Fetch Schedular Info **** 
                 objDataSet = objservice.GenerateSchedulerProcess(Lsproperty_id, Lisequence_no, Lsschedule_id, LsScripts, LsUserID, Lsform_id, Lsvo_function, LsDestServer);               
-                objservice.fGetSchedulerDetails(); 
+                objservice.fGetSchedulerDetails().Close();
 
                 // EXCELDATA always produces .xlsx. Other types use DefaultExcelExtension, and any
                 // configured value other than ".xlsx" or ".xml" (after lower-casing) falls back to

@@ -167,7 +167,7 @@ namespace PelneLin.Tests
                 "Scripts", FsScripts + "; select 'Daily sales' as REPORT_NAME, 'Test Hotel' as HOTEL_NAME, 'Main St' as HOTEL_ADDRESS, 'Dec 2026' as DATE_RANGE"), FsOutDir);
             Assert.Equal("CUS1_.xml", Path.GetFileName(LsFile));
             Assert.Equal(new[] { "Daily sales", "Test Hotel", "Main St", "Dec 2026", "Code Amount", "A1 10.5", "B2 3.0", "Grand Total 13.5" }, XmlTexts(LsFile, "//ss:Worksheet[@ss:Name='Sales']//ss:Row"));
-            Assert.Equal(new[] { "10.5", "3.0", "13.5" }, XmlTexts(LsFile, "//ss:Cell[@ss:StyleID='N2'][ss:Data/@ss:Type='Number']"));
+            Assert.Equal(new[] { "10.5", "3.0", "13.5" }, XmlTexts(LsFile, "//ss:Cell[@ss:StyleID='2'][ss:Data/@ss:Type='Number']"));
         }
 
         [Fact]
@@ -175,9 +175,9 @@ namespace PelneLin.Tests
         {
             TestDb.Exec("delete from sprocdb.export_template where template_code = 'CUS2'; delete from sprocdb.export_template_field where template_code = 'CUS2';"
                 + "insert into sprocdb.export_template values ('CUS2', '', 'N', '', '', '.txt', 'CUS2_', '', '');"
-                + "insert into sprocdb.export_template_field values ('CUS2', 1, 1, 'code', 'text', '', 'Code', 'N', '', 'N'), ('CUS2', 1, 2, 'amount', 'number', '', 'Amount', 'N', '', 'N')");
+                + "insert into sprocdb.export_template_field values ('CUS2', 1, 1, 'code', 'text', '', 'Code', 'N', '', 'N'), ('CUS2', 1, 2, 'amount', 'number', '0.00', 'Amount', 'N', '', 'N')");
             string LsFile = Delivered(Run("RS", "CUS2", null, "", "ReportType", "EXCEL", "TemplateTag", "Y", "FileType", "EXCEL"), FsMisc + "FTPExport/P1");
-            Assert.Equal("A110.5\r\nB23.0", File.ReadAllText(LsFile));
+            Assert.Equal("A110.50\r\nB23.00", File.ReadAllText(LsFile));
         }
 
         [Fact]
