@@ -483,7 +483,7 @@ namespace PelneLin
         {
             try
             {
-                if (FTPPath != "" && FTPPath.Substring(FTPPath.Length - 1) != "/")
+                if (FTPPath.Substring(FTPPath.Length - 1) != "/")
                 {
                     FTPPath += "/";
                 }

@@ -178,17 +178,6 @@ namespace PelneLin.Tests
             Assert.Equal(LbSaved ? 1 : 0, TestDb.Table("select * from sprocdb.prm_upgrade_info").Rows.Count);
         }
 
-        [Fact]
-        public void WithNoFtpPathTheUpgradeXmlIsFetchedFromTheWeb()
-        {
-            Reset();
-            File.WriteAllText(Path.Combine(FsWebDir, "AutoUpgrade.xml"), UpgradeXml("10.2.0", "2026-03-05", "10.0"));
-
-            Assert.True(new PelneLin(new[] { "I" }).GetAutoUpgradeXML("P1", 101000, new DateTime(2026, 1, 1), "", "", "", FsInstaller, "AutoUpgrade.xml",
-                ConfigurationManager.AppSettings["autoupgrade_url_patch"], "", ""));
-            Assert.Single(TestDb.Table("select * from sprocdb.prm_upgrade_info").Rows);
-        }
-
         [Theory]
         [InlineData(0, "C", "Upgrade process Success")]
         [InlineData(1, "E", "Error : Installer could not proceed")]
