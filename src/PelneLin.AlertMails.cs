@@ -9,7 +9,6 @@ using System.ServiceProcess;
 using GemBox.Spreadsheet;
 
 using System.Xml.Linq;
-using doublefile = CrystalDecisions.CrystalReports.Engine;
 
 using CrystalDecisions.Shared;
 using System.Reflection.Emit;
@@ -396,11 +395,10 @@ namespace PelneLin
             }
             if (!Lbtmail_result)
             {
-                string Lsmessage = LsError_Message;
                 Lsstatus = "F";
                 // The error message is logged here as well as the result text, using the caller's
                 // sequence number.
-                objservice.InsertSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, Lsmessage);
+                objservice.InsertSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, LsError_Message);
                 LdtFormula.Dispose();
             }
 
@@ -546,11 +544,10 @@ namespace PelneLin
 
                 Lsstatus = "S";
                 Lsresult = LsResult;
-                string Lsmessage = LsError_Message;
 
                 // Update rather than insert: on success this relies on an entry for this property
                 // and sequence number already existing.
-                objservice.UpdateSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, Lsmessage, null);
+                objservice.UpdateSchedulerLog(Lsproperty_id, Lisequence_no, Lsstatus, Lsresult, LsError_Message, null);
 
             }
             #endregion

@@ -41,7 +41,7 @@ namespace PelneLin
             string LsDataPropertyID = "";
             // The schedule or licence rows of this tick; closed (with its connection) in finally.
             SqlDataReader dr = null;
-            object[] larrControlIdValue, larrControlIdName;
+            object[] larrControlIdName, larrControlIdValue;
             // Status written to the scheduler log: "F" for failed, "S" for succeeded.
             string Lssch_sts = "F";
             string Lssch_err = "";
@@ -60,7 +60,7 @@ namespace PelneLin
                     int lisequence_no = 0;
                     string lsfileformat = "",lsemail_placeholder_param="", lsemail_placeholder_value = "";
                     DateTime ldtcreated_on;
-                    string lsExportType = "", lsFDN = "";
+                    string lsExportType = "", lsbulkmail_chain_id = "";
                     string lsexport_to = "";
                     string lsexport_path = "";
                     string lsdbserverip = "";
@@ -102,17 +102,17 @@ namespace PelneLin
                             lsscheduletype = objCommon.PFString(dr["schedule_type"]);
                             lsmodule_id = objCommon.PFString(dr["module_id"]);
                             string lsschedule_name = objCommon.PFString(dr["schedule_name"]);
-                            string lssystem_or_ma = objCommon.PFString(dr["system_or_manual"]);
-                            string lsactive_fla = objCommon.PFString(dr["active_flag"]);
-                            string lsperiodicit = objCommon.PFString(dr["periodicity"]);
-                            string lsday_of_the_mont = objCommon.PFString(dr["day_of_the_month"]);
-                            string lsmonth_of_the_yea = objCommon.PFString(dr["month_of_the_year"]);
-                            string lsschedule_tim = objCommon.PFString(dr["schedule_time"]);
+                            string lssystem_or_manual = objCommon.PFString(dr["system_or_manual"]);
+                            string lsactive_flag = objCommon.PFString(dr["active_flag"]);
+                            string lsperiodicity = objCommon.PFString(dr["periodicity"]);
+                            string lsday_of_the_month = objCommon.PFString(dr["day_of_the_month"]);
+                            string lsmonth_of_the_year = objCommon.PFString(dr["month_of_the_year"]);
+                            string lsschedule_time = objCommon.PFString(dr["schedule_time"]);
 
                             lssch_email = objCommon.PFString(dr["email_to"]);
                             lssch_email_default = objCommon.PFString(dr["email_content_default"]);
                             lssch_email_contents = objCommon.PFString(dr["email_content"]);
-                            string lscreated_b = objCommon.PFString(dr["created_by"]);
+                            string lscreated_by = objCommon.PFString(dr["created_by"]);
                             ldtcreated_on = objCommon.PFDatetime(dr["created_on"]);
                             lsgenerate_details = objCommon.PFString(dr["generate_details"]);
                             lssearch_parameter = objCommon.PFString(dr["report_parameter"]);
@@ -126,10 +126,10 @@ namespace PelneLin
                             lsexport_path = objCommon.PFString(dr["export_path"]);
                             
                             // The chain id is read only for bulk mail. For every other schedule,
-                            // lsFDN keeps whatever the last bulk-mail row set in this tick.
+                            // lsbulkmail_chain_id keeps whatever the last bulk-mail row set in this tick.
                             if (lssch_id == "#BulkMail")
                             {
-                                lsFDN = objCommon.PFString(dr["chain_id"]);
+                                lsbulkmail_chain_id = objCommon.PFString(dr["chain_id"]);
                             }
 
                             // Stored on the instance so that logging and helpers outside this loop
@@ -257,14 +257,11 @@ namespace PelneLin
                             // See LdsData.
                             if (CombObjStr != "" && (LdsData == null || LsDataPropertyID != lspropid))
                             {
-                                larrControlIdValue = new object[1];
                                 larrControlIdName = new object[1];
-                                // These names look swapped. The "Value" array holds the parameter
-                                // name and the "Name" array holds the property id, and
-                                // FetchReportParameter is given them in that order.
-                                larrControlIdValue[0] = "@property_id";
-                                larrControlIdName[0] = lspropid;
-                                LdsData = objservice.FetchReportParameter("sprocdb..fetch_reportData", larrControlIdValue, larrControlIdName);
+                                larrControlIdValue = new object[1];
+                                larrControlIdName[0] = "@property_id";
+                                larrControlIdValue[0] = lspropid;
+                                LdsData = objservice.FetchReportParameter("sprocdb..fetch_reportData", larrControlIdName, larrControlIdValue);
                                 LsDataPropertyID = lspropid;
                             }
                             if (CombObjStr != "")
@@ -462,7 +459,7 @@ namespace PelneLin
                                     }
                                     else if (lssch_id == "#BulkMail")
                                     {
-                                        BulkMailProcessing(LdsData_checkDataExist, lssch_id, ldtcreated_on, lisequence_no, lsFDN, lspropid);
+                                        BulkMailProcessing(LdsData_checkDataExist, lssch_id, ldtcreated_on, lisequence_no, lsbulkmail_chain_id, lspropid);
                                     }
                                     else if (lssch_id == "#EXPITEM")
                                     {
@@ -510,7 +507,6 @@ namespace PelneLin
                                     string lsreport_name = "";
                                     string lsreport_path = "";
                                     string lsmail_errorstr = "";
-                                    string lsemail_id = "";
                                     var retblnreport = true;
 
                                     // Excel output goes through GenerateExcel. Every other view
@@ -573,27 +569,23 @@ namespace PelneLin
                                     {
                                         Lssch_sts = "F";
                                         Lssch_err = lsreport_name;
-                                        string lscalled_from = lsreport_path;
-                                        lsemail_id = lsmail_errorstr;
                                         objservice.UpdateSchedulerLog(lspropid,
                                             lisequence_no,
                                             Lssch_sts,
                                             Lssch_err,
-                                            lscalled_from,
-                                            lsemail_id);
+                                            lsreport_path,
+                                            lsmail_errorstr);
                                     }
                                     else
                                     {
                                         Lssch_sts = "S";
                                         Lssch_err = lsreport_name;
-                                        string lscalled_from = lsreport_path;
-                                        lsemail_id = lsmail_errorstr;
                                         objservice.UpdateSchedulerLog(lspropid,
                                             lisequence_no,
                                             Lssch_sts,
                                             Lssch_err,
-                                            lscalled_from,
-                                            lsemail_id);
+                                            lsreport_path,
+                                            lsmail_errorstr);
                                     }
                                 }
                                 else if (lsscheduletype == "MR")
@@ -623,24 +615,22 @@ namespace PelneLin
                                     {
                                         Lssch_sts = "F";
                                         Lssch_err = lsreport_name;
-                                        string lscalled_from = lsreport_path;
                                         objservice.UpdateSchedulerLog(lspropid,
                                             lisequence_no,
                                             Lssch_sts,
                                             Lssch_err,
-                                            lscalled_from,
+                                            lsreport_path,
                                             lsmail_errorstr);
                                     }
                                     else
                                     {
                                         Lssch_sts = "S";
                                         Lssch_err = lsreport_name;
-                                        string lscalled_from = lsreport_path;
                                         objservice.UpdateSchedulerLog(lspropid,
                                             lisequence_no,
                                             Lssch_sts,
                                             Lssch_err,
-                                            lscalled_from,
+                                            lsreport_path,
                                             lsmail_errorstr);
                                     }
                                 }
