@@ -33,11 +33,11 @@ namespace PelneLin
             string LsSMTPServer = System.Configuration.ConfigurationManager.AppSettings["SMTPServer"].ToString();
             string LsScheduleStatus = "F";
             string LsMsg = "";
-            string LsErrorLog = "";
+            string LsSpName = "";
             string LsPrintCount = "";
-            object[] LObjEmail = null;
+            object[] LObjParamName = null;
 
-            object[] LObjEmail1 = null;
+            object[] LObjParamValue = null;
 
             DataSet Ldsformula = new DataSet();
             DataSet Ldsimage = new DataSet();
@@ -224,22 +224,22 @@ namespace PelneLin
                 #endregion
 
                 //object for Procedure Name + Parameter
-                LsErrorLog = "backprocdb..i005r_10";
+                LsSpName = "backprocdb..i005r_10";
 
-                // Parameter names and LObjEmail1 values are matched by position, so both arrays
+                // Parameter names and values are matched by position, so both arrays
                 // must keep the same length and order.
-                LObjEmail = new object[8];
-                LObjEmail1 = new object[LObjEmail.Length];
+                LObjParamName = new object[8];
+                LObjParamValue = new object[LObjParamName.Length];
 
 
-                LObjEmail[0] = "@po_number";
-                LObjEmail[1] = "@po_date";
-                LObjEmail[2] = "@amd_number";
-                LObjEmail[3] = "@property_id";
-                LObjEmail[4] = "@reportcaption";
-                LObjEmail[5] = "@download_po";
-                LObjEmail[6] = "@user_id";
-                LObjEmail[7] = "@attachment";
+                LObjParamName[0] = "@po_number";
+                LObjParamName[1] = "@po_date";
+                LObjParamName[2] = "@amd_number";
+                LObjParamName[3] = "@property_id";
+                LObjParamName[4] = "@reportcaption";
+                LObjParamName[5] = "@download_po";
+                LObjParamName[6] = "@user_id";
+                LObjParamName[7] = "@attachment";
 
 
                 lsSbEmail.Append("<Table>");
@@ -262,19 +262,19 @@ namespace PelneLin
                     lsUserID = Lobj_Common.PFString(LdsData.Tables[0].Rows[liemailcount]["User_id"].ToString());
                     lsEmailSeqNo = Lobj_Common.PFString(LdsData.Tables[0].Rows[liemailcount]["email_seq_no"].ToString());
 
-                    LObjEmail1[0] = lsTransNo;
-                    LObjEmail1[1] = lsTransDate;
+                    LObjParamValue[0] = lsTransNo;
+                    LObjParamValue[1] = lsTransDate;
                     // The amendment number is always passed as 0.
-                    LObjEmail1[2] = 0;
-                    LObjEmail1[3] = lsPropertyID;
-                    LObjEmail1[4] = lsMailSubject;
-                    LObjEmail1[5] = "N";
-                    LObjEmail1[6] = lsUserID;
-                    LObjEmail1[7] = "N";
+                    LObjParamValue[2] = 0;
+                    LObjParamValue[3] = lsPropertyID;
+                    LObjParamValue[4] = lsMailSubject;
+                    LObjParamValue[5] = "N";
+                    LObjParamValue[6] = lsUserID;
+                    LObjParamValue[7] = "N";
 
                     // Runs once per queued row; the result must hold at least one row in table 0
                     // for the signature lookups below.
-                    LdsreportInVar = objservice.FetchReportParameter(LsErrorLog, LObjEmail, LObjEmail1);
+                    LdsreportInVar = objservice.FetchReportParameter(LsSpName, LObjParamName, LObjParamValue);
 
                     //SET THE DATATABLE NAME
 
@@ -691,10 +691,9 @@ namespace PelneLin
 
                 }
                 lsSbEmail.Append("</Table>");
-                string lsSentMailStringXML = lsSbEmail.ToString();
                 // The XML is saved once, after the loop (or in the catch below when a row fails),
                 // under the property and user of the last processed row.
-                objservice.save_userSentMailDetails(lsPropertyID, lsUserID, lsSentMailStringXML, null);
+                objservice.save_userSentMailDetails(lsPropertyID, lsUserID, lsSbEmail.ToString(), null);
 
 
                 // The counts are joined without separators. For example, 3 sent and 1 failed gives
@@ -822,7 +821,7 @@ namespace PelneLin
             DataSet Ldsemail = new DataSet();
 
             string LsMsg = "";
-            string LsPrimitivePath = "";
+            string LsWishPath = "";
             string LsMailBody = "";
 
             string LsSMTPServer = System.Configuration.ConfigurationManager.AppSettings["SMTPServer"].ToString();
@@ -831,29 +830,29 @@ namespace PelneLin
             string LsEmailSub = "";
 
 
-            if (LsPrimitivePath == "")
+            if (LsWishPath == "")
             {
-                LsPrimitivePath = System.Configuration.ConfigurationManager.AppSettings["WishPath"].ToString();
-                LsPrimitivePath = LsPrimitivePath + "\\";
+                LsWishPath = System.Configuration.ConfigurationManager.AppSettings["WishPath"].ToString();
+                LsWishPath = LsWishPath + "\\";
             }
 
 
             //  'SOF MASTERY - EMAIL CONTENT LOADED FROM THE XML FILE ACCORDING TO PRIORITY
-            if (File.Exists(LsPrimitivePath + "Common\\" + LsPropertyID + "_" + LsEmailFormat) == true)
+            if (File.Exists(LsWishPath + "Common\\" + LsPropertyID + "_" + LsEmailFormat) == true)
             {
 
-                Ldsemail.ReadXml(LsPrimitivePath + "Common\\" + LsPropertyID + "_" + LsEmailFormat);
+                Ldsemail.ReadXml(LsWishPath + "Common\\" + LsPropertyID + "_" + LsEmailFormat);
                
             }
-            else if (File.Exists(LsPrimitivePath + "Common\\" + LsChainID + "_" + LsEmailFormat) == true)
+            else if (File.Exists(LsWishPath + "Common\\" + LsChainID + "_" + LsEmailFormat) == true)
             {
 
-                Ldsemail.ReadXml(LsPrimitivePath + "Common\\" + LsChainID + "_" + LsEmailFormat);
+                Ldsemail.ReadXml(LsWishPath + "Common\\" + LsChainID + "_" + LsEmailFormat);
 
             }
             else
             {
-                Ldsemail.ReadXml(LsPrimitivePath + "Common\\" + LsEmailFormat);
+                Ldsemail.ReadXml(LsWishPath + "Common\\" + LsEmailFormat);
             }
 
             //  'EOF MASTERY - EMAIL CONTENT LOADED FROM THE XML FILE ACCORDING TO PRIORITY

@@ -39,7 +39,7 @@ namespace PelneLin
             string ExcelExtansion = ".xml";
             bool XMLFlag = false;
             string ExcelPath = "";
-            string fiftparty_id = Lsproperty_id;
+            string property_id = Lsproperty_id;
             string ReportID = LsReportId;
             string QueueID = LsQueueID;
             string ModuleID = LsModuleId;
@@ -47,15 +47,15 @@ namespace PelneLin
             string myreportname = string.Empty;
             string mydownloadfilepath = "";
             string myfilename = "";
-            string mydownloadfilename = "";
-            string assetID = "";
+            string myfiletype = "";
+            string LsDownloadType = "";
             string myoutputfilename = "";
-            string IsSchedeuler = "";
-            string LsTemplateExcelXML = "";
+            string LsSplitDataColumn = "";
+            string LsLang = "";
             string Lstransaction = "";
             string LsTransSubject = "";
             string LsAccountID = "";
-            string[] lssmovalue = null;
+            string[] LsReportXMLData = null;
             string sheet = "";
             string IsExcelXML = "";
             string downloadlink = "";
@@ -151,7 +151,7 @@ namespace PelneLin
                                 // from 1 to 99999998 so repeated runs of the same report for the
                                 // same user, property and module get distinct names. A repeat is
                                 // unlikely but not impossible.
-                                myfilename = "{" + rnd.Next(1, 99999999) + "-" + LsUserID + "-" + fiftparty_id + "-" + ModuleID + "-" + extraName + "}" + ExcelExtansion;
+                                myfilename = "{" + rnd.Next(1, 99999999) + "-" + LsUserID + "-" + property_id + "-" + ModuleID + "-" + extraName + "}" + ExcelExtansion;
                                 myoutputfilename = ReportID;
                             }
                             // fileName is the working copy under the module folder.
@@ -198,8 +198,8 @@ namespace PelneLin
                                 // GenerateCustomisedTemplate can rewrite both the output name and
                                 // mydownloadfilepath through ref. SaveXlsx below writes to
                                 // whatever path it leaves.
-                                fileName = GenerateCustomisedTemplate(objDataSet, LsReportId, Lsproperty_id, LsUserID, Convert.ToDateTime("01/01/1900"), assetID, LsApplicationPath, ref myoutputfilename, ref mydownloadfilepath, ref mydownloadfilename, IsSchedeuler, lssmovalue, ModuleID, LsChainID, LsTemplateExcelXML);
-                                mydownloadfilename = mydownloadfilename.ToLower();
+                                fileName = GenerateCustomisedTemplate(objDataSet, LsReportId, Lsproperty_id, LsUserID, Convert.ToDateTime("01/01/1900"), LsDownloadType, LsApplicationPath, ref myoutputfilename, ref mydownloadfilepath, ref myfiletype, LsSplitDataColumn, LsReportXMLData, ModuleID, LsChainID, LsLang);
+                                myfiletype = myfiletype.ToLower();
                                 // Tables detail_s1, detail_s2 and so on are exported in order. The
                                 // loop stops at the first missing number. It also stops at a later
                                 // table whose first cell is blank, which marks an empty
@@ -315,7 +315,7 @@ namespace PelneLin
                             {
                                 // Templated output: the report's stored template is fetched with
                                 // the XTL/RPTXLT flags.
-                                System.Data.DataSet myds = objservice.GetMyReport(QueueID, LsUserID, ReportID, ModuleID, fiftparty_id, reportname, "", "", "", "", "", "TRUE", "XTL", "", "RPTXLT", "");
+                                System.Data.DataSet myds = objservice.GetMyReport(QueueID, LsUserID, ReportID, ModuleID, property_id, reportname, "", "", "", "", "", "TRUE", "XTL", "", "RPTXLT", "");
                                 
                                 if (myds != null && myds.Tables.Count > 0 && myds.Tables[0].Rows.Count > 0)
                                 {
@@ -429,54 +429,54 @@ namespace PelneLin
                                     {
 
                                         //Load N Save to Xml file.
-                                        System.Xml.XmlDocument myXDLDoc = new System.Xml.XmlDocument();
-                                        myXDLDoc.Load(ExcelPath + fileName);
+                                        System.Xml.XmlDocument myXMLDoc = new System.Xml.XmlDocument();
+                                        myXMLDoc.Load(ExcelPath + fileName);
 
-                                        System.Xml.XmlDocument myNewXDLDoc = new System.Xml.XmlDocument();
-                                        myNewXDLDoc.Load(TemplatePath + objcommon.PFString(myds.Tables[0].Rows[0]["RptFileName"]));
+                                        System.Xml.XmlDocument myNewXMLDoc = new System.Xml.XmlDocument();
+                                        myNewXMLDoc.Load(TemplatePath + objcommon.PFString(myds.Tables[0].Rows[0]["RptFileName"]));
                                         
                                         //If Exisitng Excel Series Name is detail_s1 then Replace the Table Data 
-                                        if (myNewXDLDoc["Workbook"]["Worksheet"].Attributes[0].Value == "detail_s1")
+                                        if (myNewXMLDoc["Workbook"]["Worksheet"].Attributes[0].Value == "detail_s1")
                                         {
-                                            XmlNode workSheetNode = myNewXDLDoc["Workbook"]["Worksheet"];
+                                            XmlNode workSheetNode = myNewXMLDoc["Workbook"]["Worksheet"];
                                             workSheetNode.RemoveAll();
 
                                             //append new attribute 
-                                            myNewXDLDoc.CreateElement("Worksheet", myNewXDLDoc.DocumentElement.NamespaceURI);
-                                            XmlAttribute Att = myNewXDLDoc.CreateAttribute("ss:Name", myNewXDLDoc.DocumentElement.NamespaceURI);
+                                            myNewXMLDoc.CreateElement("Worksheet", myNewXMLDoc.DocumentElement.NamespaceURI);
+                                            XmlAttribute Att = myNewXMLDoc.CreateAttribute("ss:Name", myNewXMLDoc.DocumentElement.NamespaceURI);
                                             Att.Value = "detail_s1";
                                             workSheetNode.Attributes.Append(Att);
                                             Att = null;
 
 
                                             //Replace Table Node
-                                            XmlNode newSheetNode = myXDLDoc["Workbook"]["Worksheet"]["Table"];
-                                            XmlNode newSheetNodeImported = myNewXDLDoc.ImportNode(newSheetNode, true);
+                                            XmlNode newSheetNode = myXMLDoc["Workbook"]["Worksheet"]["Table"];
+                                            XmlNode newSheetNodeImported = myNewXMLDoc.ImportNode(newSheetNode, true);
                                             workSheetNode.AppendChild(newSheetNodeImported);
 
 
                                             //Repalce Style Area.
-                                            workSheetNode = myNewXDLDoc["Workbook"]["Styles"];
+                                            workSheetNode = myNewXMLDoc["Workbook"]["Styles"];
                                        
                                             string line = "";
                                             // Only styles whose ss:ID is not already in the
                                             // template are copied over. On a duplicate ID the
                                             // template's own style wins.
-                                            for (int st = 0; st < myXDLDoc["Workbook"]["Styles"].ChildNodes.Count; st++)
+                                            for (int st = 0; st < myXMLDoc["Workbook"]["Styles"].ChildNodes.Count; st++)
                                             {
-                                                newSheetNode = myXDLDoc["Workbook"]["Styles"].ChildNodes[st];
+                                                newSheetNode = myXMLDoc["Workbook"]["Styles"].ChildNodes[st];
                                                 line = "";
                                                 if (newSheetNode.Attributes["ss:ID"] != null)
                                                 {
                                                     line = newSheetNode.Attributes["ss:ID"].Value;
-                                                    if (line != "" && myNewXDLDoc["Workbook"]["Styles"].InnerXml.ToString().IndexOf("ss:ID=\"" + line + "\"") != -1)
+                                                    if (line != "" && myNewXMLDoc["Workbook"]["Styles"].InnerXml.ToString().IndexOf("ss:ID=\"" + line + "\"") != -1)
                                                     {
                                                         line = "";
                                                     }
                                                 }
                                                 if (line != "")
                                                 {
-                                                    newSheetNodeImported = myNewXDLDoc.ImportNode(newSheetNode, true);
+                                                    newSheetNodeImported = myNewXMLDoc.ImportNode(newSheetNode, true);
                                                     workSheetNode.AppendChild(newSheetNodeImported);
                                                 }
 
@@ -484,27 +484,27 @@ namespace PelneLin
                                             line = null;
 
                                             //Repalce Second table data loop
-                                            if (myNewXDLDoc["Workbook"]["Worksheet"].NextSibling != null && myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes != null)
+                                            if (myNewXMLDoc["Workbook"]["Worksheet"].NextSibling != null && myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes != null)
                                             {
-                                                workSheetNode = (XmlElement)((XmlElement)myNewXDLDoc["Workbook"]["Worksheet"].NextSibling);
+                                                workSheetNode = (XmlElement)myNewXMLDoc["Workbook"]["Worksheet"].NextSibling;
                                                 // A second sheet whose name contains "{dtls}" is
                                                 // treated as the detail layout sheet, and the marker
                                                 // is removed from the visible name.
                                                 if (workSheetNode.Attributes[0].Value.IndexOf("{dtls}") != -1)
                                                 {
                                                     workSheetNode.Attributes[0].Value = workSheetNode.Attributes[0].Value.Replace("{dtls}", "");
-                                                    if (myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes.Count > 0)
+                                                    if (myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes.Count > 0)
                                                     {
-                                                        workSheetNode = myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes[0];
+                                                        workSheetNode = myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes[0];
                                                         // The Table element is looked for only among the
                                                         // first three children of that sheet.
-                                                        if (workSheetNode.Name != "Table" && myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes.Count > 1)
+                                                        if (workSheetNode.Name != "Table" && myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes.Count > 1)
                                                         {
-                                                            workSheetNode = myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes[1];
+                                                            workSheetNode = myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes[1];
                                                         }
-                                                        if (workSheetNode.Name != "Table" && myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes.Count > 2)
+                                                        if (workSheetNode.Name != "Table" && myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes.Count > 2)
                                                         {
-                                                            workSheetNode = myNewXDLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes[2];
+                                                            workSheetNode = myNewXMLDoc["Workbook"]["Worksheet"].NextSibling.ChildNodes[2];
                                                         }
                                                         // The declared row count is raised so that Excel
                                                         // accepts the rows appended below. Excel rejects
@@ -518,7 +518,7 @@ namespace PelneLin
                                                         if (newSheetNode != null)
                                                         {
                                                             //Move down by 100 from header row
-                                                            for (int s8 = 0; s8 < 100; s8++)
+                                                            for (int k = 0; k < 100; k++)
                                                             {
                                                                 siblingNode = newSheetNode.NextSibling;
                                                                 if (siblingNode == null)
@@ -537,7 +537,7 @@ namespace PelneLin
                                                             siblingNode = newSheetNode;
                                                         }
                                                         //Repeat the same row
-                                                        for (int f7 = 0; f7 < objDataSet.Tables[0].Rows.Count; f7++)
+                                                        for (int r = 0; r < objDataSet.Tables[0].Rows.Count; r++)
                                                         {
                                                             workSheetNode.AppendChild(siblingNode.Clone());
                                                         }
@@ -545,10 +545,10 @@ namespace PelneLin
                                                 }
                                             }
 
-                                            myNewXDLDoc.Save(ExcelPath + fileName);
+                                            myNewXMLDoc.Save(ExcelPath + fileName);
                                         }
-                                        myNewXDLDoc = null;
-                                        myXDLDoc = null;
+                                        myNewXMLDoc = null;
+                                        myXMLDoc = null;
                                     }
                                 }
                             }
@@ -587,7 +587,7 @@ namespace PelneLin
                     if (System.IO.File.Exists(mydownloadfilepath))
                     {
                         FileCompressDecompress iwseccompressdecompress = new FileCompressDecompress();
-                        string LsMyZip = System.Configuration.ConfigurationManager.AppSettings["WPMiscPath"].ToString().Trim() + "\\FTPExport\\" + fiftparty_id + "\\";
+                        string LsMyZip = System.Configuration.ConfigurationManager.AppSettings["WPMiscPath"].ToString().Trim() + "\\FTPExport\\" + property_id + "\\";
                         if (!System.IO.Directory.Exists(LsMyZip))
                         {
                             System.IO.Directory.CreateDirectory(LsMyZip);
@@ -723,7 +723,6 @@ namespace PelneLin
                     clsWishMailSender clsMail = null;
                     clsMail = new clsWishMailSender(objcommon.LogParameters(UserId, PropertyId, ModuleID, LsProductId, LsChainID));
                     {
-                        string stmpType = "PDF";
                         bool isSMTPMailSent = false;
 
 
@@ -731,7 +730,7 @@ namespace PelneLin
                         // sent, but it is no failed send.
                         if (LsEmailID != "")
                         {
-                            isSMTPMailSent = clsMail.SendMail_SMTP(LsEmailID, LsEmailID_CC, mailFrom, mailText, mailBody, smtpserver, stmpType, DateTime.Now.ToString(), LsUserEmail, LsProductId, ModuleID, "", ref responseText);
+                            isSMTPMailSent = clsMail.SendMail_SMTP(LsEmailID, LsEmailID_CC, mailFrom, mailText, mailBody, smtpserver, "PDF", DateTime.Now.ToString(), LsUserEmail, LsProductId, ModuleID, "", ref responseText);
                         }
 
                         if (isSMTPMailSent)
@@ -756,23 +755,23 @@ namespace PelneLin
                         // text.
                         if (LsReportType == "BULKMAIL")
                         {
-                            string downloadFtpFlag;
+                            string processStatus;
                             string reportMessage = "";
                             string accountMessage = "Account Id: " + LsAccountID + ", Email Id: " + LsEmailID;
                             if (isSMTPMailSent)
                             {
                                 reportMessage = "Sent " + myreportname;
-                                downloadFtpFlag = "S";
+                                processStatus = "S";
                             }
                             else
                             {
                                 reportMessage = "Failed to Sending " + myreportname;
                                 accountMessage = accountMessage + ", Error: " + responseText;
-                                downloadFtpFlag = "F";
+                                processStatus = "F";
                             }
                             reportMessage = reportMessage + " " + accountMessage;
 
-                            objservice.InsertSchedulerLog(PropertyId, Lisequence_no, downloadFtpFlag, reportMessage, downloadLink);
+                            objservice.InsertSchedulerLog(PropertyId, Lisequence_no, processStatus, reportMessage, downloadLink);
                         }
 
                         // Logging ReportRender Status
