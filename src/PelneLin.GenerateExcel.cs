@@ -252,7 +252,7 @@ namespace PelneLin
                                     HeaderStyle.HorizontalAlignment = HorizontalAlignmentStyle.Left;
                                     HeaderStyle.VerticalAlignment = VerticalAlignmentStyle.Center;
                                     HeaderStyle.Font.Color = System.Drawing.Color.Black;
-                                    HeaderStyle.Font.Weight = 700;
+                                    HeaderStyle.Font.Weight = ExcelFont.BoldWeight;
                                     HeaderStyle.Font.Name = "Arial";
                                     HeaderStyle.Borders.SetBorders(MultipleBorders.Right | MultipleBorders.Top | MultipleBorders.Left | MultipleBorders.Bottom, System.Drawing.Color.Black, LineStyle.Thin);
                                     // The header loop uses the column count of the sheet's own
@@ -303,7 +303,7 @@ namespace PelneLin
                             // from the table name. With the XML flag off, a stored style template
                             // found below is filled over this file.
                             {
-                                XLWorkbook LoClosedXLLibUsedExcelFile = new XLWorkbook();
+                                XLWorkbook LoClosedXMLExcelFile = new XLWorkbook();
                                 int LiTempCnt = 1;
                                 string LsTempTableName = "";
                                 while (true)
@@ -318,7 +318,7 @@ namespace PelneLin
                                         {
                                             break;
                                         }
-                                        LoClosedXLLibUsedExcelFile.Worksheets.Add(LdtTempData);
+                                        LoClosedXMLExcelFile.Worksheets.Add(LdtTempData);
                                     }
                                     else
                                         break;
@@ -329,7 +329,7 @@ namespace PelneLin
                                 {
                                     File.Delete(LsAttachFile);
                                 }
-                                LoClosedXLLibUsedExcelFile.SaveAs(LsAttachFile);
+                                LoClosedXMLExcelFile.SaveAs(LsAttachFile);
                                 if (Lsexport_to == "P" || Lsexport_to == "B")
                                 {
                                     if (Lsexport_path != "")
@@ -337,13 +337,13 @@ namespace PelneLin
                                         // This second save writes a copy to the export target,
                                         // which is the full file path built above when an export
                                         // path was set.
-                                        LoClosedXLLibUsedExcelFile.SaveAs(Lsexport_path);
+                                        LoClosedXMLExcelFile.SaveAs(Lsexport_path);
                                     }
                                 }
                                 // The workbook is disposed to release the file handles held by
                                 // ClosedXML.
-                                LoClosedXLLibUsedExcelFile.Dispose();
-                                LoClosedXLLibUsedExcelFile = null;
+                                LoClosedXMLExcelFile.Dispose();
+                                LoClosedXMLExcelFile = null;
                             }
                         }
                         else
@@ -636,7 +636,7 @@ namespace PelneLin
                 fWriteToLog("ReportRender Email-Sending : " + LsEmailID, EventLogEntryType.Information, "B", 0);
                 DataSet LdsEmail = new DataSet();
                 object[] objCurrentModule = new object[1];
-                BELVANO.WISHCommonFunction.clsWishMailSender iFoIpl = null;
+                BELVANO.WISHCommonFunction.clsWishMailSender LoMailSender = null;
                 string LsMailBody = "";
                 string LsMailNameSpace = System.Configuration.ConfigurationManager.AppSettings["SMTPServer"].ToString();
                 string LsMailFrom = System.Configuration.ConfigurationManager.AppSettings["MAILFROM"].ToString();
@@ -844,14 +844,14 @@ namespace PelneLin
                     }
                     string LsErrorMessage = "";
                     string LsReturn = "";
-                    iFoIpl = new BELVANO.WISHCommonFunction.clsWishMailSender(FoFunction.LogParameters(LsUser_ID, LsPropertyID, LsModuleId, LsProductId, LsChainID));
+                    LoMailSender = new BELVANO.WISHCommonFunction.clsWishMailSender(FoFunction.LogParameters(LsUser_ID, LsPropertyID, LsModuleId, LsProductId, LsChainID));
                     string LsAttachmentType = "PDF";
                     bool LsSuccessFlag = false;
                     // Nothing is sent for export-only ("P") or when there is no recipient. The
                     // success flag then stays false and the mail is logged as "N".
                     if (LsEmailID != "" && Lsexport_to != "P")
                     {
-                        LsSuccessFlag = iFoIpl.SendMail_SMTP(LsEmailID, LsEmailID_CC, LsMailFrom, LsMailSub, LsMailBody, LsMailNameSpace, LsAttachmentType, DateTime.Now.ToString(), LsUserEmail, LsProductId, LsModuleId, "", ref LsErrorMessage);
+                        LsSuccessFlag = LoMailSender.SendMail_SMTP(LsEmailID, LsEmailID_CC, LsMailFrom, LsMailSub, LsMailBody, LsMailNameSpace, LsAttachmentType, DateTime.Now.ToString(), LsUserEmail, LsProductId, LsModuleId, "", ref LsErrorMessage);
                     }
                     if (LsSuccessFlag == true)
                     {
@@ -929,7 +929,7 @@ namespace PelneLin
                 {
                     return false;
                 }
-                iFoIpl = null;
+                LoMailSender = null;
                 LdsEmail = null;
                 objCurrentModule = null;
                 LsMailBody = null;

@@ -116,9 +116,9 @@ namespace PelneLin
             string LsReportFullPath = null;
             string LsReportPath = null;
             Common oCom = null;
-            string ls_upload_path = "";
-            string fssaiType = "";
-            string expirydate = "";
+            string ls_vo_function_code = "";
+            string mailNumber = "";
+            string mailAmount = "";
             string poNumber = "";
             string poDate = "";
             string comments = "";
@@ -145,16 +145,16 @@ namespace PelneLin
             ReportDocument LsReportDoc = null;
             try
             {
-                // Only these two schedule ids set an upload code. That code later selects the mail
+                // Only these two schedule ids set a function code. That code later selects the mail
                 // template, the subject source and the [Days] placeholder.
                 if (LsScheduleId == "#EXPITEM")
                 {
-                    ls_upload_path = "EA";
+                    ls_vo_function_code = "EA";
                     LsNoOfDaysVal = LsNoOfDays;
                 }
                 else if (LsScheduleId == "#FSSAIDT")
                 {
-                    ls_upload_path = "FN";
+                    ls_vo_function_code = "FN";
                     LsNoOfDaysVal = LsNoOfDays;
                 }
 
@@ -519,12 +519,11 @@ namespace PelneLin
                                         // because of the break.
                                         if (oCrystalField.FormulaName == "{" + LsReportFormat.Tables["Formula"].Rows[j]["FormulaName"].ToString() + "}")
                                         {
-                                            FieldValueType RowFieldType = oCrystalField.ValueType;
                                             // Boolean formulas get true only for "y" or "true" in
                                             // any letter case; any other value gives false. Every
                                             // other type receives the value as a single-quoted
                                             // string literal.
-                                            if (RowFieldType == FieldValueType.BooleanField)
+                                            if (oCrystalField.ValueType == FieldValueType.BooleanField)
                                             {
                                                 if (LsReportFormat.Tables["Formula"].Rows[j]["FormulaValue"].ToString().ToLower() == "y" || LsReportFormat.Tables["Formula"].Rows[j]["FormulaValue"].ToString().ToLower() == "true")
                                                 {
@@ -852,31 +851,31 @@ namespace PelneLin
                                     {
                                         ls_mail_template_fileName = "PaymentEmailFormat.xml";
                                     }
-                                    if (ls_upload_path == "PR")
+                                    if (ls_vo_function_code == "PR")
                                     {
                                         ls_mail_template_fileName = "PJVconfirmationEmailFormat.xml";
                                     }
-                                    else if (ls_upload_path == "VR")
+                                    else if (ls_vo_function_code == "VR")
                                     {
                                         ls_mail_template_fileName = "confirmtoAPEmailFormat.xml";
                                     }
-                                    else if (ls_upload_path == "VP")
+                                    else if (ls_vo_function_code == "VP")
                                     {
                                         ls_mail_template_fileName = "PaymentdueEmailFormat.xml";
                                     }
-                                    else if (ls_upload_path == "FN")
+                                    else if (ls_vo_function_code == "FN")
                                     {
                                         ls_mail_template_fileName = "FssaiAlertEmailFormat.xml";
                                     }
-                                    else if (ls_upload_path == "EA")
+                                    else if (ls_vo_function_code == "EA")
                                     {
                                         ls_mail_template_fileName = "ExpiryAlertEmailFormat.xml";
                                     }
-                                    else if (ls_upload_path == "AD")
+                                    else if (ls_vo_function_code == "AD")
                                     {
                                         ls_mail_template_fileName = "INV15AutoDeliveryInstructionMailEmailFormat.xml";
                                     }
-                                    else if (ls_upload_path == "RF")
+                                    else if (ls_vo_function_code == "RF")
                                     {
                                         ls_mail_template_fileName = "INV110RFQEmailFormat.xml";
                                     }
@@ -911,9 +910,9 @@ namespace PelneLin
                                         ds.ReadXml(LsApplicationPath + "Common\\" + ls_mail_template_fileName);
                                     }
 
-                                    // For these upload codes the first table is renamed so the
+                                    // For these function codes the first table is renamed so the
                                     // "Report" lookups below find it.
-                                    if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP" || ls_upload_path == "FN" || ls_upload_path == "EA" || ls_upload_path == "AD" || ls_upload_path == "RF")
+                                    if (ls_vo_function_code == "PR" || ls_vo_function_code == "VR" || ls_vo_function_code == "VP" || ls_vo_function_code == "FN" || ls_vo_function_code == "EA" || ls_vo_function_code == "AD" || ls_vo_function_code == "RF")
                                     {
                                         ds.Tables[0].TableName = "Report";
                                     }
@@ -922,7 +921,7 @@ namespace PelneLin
                                     {
                                         // These codes take the subject from Ls_final_mail_subject2
                                         // instead of the template's MAILSUBJECT.
-                                        if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP" || ls_upload_path == "AD")
+                                        if (ls_vo_function_code == "PR" || ls_vo_function_code == "VR" || ls_vo_function_code == "VP" || ls_vo_function_code == "AD")
                                         {
                                             Ls_final_mail_subject = oCom.PFString(Ls_final_mail_subject2);
                                         }
@@ -933,26 +932,26 @@ namespace PelneLin
 
                                         Ls_final_mail_body = oCom.PFString(ds.Tables["Report"].Rows[0]["MAILBODY"]);
 
-                                        if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP")
+                                        if (ls_vo_function_code == "PR" || ls_vo_function_code == "VR" || ls_vo_function_code == "VP")
                                         {
-                                            Ls_final_mail_body = Ls_final_mail_body.Replace("[NUMBER]", fssaiType);
-                                            Ls_final_mail_body = Ls_final_mail_body.Replace("[AMOUNT]", expirydate);
+                                            Ls_final_mail_body = Ls_final_mail_body.Replace("[NUMBER]", mailNumber);
+                                            Ls_final_mail_body = Ls_final_mail_body.Replace("[AMOUNT]", mailAmount);
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[Notes]", "");
                                         }
 
-                                        if (ls_upload_path == "PR" && LsCredit_flag == "Y")
+                                        if (ls_vo_function_code == "PR" && LsCredit_flag == "Y")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[Notes]", "Escalation to all");
                                         }
-                                        else if (ls_upload_path == "VR" && LsCredit_flag == "Y")
+                                        else if (ls_vo_function_code == "VR" && LsCredit_flag == "Y")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[Notes]", "Escalation to all");
                                         }
-                                        else if (ls_upload_path == "VP" && LsCredit_flag == "Y")
+                                        else if (ls_vo_function_code == "VP" && LsCredit_flag == "Y")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[Notes]", "Escalation to all");
                                         }
-                                        if (ls_upload_path == "EA" || ls_upload_path == "FN")
+                                        if (ls_vo_function_code == "EA" || ls_vo_function_code == "FN")
                                         {
                                             Ls_final_mail_subject = "(" + LsReportPropertyName + ")" + Ls_final_mail_subject;
                                         }
@@ -1046,7 +1045,7 @@ namespace PelneLin
                                         Ls_final_mail_body = Ls_final_mail_body.Replace("[NAME]", LsReportNameDisplayExport + " - " + LsReportDesc);
                                         Ls_final_mail_body = Ls_final_mail_body.Replace("[USERNAME]", LsUserName);
                                         Ls_final_mail_body = Ls_final_mail_body.Replace("[LINK]", LsDownLInkBulForMail);
-                                        if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP" || ls_upload_path == "FN" || ls_upload_path == "EA" || ls_upload_path == "AD" || ls_upload_path == "RF")
+                                        if (ls_vo_function_code == "PR" || ls_vo_function_code == "VR" || ls_vo_function_code == "VP" || ls_vo_function_code == "FN" || ls_vo_function_code == "EA" || ls_vo_function_code == "AD" || ls_vo_function_code == "RF")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[PROPERTYNAME]", LsReportPropertyName);
                                         }
@@ -1063,11 +1062,11 @@ namespace PelneLin
                                             LsUserEmail = LsPropertyEmailId;
                                         }
 
-                                        if (ls_upload_path == "FN" || ls_upload_path == "EA")
+                                        if (ls_vo_function_code == "FN" || ls_vo_function_code == "EA")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[Days]", LsNoOfDaysVal);
                                         }
-                                        if (ls_upload_path == "AD")
+                                        if (ls_vo_function_code == "AD")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[PO_NUMBER]", poNumber);
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[PO_DATE]", oCom.PFDateFormat(poDate.ToString().Trim(), LsDateFormat));
@@ -1075,7 +1074,7 @@ namespace PelneLin
                                             Ls_final_mail_subject = oCom.PFString(Ls_final_mail_subject2);
                                         }
 
-                                        if (ls_upload_path == "RF")
+                                        if (ls_vo_function_code == "RF")
                                         {
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[Hotel Name]", LsPropertyName_HD);
                                             Ls_final_mail_body = Ls_final_mail_body.Replace("[rfq_no]", LsRFQReferrelNo);
@@ -1152,10 +1151,10 @@ namespace PelneLin
                                             Ls_sent = "N";
                                         }
 
-                                        String Ls_CC_email_error = "";
+                                        String Ls_email_details = "";
                                         // Fields are joined by FcDivider in a fixed order; this
                                         // order must stay the same for whatever reads the record.
-                                        Ls_CC_email_error = Ls_sent + FcDivider.ToString() + strmailErrorMsg + FcDivider.ToString() +
+                                        Ls_email_details = Ls_sent + FcDivider.ToString() + strmailErrorMsg + FcDivider.ToString() +
                                          LsEmailID + FcDivider.ToString() + LsEmailID_CC + FcDivider.ToString() + oCom.PFString(Ls_smtp_FromName) + FcDivider.ToString() +
                                          Ls_final_mail_subject + FcDivider.ToString() + Ls_final_mail_body + FcDivider.ToString() + LsDateBusiness + FcDivider.ToString() + LsModuleId + FcDivider.ToString() + LsEmailCat + FcDivider.ToString() + LsTransType + FcDivider.ToString() + LsTransNo + FcDivider.ToString() +
                                          LsTransDate + FcDivider.ToString() + LsEmailExtInt;
@@ -1163,7 +1162,7 @@ namespace PelneLin
                                         // export path.
                                         if (Lsexport_to != "P")
                                         {
-                                            MailDetails(Ls_CC_email_error, attachmentFilePath, LsPropertyID, LsUser_ID, LsDateBusiness);
+                                            MailDetails(Ls_email_details, attachmentFilePath, LsPropertyID, LsUser_ID, LsDateBusiness);
                                         }
 
                                         if (LsReportType == "BULKMAIL")
@@ -1195,10 +1194,10 @@ namespace PelneLin
                                             fWriteToLog("ReportRender SendMail Failed : " + strmailErrorMsg, EventLogEntryType.Error, "B", 0);
                                             LsErrorCode = null;
 
-                                            // For these upload codes the error is recorded but
+                                            // For these function codes the error is recorded but
                                             // processing goes on, and the method can still return
                                             // true.
-                                            if (ls_upload_path == "PR" || ls_upload_path == "VR" || ls_upload_path == "VP" || ls_upload_path == "FN" || ls_upload_path == "EA")
+                                            if (ls_vo_function_code == "PR" || ls_vo_function_code == "VR" || ls_vo_function_code == "VP" || ls_vo_function_code == "FN" || ls_vo_function_code == "EA")
                                             {
                                                 //R---Error Category  04 --- Error Code (Up to 2 Digits)
                                                 LsErrorCode = "[R004]" + " - " + "Email sending failed. " + strmailErrorMsg;
