@@ -25,25 +25,25 @@ namespace PelneLin
             SqlConnection sql = Lobjcommon.GetConnection("SA", Fssa_pwd);
             try
             {
-                string sqlsc = "";
+                string LsBackupFolder = "";
                 SqlCommand myCommand = new SqlCommand();
                 if (DBBackUpRetry == 0)
                 {
-                    sqlsc = BackupPath + @"\" + DateTime.Now.ToString("ddMMyyyy");
-                    if (!Directory.Exists(sqlsc))
+                    LsBackupFolder = BackupPath + @"\" + DateTime.Now.ToString("ddMMyyyy");
+                    if (!Directory.Exists(LsBackupFolder))
                     {
-                        Directory.CreateDirectory(sqlsc);
+                        Directory.CreateDirectory(LsBackupFolder);
                     }
-                    sqlsc = BackupPath + "\\" + "Device";
+                    LsBackupFolder = BackupPath + "\\" + "Device";
                 }
                 else
                 {
-                    sqlsc = BackupPath;
+                    LsBackupFolder = BackupPath;
                 }
 
-                if (!Directory.Exists(sqlsc))
+                if (!Directory.Exists(LsBackupFolder))
                 {
-                    Directory.CreateDirectory(sqlsc);
+                    Directory.CreateDirectory(LsBackupFolder);
                 }
 
                 DBBackUpRetry = DBBackUpRetry + 1;
@@ -53,7 +53,7 @@ namespace PelneLin
                     return false;
                 }
 
-                fWriteToLog("DB Backup Initiated to " + sqlsc + ", User Id: sa", EventLogEntryType.Information, "B");
+                fWriteToLog("DB Backup Initiated to " + LsBackupFolder + ", User Id: sa", EventLogEntryType.Information, "B");
                 SqlDataReader sqlread = objservice.GetDatabaseList();
 
                 if (sqlread.HasRows)
@@ -62,12 +62,11 @@ namespace PelneLin
                     {
                         DBName = Lobjcommon.PFString(sqlread["name"]);
                         DBBackupFileName = DBName + "_" + LsTime + ".bak";
-                        string sqlsvr = @"BACKUP DATABASE @DatabaseName To DISK = @BackupFile";
-                        myCommand.CommandText = sqlsvr;
+                        myCommand.CommandText = @"BACKUP DATABASE @DatabaseName To DISK = @BackupFile";
                         myCommand.CommandType = CommandType.Text;
                         myCommand.Parameters.Clear();
                         myCommand.Parameters.AddWithValue("@DatabaseName", (object)DBName ?? DBNull.Value);
-                        myCommand.Parameters.AddWithValue("@BackupFile", sqlsc + "\\" + DBBackupFileName);
+                        myCommand.Parameters.AddWithValue("@BackupFile", LsBackupFolder + "\\" + DBBackupFileName);
                         myCommand.Connection = sql;
                         if (sql.State == ConnectionState.Closed)
                         {
@@ -83,7 +82,7 @@ namespace PelneLin
                 }
                 sqlread.Close();
 
-                fWriteToLog("DB Backup done to :  " + sqlsc, EventLogEntryType.SuccessAudit, "B");
+                fWriteToLog("DB Backup done to :  " + LsBackupFolder, EventLogEntryType.SuccessAudit, "B");
                 return true;
             }
             catch (Exception ex)

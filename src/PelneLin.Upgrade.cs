@@ -24,7 +24,7 @@ namespace PelneLin
             try
             {
                 object[] lsproDetails = LsParamValue.Split(FcDivider);
-                XElement upd_valid_url = new XElement("Table");
+                XElement LxTable = new XElement("Table");
                 XElement Ldr_XML = new XElement("Row");
                 Ldr_XML.Add(new XElement("seq_no", Convert.ToString(0)));
                 Ldr_XML.Add(new XElement("sent_status", lsproDetails[0]));
@@ -49,23 +49,23 @@ namespace PelneLin
                     lsExt = lsExt.Replace(".", " ");
                     lsExt = lsExt.TrimStart();
 
-                    int LiExeSeqNo = Convert.ToString(LobjTempFileLists[i]).IndexOf("WPMISC");
+                    int LiMiscIndex = Convert.ToString(LobjTempFileLists[i]).IndexOf("WPMISC");
                     string lsPath = "";
                     if (Convert.ToString(LobjTempFileLists[i]).Length > 5)
                     {
-                        lsPath = Convert.ToString(LobjTempFileLists[i]).Substring(LiExeSeqNo + 6, Convert.ToString(LobjTempFileLists[i]).Length - (LiExeSeqNo + 6));
+                        lsPath = Convert.ToString(LobjTempFileLists[i]).Substring(LiMiscIndex + 6, Convert.ToString(LobjTempFileLists[i]).Length - (LiMiscIndex + 6));
                     }
                     else
                     {
                         int seqno = Convert.ToString(LobjTempFileLists[i]).Length + 1;
-                        lsPath = Convert.ToString(LobjTempFileLists[i]).Substring(LiExeSeqNo + seqno, Convert.ToString(LobjTempFileLists[i]).Length - (LiExeSeqNo + seqno));
+                        lsPath = Convert.ToString(LobjTempFileLists[i]).Substring(LiMiscIndex + seqno, Convert.ToString(LobjTempFileLists[i]).Length - (LiMiscIndex + seqno));
                     }
                     Ldr_XML.Add(new XElement("Attachment", new XElement("email_attach_no", i + 1), new XElement("mail_attachment_type", lsExt.ToUpper()), new XElement("mail_attachment_path", lsPath)));
                 }
-                upd_valid_url.Add(Ldr_XML);
+                LxTable.Add(Ldr_XML);
 
                 lsResult = null;
-                objservice.SaveMailDetails(LsPropertyID, LsUserID, Convert.ToString(upd_valid_url), ref lsResult);
+                objservice.SaveMailDetails(LsPropertyID, LsUserID, Convert.ToString(LxTable), ref lsResult);
 
                 return lsResult;
 
@@ -252,22 +252,22 @@ namespace PelneLin
                     {
                         if (cmn.PFString(dr[0]["auto_upgrade_allowed"]) == "Y" && cmn.PFString(dr[0]["release_date"]) != "")
                         {
-                            string LsRunningVersion = cmn.PFString(dr[0]["upgrade_version"]);
+                            string LsAvailableVersion = cmn.PFString(dr[0]["upgrade_version"]);
                             string LsMinVersionRequired = cmn.PFString(dr[0]["min_version_required"]);
                             string LsProduct = cmn.PFString(dr[0]["parent_product_id"]);
                             DateTime LdtReleasedate = cmn.PFDatetime(dr[0]["release_date"]);
-                            int LiAvailableVersion = cmn.PFInteger((LsRunningVersion.Replace(".", "") + "000000").Substring(0, 6));
+                            int LiAvailableVersion = cmn.PFInteger((LsAvailableVersion.Replace(".", "") + "000000").Substring(0, 6));
                             int LiMinVersionRequired = cmn.PFInteger((LsMinVersionRequired.Replace(".", "") + "000000").Substring(0, 6));
                             if (LiRunningVersion >= LiMinVersionRequired)
                             {
                                 if (LiAvailableVersion > LiRunningVersion || ((LiAvailableVersion == LiRunningVersion) && (LdtReleasedate > Ldtlast_patch_applied_date) && LdtReleasedate > Fdtrelease_date))
                                 {
                                     string upgradeRequest = File.ReadAllText(FileTransferFolder + LsFileName);
-                                    objservice.SaveUpgradeInfo(PropertyId, "PROL", LsProduct, LsRunningVersion, upgradeRequest, cmn.PFDBDateFormat(LdtReleasedate));
+                                    objservice.SaveUpgradeInfo(PropertyId, "PROL", LsProduct, LsAvailableVersion, upgradeRequest, cmn.PFDBDateFormat(LdtReleasedate));
                                     upgradeRequest = null;
                                 }
                             }
-                            LsRunningVersion = null;
+                            LsAvailableVersion = null;
                             LsMinVersionRequired = null;
                             LsProduct = null;
                         }
