@@ -395,28 +395,28 @@ namespace PelneLin
         /// </summary>
         public string GetReportFile(string strReportPath, string LsChainID, string LsPropertyID, string LsReportID, string LsReportLang, string LsLang, ref string LsErrorCode)
         {
-            String strFileName = null;
+            String LsLangFolder = null;
             String LsFileName = null;
 
             if (LsReportLang != null)
             {
-                strFileName = LsReportLang;
+                LsLangFolder = LsReportLang;
             }
             else
             {
-                strFileName = PFString(ConfigurationManager.AppSettings["ReportLang"]);
+                LsLangFolder = PFString(ConfigurationManager.AppSettings["ReportLang"]);
             }
             // An empty explicit report language falls back to LsLang or the Lang setting; a null
             // one first tries the ReportLang setting.
-            if (strFileName == "")
+            if (LsLangFolder == "")
             {
                 if (LsLang != null)
                 {
-                    strFileName = LsLang;
+                    LsLangFolder = LsLang;
                 }
                 else
                 {
-                    strFileName = ConfigurationManager.AppSettings["Lang"];
+                    LsLangFolder = ConfigurationManager.AppSettings["Lang"];
                 }
             }
 
@@ -425,7 +425,7 @@ namespace PelneLin
             // 1st condition : Property + Language
             if (LbFlag == false)
             {
-                LsFileName = strReportPath + strFileName + "\\" + LsPropertyID + "_" + LsReportID + ".lpt";
+                LsFileName = strReportPath + LsLangFolder + "\\" + LsPropertyID + "_" + LsReportID + ".lpt";
 
                 if (File.Exists(LsFileName))
                 {
@@ -436,7 +436,7 @@ namespace PelneLin
             // 2nd condition : Property
             if (LbFlag == false)
             {
-                LsFileName = strReportPath + strFileName + "\\" + LsPropertyID + "_" + LsReportID + ".rpt";
+                LsFileName = strReportPath + LsLangFolder + "\\" + LsPropertyID + "_" + LsReportID + ".rpt";
 
                 if (File.Exists(LsFileName))
                 {
@@ -470,7 +470,7 @@ namespace PelneLin
             // 5th condition : Chain + Language
             if (LbFlag == false)
             {
-                LsFileName = strReportPath + strFileName + "\\" + LsChainID + "_" + LsReportID + ".lpt";
+                LsFileName = strReportPath + LsLangFolder + "\\" + LsChainID + "_" + LsReportID + ".lpt";
                 if (File.Exists(LsFileName))
                 {
                     LbFlag = true;
@@ -479,7 +479,7 @@ namespace PelneLin
             // 6th condition : Chain
             if (LbFlag == false)
             {
-                LsFileName = strReportPath + strFileName + "\\" + LsChainID + "_" + LsReportID + ".rpt";
+                LsFileName = strReportPath + LsLangFolder + "\\" + LsChainID + "_" + LsReportID + ".rpt";
                 
 
                 if (File.Exists(LsFileName))
@@ -512,7 +512,7 @@ namespace PelneLin
             // 9th condition : Common + Language
             if (LbFlag == false)
             {
-                LsFileName = strReportPath +  strFileName + "\\" + LsReportID + ".lpt";
+                LsFileName = strReportPath +  LsLangFolder + "\\" + LsReportID + ".lpt";
                 if (File.Exists(LsFileName))
                 {
                     LbFlag = true;
@@ -522,7 +522,7 @@ namespace PelneLin
             // 10th condition : Common
             if (LbFlag == false)
             {
-                LsFileName = strReportPath + strFileName + "\\" + LsReportID + ".rpt";
+                LsFileName = strReportPath + LsLangFolder + "\\" + LsReportID + ".rpt";
                 
 
                 if (File.Exists(LsFileName))
@@ -569,7 +569,7 @@ namespace PelneLin
                 LsErrorCode = "error306";
             }
 
-            strFileName = null;
+            LsLangFolder = null;
 
             return LsFileName;
         }
@@ -710,10 +710,10 @@ namespace PelneLin
         }
 
         /// <summary>
-        /// arg selects the folder: 1 Crystal files, 2 and 7 default Excel, 3 styles, 4 parameter
+        /// LiPathType selects the folder: 1 Crystal files, 2 and 7 default Excel, 3 styles, 4 parameter
         /// XML, 5 temp, 6 RDL. 2, 3 and 5 are rooted at WPMiscPath instead of the application path.
         /// </summary>
-        public string GetReportPath(string LsApplicationPath, string LsModuleId, int arg)
+        public string GetReportPath(string LsApplicationPath, string LsModuleId, int LiPathType)
         {
             string strReportPath = null;
             try
@@ -721,13 +721,13 @@ namespace PelneLin
                 //STATIC PATH : PROLIFIC
                 strReportPath = LsApplicationPath + "PROLIFIC\\";
 
-                if ((arg == 2) || (arg == 3) || (arg == 5)) //Excel, styles or Temp
+                if ((LiPathType == 2) || (LiPathType == 3) || (LiPathType == 5)) //Excel, styles or Temp
                 {
                     strReportPath = ConfigurationManager.AppSettings["WPMiscPath"].ToString().Trim() + "\\PROLIFIC" + "\\";
                 }
 
                 // Unlisted module ids add no module folder, leaving a doubled separator before the
-                // arg-specific suffix.
+                // LiPathType-specific suffix.
                 switch (LsModuleId)
                 {
                     case "AGL"://accounting admin module
@@ -752,31 +752,31 @@ namespace PelneLin
 
                 }
 
-                if (arg == 1)//CR
+                if (LiPathType == 1)//CR
                 {
                     strReportPath = strReportPath + "\\Report\\CRReportFiles\\";
                 }
-                else if (arg == 2)//Only Excel
+                else if (LiPathType == 2)//Only Excel
                 {
                     strReportPath = strReportPath + "\\Report\\DefaultExcelReports\\";
                 }
-                else if (arg == 3)//Only Styles
+                else if (LiPathType == 3)//Only Styles
                 {
                     strReportPath = strReportPath + "\\";
                 }
-                else if (arg == 4)//Only Parameter XML
+                else if (LiPathType == 4)//Only Parameter XML
                 {
                     strReportPath = strReportPath + "\\Report\\ParameterXML\\";
                 }
-                else if (arg == 5)//Only Temp
+                else if (LiPathType == 5)//Only Temp
                 {
                     strReportPath = strReportPath + "\\Report\\TempReports\\";
                 }
-                else if (arg == 6)//RDL Reports
+                else if (LiPathType == 6)//RDL Reports
                 {
                     strReportPath = strReportPath + "\\Report\\RDLReportFiles\\";
                 }
-                else if (arg == 7)//Excel
+                else if (LiPathType == 7)//Excel
                 {
                     strReportPath = strReportPath + "\\Report\\DefaultExcelReports\\";
                 }

@@ -25,7 +25,7 @@ namespace PelneLin
             string LsFileName = "";
             string LsOutPath = "";
             string LsOutDataSepa = "";
-            string LsSpCol = "";
+            string LsFieldFormat = "";
             string LsTypeCol = "";
             bool LbColNotEmpty = false;
             XmlAttribute LattrData = null;
@@ -103,11 +103,11 @@ namespace PelneLin
                     {
                         if (LclsCommon.PFString(LdtHeader.Rows[0]["multidt_suffix_format"]) != "")
                         {
-                            LsDtInFileName = LclsCommon.PFDateFormat((object)LdtReportDate, LclsCommon.PFString(LdtHeader.Rows[0]["multidt_suffix_format"]));
+                            LsDtInFileName = LclsCommon.PFDateFormat(LdtReportDate, LclsCommon.PFString(LdtHeader.Rows[0]["multidt_suffix_format"]));
                         }
                         else
                         {
-                            LsDtInFileName = LclsCommon.PFDateFormat((object)LdtReportDate, LclsCommon.PFString(LdtHeader.Rows[0]["singledt_suffix_format"]));
+                            LsDtInFileName = LclsCommon.PFDateFormat(LdtReportDate, LclsCommon.PFString(LdtHeader.Rows[0]["singledt_suffix_format"]));
                         }
                     }
                     else
@@ -117,7 +117,7 @@ namespace PelneLin
                         // "<report>_<multi>".
                         if (LclsCommon.PFString(LdtHeader.Rows[0]["singledt_suffix_format"]) != "")
                         {
-                            LsDtInFileName = LclsCommon.PFDateFormat((object)LdtReportDate, LclsCommon.PFString(LdtHeader.Rows[0]["singledt_suffix_format"]));
+                            LsDtInFileName = LclsCommon.PFDateFormat(LdtReportDate, LclsCommon.PFString(LdtHeader.Rows[0]["singledt_suffix_format"]));
                         }
                         if (LclsCommon.PFString(LdtHeader.Rows[0]["multidt_suffix_format"]) != "")
                         {
@@ -125,7 +125,7 @@ namespace PelneLin
                             {
                                 LsDtInFileName = LsDtInFileName + "_";
                             }
-                            LsDtInFileName = LsDtInFileName + LclsCommon.PFDateFormat((object)LdtMultiDate, LclsCommon.PFString(LdtHeader.Rows[0]["multidt_suffix_format"]));
+                            LsDtInFileName = LsDtInFileName + LclsCommon.PFDateFormat(LdtMultiDate, LclsCommon.PFString(LdtHeader.Rows[0]["multidt_suffix_format"]));
                         }
                     }
                 }
@@ -673,7 +673,7 @@ namespace PelneLin
                         int LiRecordCounter = LdsOutputSplit.Tables[LiSht].Rows.Count + 1 + 1; //add header row, 1 origin, grand row
                         Boolean LbHasStyle = true;
                         Boolean LbHasGTotal = false;
-                        string LsStyleId = "";
+                        string LsCellType = "";
                         string LsDataVal = "";
                         string LsDataType = "";
                         string LsGTFlag = null;
@@ -735,12 +735,12 @@ namespace PelneLin
                                 if (LdsOutputSplit.Tables[LiSht].Columns.Contains(LclsCommon.PFString(LdrFields[LiCol]["field_name"])))
                                 {
                                     LbHasStyle = true;
-                                    LsStyleId = "String";
+                                    LsCellType = "String";
                                     LsDataVal = "";
                                     // field_format is read before the cell value, and it is
                                     // overwritten for FS percentage and decimal columns.
                                     LsDataType = LclsCommon.PFString(LdrFields[LiCol]["field_datatype"]).ToLower();
-                                    LsSpCol = LclsCommon.PFDBString(LdrFields[LiCol]["field_format"]).ToLower();
+                                    LsFieldFormat = LclsCommon.PFDBString(LdrFields[LiCol]["field_format"]).ToLower();
 
                                     LiColCounter++;
 
@@ -813,18 +813,18 @@ namespace PelneLin
                                         LattrData.Value = "u100";
                                     }
 
-                                    LsStyleId = "String";
+                                    LsCellType = "String";
                                     if (LsDataType == "datetime")
                                     {
                                         // An empty date cell gets no Data element, so it stays
                                         // blank.
-                                        if (LclsCommon.PFString((object)LsDataVal, false) == "")
+                                        if (LclsCommon.PFString(LsDataVal, false) == "")
                                         {
                                             LbHasStyle = false;
                                         }
                                         else
                                         {
-                                            LdrStyles = LdtGStyle.Select("ColumnType='datetime' and ColumnID ='" + LsSpCol + "'");
+                                            LdrStyles = LdtGStyle.Select("ColumnType='datetime' and ColumnID ='" + LsFieldFormat + "'");
                                             if (LdrStyles.Length > 0)
                                             {
                                                 if (LsFileType.ToLower() == ".xml")
@@ -833,7 +833,7 @@ namespace PelneLin
                                                 }
                                                 else
                                                 {
-                                                    LsDataVal = LclsCommon.PFDateFormat((object)LsDataVal, LclsCommon.PFString(LdrStyles[0]["ColumnStyle"]));
+                                                    LsDataVal = LclsCommon.PFDateFormat(LsDataVal, LclsCommon.PFString(LdrStyles[0]["ColumnStyle"]));
                                                 }
                                             }
                                         }
@@ -843,7 +843,7 @@ namespace PelneLin
                                         // A zero value is written only for columns that carry a
                                         // group or grand total. Any other zero becomes a cell with
                                         // no data.
-                                        if (LclsCommon.LongValue((object)LsDataVal) == 0)
+                                        if (LclsCommon.LongValue(LsDataVal) == 0)
                                         {
                                             if (LclsCommon.PFString(LdrFields[LiCol]["field_group_total"]).ToUpper() != "Y")
                                             {
@@ -865,15 +865,15 @@ namespace PelneLin
                                                 // on each row.
                                                 if (LclsCommon.PFString(LdrFields[LiCol]["field_name"]).ToUpper().IndexOf("_PC") > 1) //rows not contains _PC will ignore this, use field_name, PFDBString changed to uppper case.
                                                 {
-                                                    LsSpCol = "0.00";
+                                                    LsFieldFormat = "0.00";
                                                 }
                                                 else if (LdsOutputSplit.Tables[LiSht].Columns.Contains("NO_OF_DECI"))
                                                 {
-                                                    LsSpCol = LclsCommon.PFString(LdsOutputSplit.Tables[LiSht].Rows[LiRow - 1]["NO_OF_DECI"]);
+                                                    LsFieldFormat = LclsCommon.PFString(LdsOutputSplit.Tables[LiSht].Rows[LiRow - 1]["NO_OF_DECI"]);
                                                 }
                                             }
 
-                                            LdrStyles = LdtGStyle.Select("ColumnType='number' and ColumnID ='" + LsSpCol + "'");
+                                            LdrStyles = LdtGStyle.Select("ColumnType='number' and ColumnID ='" + LsFieldFormat + "'");
                                             if (LdrStyles.Length > 0)
                                             {
                                                 if (LsFileType.ToLower() == ".xml")
@@ -888,7 +888,7 @@ namespace PelneLin
                                                     LsDataVal = LclsCommon.PFNumeric(LsDataVal, LclsCommon.PFNumericValue(LdrStyles[0]["ColumnStyle"]));
                                                 }
 
-                                                LsStyleId = "Number";
+                                                LsCellType = "Number";
                                             }
                                         }
                                     }
@@ -957,7 +957,7 @@ namespace PelneLin
                                         {
                                             XmlElement LelemDCellData = LxDoc.CreateElement("Data", LxDoc.DocumentElement.NamespaceURI);
                                             LattrData = LxDoc.CreateAttribute("ss:Type", LxDoc.DocumentElement.NamespaceURI);
-                                            LattrData.Value = LsStyleId;
+                                            LattrData.Value = LsCellType;
                                             LelemDCellData.Attributes.Append(LattrData);
                                             LelemDCol.AppendChild(LelemDCellData);
                                             XmlText LxelemCell = LxDoc.CreateTextNode("Data");
